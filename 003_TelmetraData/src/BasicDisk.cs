@@ -11,7 +11,7 @@ namespace Telmetra.Data
         {
             get
             {
-                return Formaters.FormatSize(this.Size);
+                return Formater.FormatSize(this.Size);
             }
         }
 

@@ -9,7 +9,8 @@ namespace Telmetra.Data
         Unchanged,
         BackedUp,
         Skipped,
-        Deleted
+        Deleted,
+        Unknown
     }
 
     public enum FSItemType
@@ -30,7 +31,9 @@ namespace Telmetra.Data
         Synced,
         Error,
         Unknown,
-        All
+        All,
+        Ended = Completed,
+        Done = Uploaded
     }
 
     /// <summary>
@@ -55,7 +58,10 @@ namespace Telmetra.Data
         Information,
         Question,
         Warning,
-        Trial
+        Trial,
+        Failure = Error,
+        Info = Information,
+        Query = Question
     }
 
     public enum LogLevel
@@ -65,7 +71,14 @@ namespace Telmetra.Data
         Warning,
         Informative,
         Verbose,
-        Debug
+        Debug,
+        /// <summary>
+        /// Every message goes to the console and none to the file.
+        /// </summary>
+        CONSOLE_ONLY,
+        Info = Informative,
+        LOGLEVEL_DEBUG = Debug,
+        Debug_0 = Debug
     }
 
     public enum ProcessCodes
@@ -102,7 +115,10 @@ namespace Telmetra.Data
         Receiving,
         Received,
         Copied,
-        Faulty
+        Faulty,
+        ReadyForDownload = None,
+        Modified = Copied,
+        Failed = Faulty
     }
 
     /// <summary>

@@ -454,7 +454,9 @@ namespace Telmetra.Data
                 cmd.Parameters.AddWithValue("@val", val);
                 try
                 {
-                    cmd.ExecuteNonQuery();
+                    // A key that is not there yet is added.
+                    if (cmd.ExecuteNonQuery() == 0)
+                        AddInfo(key, val);
                 }
                 catch (Exception )
                 {
@@ -1082,7 +1084,7 @@ namespace Telmetra.Data
             }
 
             // Re create tables w new schema
-            string strSql1 = "CREATE TABLE Sessions (Id TEXT(36) PRIMARY KEY NOT NULL, StartTime INTEGER NOT NULL, StartSeq INTEGER NOT NULL, EndTime INTEGER NULL, EndSeq INTEGER NULL, Code TEXT NOT NULL, Status TEXT NOT NULL, ActiveTime INTEGER DEFAULT 0, InActiveTime INTEGER DEFAULT 0)";
+            string strSql1 = "CREATE TABLE Sessions (Id TEXT(36) PRIMARY KEY NOT NULL, StartTime INTEGER NOT NULL, StartSeq INTEGER NOT NULL, EndTime INTEGER NULL, EndSeq INTEGER NULL, Code TEXT NOT NULL, Status TEXT NOT NULL, ActiveTime INTEGER DEFAULT 0, InActiveTime INTEGER DEFAULT 0, NumArch INTEGER NULL)";
             string strSql2 = "CREATE TABLE SubSessions (Id TEXT(36) PRIMARY KEY NOT NULL, Session TEXT(36) NOT NULL, StartSeq INTEGER NOT NULL, EndSeq INTEGER NULL, Status TEXT NOT NULL, NumArch INTEGER DEFAULT 0, ArchSize INTEGER DEFAULT 0, ArchSent INTEGER DEFAULT 0, ArchReceived INTEGER DEFAULT 0, ArchSynced INTEGER DEFAULT 0, CONSTRAINT \"fk_sub_ses\" FOREIGN KEY (Session) REFERENCES Sessions (Id) ON DELETE RESTRICT ON UPDATE RESTRICT)";
             using (var cmd = new SQLiteCommand(m_Connection))
             {
@@ -1105,7 +1107,7 @@ namespace Telmetra.Data
         private void CreateDb()
         {
 
-            string strSql1 = "CREATE TABLE Sessions (Id TEXT(36) PRIMARY KEY NOT NULL, StartTime INTEGER NOT NULL, StartSeq INTEGER NOT NULL, EndTime INTEGER NULL, EndSeq INTEGER NULL, Code TEXT NOT NULL, Status TEXT NOT NULL, ActiveTime INTEGER DEFAULT 0, InActiveTime INTEGER DEFAULT 0)";
+            string strSql1 = "CREATE TABLE Sessions (Id TEXT(36) PRIMARY KEY NOT NULL, StartTime INTEGER NOT NULL, StartSeq INTEGER NOT NULL, EndTime INTEGER NULL, EndSeq INTEGER NULL, Code TEXT NOT NULL, Status TEXT NOT NULL, ActiveTime INTEGER DEFAULT 0, InActiveTime INTEGER DEFAULT 0, NumArch INTEGER NULL)";
             string strSql2 = "CREATE TABLE SubSessions (Id TEXT(36) PRIMARY KEY NOT NULL, Session TEXT(36) NOT NULL, StartSeq INTEGER NOT NULL, EndSeq INTEGER NULL, Status TEXT NOT NULL, NumArch INTEGER DEFAULT 0, ArchSize INTEGER DEFAULT 0, ArchSent INTEGER DEFAULT 0, ArchReceived INTEGER DEFAULT 0, ArchSynced INTEGER DEFAULT 0, CONSTRAINT \"fk_sub_ses\" FOREIGN KEY (Session) REFERENCES Sessions (Id) ON DELETE RESTRICT ON UPDATE RESTRICT)";
             string strSql3 = "CREATE TABLE Notifications (Id INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL, Time INTEGER NOT NULL, Type TEXT NOT NULL, Title TEXT NOT NULL, Message TEXT NOT NULL, IsTray INTEGER NOT NULL)";
             string strSql4 = "CREATE TABLE Info (Key TEXT PRIMARY KEY NOT NULL, Value TEXT NOT NULL)";
@@ -1349,7 +1351,7 @@ namespace Telmetra.Data
         {
             try
             {
-                int failedTries = 0;
+                int failedTries = FailedBackupTries + 1;
                 AddInfo(SyncDb.Keys.FailedBackupTries, failedTries.ToString());
             }
             catch (Exception )

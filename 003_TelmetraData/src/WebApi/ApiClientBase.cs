@@ -7,12 +7,6 @@ using System.Threading.Tasks;
 
 namespace Telmetra.Data.WebApi
 {
-    /// <summary>
-    /// Reports send progress of one archive upload, keyed by the multipart boundary of its request
-    /// body.
-    /// </summary>
-    public delegate void ArchiveProgress(string boundary, long bytesTransferred, long totalBytes);
-
     public class ApiClientBase 
     {
         private bool m_UseProgHandler = false;

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Net.Http.Headers;
 using System.Net.Http.Formatting;
 using Newtonsoft.Json;
-using Telmetra.Data.Data;
 using System.Linq;
 
 namespace Telmetra.Data.WebApi

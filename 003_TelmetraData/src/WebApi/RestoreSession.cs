@@ -6,7 +6,6 @@ using System.Net.Http.Handlers;
 using System.Net.Http.Headers;
 using System.Runtime;
 using System.Web;
-using Telmetra.Data.Data;
 
 namespace Telmetra.Data.WebApi
 {

@@ -165,6 +165,25 @@ namespace Telmetra.Data.WebApi
         ERROR_CRITICAL_OS_FILES_SKIPPED = 61,
         ERROR_CRITICAL_FILES_SKIPPED = 62,
         ERROR_CREATING_SNAPSHOT = 63,
+        DiskSpace = 64,
+
+        /// <summary>
+        /// Names of the codes above as other parts of the client use them.
+        /// </summary>
+        NoError = SUCCESS,
+        SESSION_NOT_STARTAED = BKERR_INVAID_LIC,
+        LicenseInvalid = BKERR_INVAID_LIC,
+        BACKUP_FAILED = BKERR_ERROR_OPENING_CLIENT_DB,
+        OnlineBackupErrorWriting = BKERR_FAILED_TO_INIT_STAGE_WRITER,
+        DB_NOT_OPENED = UnableToOpenSessionDb,
+        InvalidParameters = INSUFFICIENT_INPUT,
+        InvalidLicense = INVALID_LICESE_KEY,
+        StorageException = STORE_NOT_AVAILABLE,
+        ExpiredLicense = LICENSE_EXPIRED,
+        BACKUP_IN_PROGRESS = BACKUP_ALREADY_RUNNING,
+        SESSION_ALREADY_STARTAED = SESSION_ALREADYSYNCING,
+        OsSkipped = ERROR_CRITICAL_OS_FILES_SKIPPED,
+        SomeSkipped = ERROR_CRITICAL_FILES_SKIPPED,
     }
     #endregion Error Codes
 }
