@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using Telmetra.Data;
 using Telmetra.Lib;
+using Utilities = Telmetra.Lib.Utilities;
 using System.Collections.ObjectModel;
 using System.Data.SQLite;
 using System.Net;

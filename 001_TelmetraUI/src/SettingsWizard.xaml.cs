@@ -10,6 +10,7 @@ using Telmetra.Data;
 using Telmetra.Data.IPC;
 using Telmetra.Data.WebApi;
 using Telmetra.Lib;
+using Utilities = Telmetra.Lib.Utilities;
 
 namespace Telmetra.UI
 {

@@ -142,5 +142,75 @@ namespace Telmetra.Lib
         [DllImport("kernel32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool CloseHandle(void* hObject);
+
+        public const UInt32 PAGE_READWRITE               = 0x04;
+        public const UInt32 FILE_MAP_ALL_ACCESS          = 0x000F001F;
+        public const UInt32 SYNCHRONIZE                  = 0x00100000;
+        public const UInt32 MUTEX_MODIFY_STATE           = 0x0001;
+        public const UInt32 EVENT_MODIFY_STATE           = 0x0002;
+        public const UInt32 GENERIC_ALL                  = 0x10000000;
+        public const UInt32 ACL_REVISION                 = 2;
+        public const UInt32 SECURITY_DESCRIPTOR_REVISION = 1;
+
+        /// <summary>
+        /// A file mapping backed by the paging file rather than by a file.
+        /// </summary>
+        public static readonly void* INVALID_HANDLE_VALUE = (void*)(-1);
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct SECURITY_ATTRIBUTES
+        {
+            public Int32 nLength;
+            public void* lpSecurityDescriptor;
+            public Int32 bInheritHandle;
+        }
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        public static extern void* CreateFileMappingW(void* hFile, SECURITY_ATTRIBUTES* lpAttributes, UInt32 flProtect,
+                                                      UInt32 dwMaximumSizeHigh, UInt32 dwMaximumSizeLow, string lpName);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        public static extern void* OpenFileMappingW(UInt32 dwDesiredAccess, [MarshalAs(UnmanagedType.Bool)] bool bInheritHandle, string lpName);
+
+        [DllImport("kernel32.dll")]
+        public static extern void* MapViewOfFile(void* hFileMappingObject, UInt32 dwDesiredAccess, UInt32 dwFileOffsetHigh,
+                                                 UInt32 dwFileOffsetLow, UIntPtr dwNumberOfBytesToMap);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        public static extern void* CreateMutexW(SECURITY_ATTRIBUTES* lpMutexAttributes, [MarshalAs(UnmanagedType.Bool)] bool bInitialOwner, string lpName);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        public static extern void* OpenMutexW(UInt32 dwDesiredAccess, [MarshalAs(UnmanagedType.Bool)] bool bInheritHandle, string lpName);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        public static extern void* CreateEventW(SECURITY_ATTRIBUTES* lpEventAttributes, [MarshalAs(UnmanagedType.Bool)] bool bManualReset,
+                                                [MarshalAs(UnmanagedType.Bool)] bool bInitialState, string lpName);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        public static extern void* OpenEventW(UInt32 dwDesiredAccess, [MarshalAs(UnmanagedType.Bool)] bool bInheritHandle, string lpName);
+
+        /// <summary>
+        /// The SID comes back in memory that LocalFree releases.
+        /// </summary>
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool ConvertStringSidToSidW(string StringSid, void** Sid);
+
+        [DllImport("advapi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool InitializeSecurityDescriptor(void* pSecurityDescriptor, UInt32 dwRevision);
+
+        [DllImport("advapi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool SetSecurityDescriptorDacl(void* pSecurityDescriptor, [MarshalAs(UnmanagedType.Bool)] bool bDaclPresent,
+                                                            void* pDacl, [MarshalAs(UnmanagedType.Bool)] bool bDaclDefaulted);
+
+        [DllImport("advapi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool InitializeAcl(void* pAcl, UInt32 nAclLength, UInt32 dwAclRevision);
+
+        [DllImport("advapi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool AddAccessAllowedAce(void* pAcl, UInt32 dwAceRevision, UInt32 AccessMask, void* pSid);
     }
 }

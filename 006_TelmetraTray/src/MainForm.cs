@@ -11,6 +11,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Telmetra.Data;
 using Telmetra.Lib;
+using Utilities = Telmetra.Lib.Utilities;
 using Telmetra.Tray;
 
 namespace Telmetra.Tray
