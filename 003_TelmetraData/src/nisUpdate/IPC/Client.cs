@@ -1,0 +1,67 @@
+using System;
+using System.ServiceModel;
+
+namespace Telmetra.Data.nisUpdate.IPC
+{
+    /// <summary>
+    /// Client of the updater service's IControl, NetTcp on the loopback address. Under Mono, Connect
+    /// already reaches the updater and throws when none listens.
+    /// </summary>
+    public class Client : IDisposable
+    {
+        public const string Address = "net.tcp://127.0.0.1:18231/nisUpdate/Control";
+
+        ChannelFactory<IControl> m_Factory;
+
+        public IControl Control { get; private set; }
+
+        public void Connect()
+        {
+            Close();
+            m_Factory = new ChannelFactory<IControl>(new NetTcpBinding(SecurityMode.None), new EndpointAddress(Address));
+            try
+            {
+                Control = m_Factory.CreateChannel();
+            }
+            catch (Exception)
+            {
+                Close();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Closes the channel; a faulted one is aborted, so this never throws.
+        /// </summary>
+        public void Close()
+        {
+            var channel = Control as ICommunicationObject;
+            Control = null;
+            if (channel != null)
+                CloseOrAbort(channel);
+            if (m_Factory != null)
+                CloseOrAbort(m_Factory);
+            m_Factory = null;
+        }
+
+        public void Dispose()
+        {
+            Close();
+        }
+
+        static void CloseOrAbort(ICommunicationObject obj)
+        {
+            try
+            {
+                if (obj.State == CommunicationState.Faulted)
+                    obj.Abort();
+                else
+                    obj.Close();
+            }
+            catch (Exception)
+            {
+                obj.Abort();
+            }
+        }
+    }
+}
