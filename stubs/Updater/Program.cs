@@ -77,7 +77,7 @@ namespace Telmetra.Stubs.Updater
                 host.Description.Behaviors.Add(behavior);
             }
             behavior.InstanceContextMode = InstanceContextMode.Single;
-            host.AddServiceEndpoint(typeof(IControl), new NetTcpBinding(SecurityMode.None), Client.Address);
+            host.AddServiceEndpoint(typeof(IControl), Telmetra.Data.IPC.Server.CreateBinding(), Client.Address);
             try
             {
                 host.Open();

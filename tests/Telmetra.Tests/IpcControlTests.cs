@@ -42,6 +42,13 @@ namespace Telmetra.Tests
                     Assert.Equal(0, client.Control.SaveSettings(settings));
                     Assert.Equal(-11002, client.Control.StartOnlineBackup(true));
                 }
+                // The caller's thread is left without an ambient transaction, so SQLite still opens.
+                using (var folder = new DataFolder())
+                {
+                    var db = new SyncDb();
+                    Assert.True(db.OpenDb());
+                    db.CloseDb();
+                }
                 Assert.Equal(new[] { "/home/user/tmp" }, control.Saved.ExcludeFolders.ToArray());
                 Assert.Equal("/", control.Saved.Volumes.Single().MountPoint);
                 Assert.True(control.Saved.Volumes.Single().SelectedForBackup);

@@ -2,6 +2,7 @@ namespace Telmetra.Data.IPC
 {
     using System;
     using System.ServiceModel;
+    using System.ServiceModel.Channels;
     using System.ServiceModel.Description;
 
     /// <summary>
@@ -25,10 +26,14 @@ namespace Telmetra.Data.IPC
         /// <summary>
         /// The binding of both ends. GetAuthToken can wait up to 5 minutes for the auth mutex and
         /// up to 10 for the auth server (ApiClientBase), so a call may take that long; it still ends.
+        /// Mono's transaction-flow channel leaves an ambient transaction on the calling thread,
+        /// which later SQLite connections on that thread fail on, so the binding goes without it.
         /// </summary>
-        internal static NetTcpBinding CreateBinding()
+        public static Binding CreateBinding()
         {
-            var binding = new NetTcpBinding(SecurityMode.None);
+            var elements = new NetTcpBinding(SecurityMode.None).CreateBindingElements();
+            elements.Remove(elements.Find<TransactionFlowBindingElement>());
+            var binding = new CustomBinding(elements);
             binding.SendTimeout = TimeSpan.FromMinutes(20);
             return binding;
         }

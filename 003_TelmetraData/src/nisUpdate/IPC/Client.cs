@@ -18,7 +18,7 @@ namespace Telmetra.Data.nisUpdate.IPC
         public void Connect()
         {
             Close();
-            m_Factory = new ChannelFactory<IControl>(new NetTcpBinding(SecurityMode.None), new EndpointAddress(Address));
+            m_Factory = new ChannelFactory<IControl>(Telmetra.Data.IPC.Server.CreateBinding(), new EndpointAddress(Address));
             try
             {
                 Control = m_Factory.CreateChannel();
