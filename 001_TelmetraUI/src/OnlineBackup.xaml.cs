@@ -1126,9 +1126,10 @@ namespace Telmetra.UI
         private void UpdateUploadQueueSize()
         {
             // Only files matching *.ima directly in the staging folder are counted. GetFiles with
-            // a pattern does not search subfolders.
+            // a pattern does not search subfolders. The engine makes the folder at its first
+            // backup; until then the queue is empty.
             System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(QueueLocation);
-            System.IO.FileInfo[] files = dir.GetFiles("*.ima");
+            System.IO.FileInfo[] files = dir.Exists ? dir.GetFiles("*.ima") : new System.IO.FileInfo[0];
 
             long qsize = 0;
             foreach (System.IO.FileInfo file in files)

@@ -29,7 +29,9 @@ namespace Telmetra.UI {
                 gridTop.Width = 0;
                 return;
             }
-            double w = Width;
+            // The laid-out width: Width is not set by the pages (NaN). At least 12, so that the
+            // strips' widths stay positive before the first layout.
+            double w = Math.Max(ActualWidth, 12);
             // Maps Progress 0–100 onto 12 to Width-1. For example, Width 111 and Progress 50 give
             // 62. The middle strip is always 10 wider than the top strip.
             double newW = ((w - 11) * _progress / 100) + 12;

@@ -1,5 +1,4 @@
 using Telmetra.Data;
-using Telmetra.Win;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -298,7 +297,7 @@ namespace Telmetra.UI {
 
         private void btnDoRestore_Click(object sender, RoutedEventArgs e) {
             if (radRestOrig.IsChecked.Value || radRestSel.IsChecked.Value) {
-                RunRestore(SelectedRestorePath);
+                RunRestore(radRestSel.IsChecked.Value ? SelectedRestorePath : null);
                 Close();
             }
         }
