@@ -124,8 +124,19 @@ namespace Telmetra.Data.WebApi
         public int IsServer { get; set; }
     }
 
+    /// <summary>
+    /// The identity that the server issues to a newly registered machine; the window stores it
+    /// for the later Authenticate calls.
+    /// </summary>
     public class MachineRegistrationResp : GenericResponse
     {
+        public String MachineId { get; set; }
+
+        public String MachineToken { get; set; }
+
+        public String SessionKey { get; set; }
+
+        public String SessionKey2 { get; set; }
     }
 
     #endregion Auth
@@ -313,6 +324,11 @@ namespace Telmetra.Data.WebApi
         public Int64 NewFileCount { get; set; }
     }
 
+    public class ResumeBackupReq
+    {
+        public String BackupTicket { get; set; }
+    }
+
     public class StartSubSessionReq
     {
         public String BackupTicket { get; set; }
@@ -339,6 +355,11 @@ namespace Telmetra.Data.WebApi
         public Int64 UploadSize { get; set; }
     }
 
+    public class BlockSizeReq
+    {
+        public int BlockSize { get; set; }
+    }
+
     public class BlockSizeResp : GenericResponse
     {
         public int BlockSize { get; set; }
@@ -347,6 +368,11 @@ namespace Telmetra.Data.WebApi
     #endregion Backup sessions
 
     #region Status and settings
+
+    public class ClientVersionReq
+    {
+        public String ClientVersion { get; set; }
+    }
 
     public class StatusReportReq
     {
