@@ -153,15 +153,21 @@ namespace Telmetra.Tray
                     NextDbCheckTime = DateTime.Now.AddMinutes(10);
                 }));
 
+            // A background thread, so that it does not keep the program alive after Close while
+            // it still waits for the service.
+            InitThread.IsBackground = true;
             InitThread.Start();
         }
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Hide tray icon, otherwise it will remain shown until user mouses over it
-            trayIcon.Visible = true;
+            trayIcon.Visible = false;
             trayIcon.Icon = null;
             m_SyncDb.CloseDb();
+            // The tick reads the channel, so it stops before the channel closes.
+            statusTimer.Enabled = false;
+            m_IpcChannel?.Dispose();
         }
 
         /// <summary>
@@ -171,7 +177,7 @@ namespace Telmetra.Tray
         private void trayIcon_DoubleClick(object sender, EventArgs e)
         {
             var executable = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) +
-                "\\telmetra.exe ";
+                "\\telmetra.exe";
 
             try
             {
