@@ -672,6 +672,37 @@ namespace Telmetra.Data
         }
 
         /// <summary>
+        /// Archives of given subsession with given archive status
+        /// </summary>
+        /// <param name="subSession">sub session id</param>
+        /// <param name="status">status</param>
+        /// <returns>archive name by sequence no</returns>
+        public Dictionary<Int64, string> GetSubSessionArchives(string subSession, ArchStatus status)
+        {
+            Dictionary<Int64, string> archives = new Dictionary<Int64, string>();
+            string subSes = subSession.Replace("-", "").Replace("\"", "\"\"");
+            string cmdText = String.Format("SELECT Id, Name FROM \"Arch_{0}\" WHERE Status=@status", subSes);
+            using (var cmd = new SQLiteCommand(cmdText, m_Connection))
+            {
+                cmd.Parameters.AddWithValue("@status", status);
+                try
+                {
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            archives[(Int64)reader["Id"]] = (string)reader["Name"];
+                        }
+                    }
+                }
+                catch (Exception )
+                {
+                }
+            }
+            return archives;
+        }
+
+        /// <summary>
         /// last backup session saved in db.
         /// </summary>
         public BackupSession LastBackupSession()

@@ -19,7 +19,7 @@ using Telmetra.Data.nisUpdate.IPC;
 
 namespace Telmetra.Service 
 {
-	partial class TelmetraWinService : ServiceBase, IControl
+	partial class TelmetraWinService : ServiceBase, Telmetra.Data.IPC.IControl
 	{
 		Thread m_MainThread;
 		Thread m_UploadThread;
@@ -322,6 +322,7 @@ namespace Telmetra.Service
 				try
 				{
 					m_SyncDb.SaveSettings(settings);
+					m_Settings = settings;
 
 					// Stamps the settings with the server-adjusted time (local time plus
 					// m_TimeDiff seconds), so SyncSettings sees them as newer and pushes them to
@@ -388,9 +389,7 @@ namespace Telmetra.Service
 			// control block.
 			m_IpcChannel.Control.Reset();
 
-			// The path ends in a space, so ProcessStartInfo gets a file name with a trailing
-			// space.
-			string strImbackupPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\imbackup.exe ";
+			string strImbackupPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\imbackup.exe";
 			string strArgs = string.Format("{0} {1}", "{B15468D5-E854-4D30-A8BE-14DA6DAC93F9}", bManual ? "/manual" : "/auto");
 
 			Logging.Debug("Starting backup in {0} mode", bManual ? "manual" : "auto");
@@ -484,7 +483,7 @@ namespace Telmetra.Service
 			m_IpcChannel.Control.AbortProcess = 0;
 			m_IpcChannel.Control.PauseBackup = 0;
 
-			string strImbackupPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\imbackup.exe ";
+			string strImbackupPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\imbackup.exe";
 			string strArgs = string.Format("{0} /ui", "{13378C74-9766-47F0-A7F6-FB47C21CC571}");
 
 			Logging.Debug("Starting restore process");
@@ -591,6 +590,208 @@ namespace Telmetra.Service
 			m_Logger.Close();
 		}
 
+		/// <summary>
+		/// Sets up the shared memory, sync.db, the settings, the cached licence and the IControl
+		/// server, then works every m_dwWaitTime ms until OnStop sets m_hGlobalStoper. A failed
+		/// pass is logged and the next one runs.
+		/// </summary>
+		protected unsafe void ServiceMain2()
+		{
+			AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+			m_Logger.AutoFlush = true;
+
+			m_hGlobalStoper = NativeMethods.CreateEventW(IntPtr.Zero, 1, 0, IntPtr.Zero);
+
+			try
+			{
+				int nResult = m_IpcChannel.Initialize();
+				if (nResult != Errors.NoError)
+				{
+					Logging.Error("Shared memory initialization failed, {0}", nResult);
+					return;
+				}
+
+				m_SyncDb = new SyncDb();
+				if (!m_SyncDb.OpenDb())
+				{
+					Logging.Error("Could not open the sync db");
+					return;
+				}
+
+				MigrateSettings();
+
+				m_Settings = m_SyncDb.GetSettings();
+				m_Logger.AdjustLogLevel(m_Settings);
+
+				m_LicenseInfo = m_SyncDb.GetLicense();
+				if (m_LicenseInfo != null)
+				{
+					UpdateIpcLicense();
+				}
+
+				m_IpcServer.Start();
+
+				CheckRunningBackupOnStartup();
+
+				Logging.Info("Service main loop started");
+
+				string strToken = null;
+				bool bLicenseChecked = false;
+
+				while (NativeMethods.WaitForSingleObject(m_hGlobalStoper, m_dwWaitTime) == NativeMethods.WAIT_TIMEOUT)
+				{
+					try
+					{
+						string token = GetAuthToken();
+
+						if (token != null && token != strToken)
+						{
+							// A new token: the server client takes it, the licence is checked
+							// again, and the upload manager, which keeps the token it was made
+							// with, is made again.
+							strToken = token;
+
+							if (m_BwMachineClient == null)
+							{
+								m_BwMachineClient = new BwMachineClient(token);
+							}
+							else
+							{
+								m_BwMachineClient.SetToken(token);
+							}
+
+							bLicenseChecked = false;
+							StopUploadManager();
+						}
+
+						if (token != null)
+						{
+							if (!bLicenseChecked)
+							{
+								bLicenseChecked = CheckLicense();
+							}
+
+							if (m_UploadManager == null)
+							{
+								StartUploadManager(token);
+							}
+
+							DoHealthChecks();
+						}
+
+						CheckAutoBackup();
+
+						nisUpdateRegStatusCheck();
+
+						if (m_bBackupFinished)
+						{
+							m_bBackupFinished = false;
+							DoPostBackupWork();
+						}
+
+						// A new service log every day; the last one is kept as imservice.log.old.
+						if (m_LastLogOpenTime.AddDays(1) < DateTime.Now)
+						{
+							m_Logger.Rotate();
+							m_LastLogOpenTime = DateTime.Now;
+						}
+					}
+					catch (Exception ex)
+					{
+						Logging.Error("Service loop error\n{0}", ex);
+					}
+				}
+
+				Logging.Info("Service main loop stopping");
+			}
+			finally
+			{
+				StopUploadManager();
+
+				m_IpcServer.Stop();
+				m_IpcChannel.Close();
+
+				if (m_SyncDb != null)
+				{
+					m_SyncDb.CloseDb();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Ends a running imbackup (asked to abort, killed after 10 s) and then the main loop,
+		/// waiting up to 60 s for it.
+		/// </summary>
+		protected override unsafe void OnStop()
+		{
+			Logging.Debug("Service OnStop called");
+
+			Process proc = m_oBackupProcess;
+			if (proc != null)
+			{
+				proc.Exited -= OnBackupExited;
+
+				if (m_IpcChannel.Control != null)
+				{
+					m_IpcChannel.Control.AbortProcess = 1;
+				}
+
+				if (!proc.WaitForExit(10000))
+				{
+					Logging.Debug("Killing backup process {0}", proc.Id);
+					proc.Kill();
+				}
+			}
+
+			Thread thread = m_MainThread;
+			if (thread != null)
+			{
+				// The loop makes its stop event first, so the event is set again until the
+				// thread has ended.
+				for (int i = 0; i < 300 && !thread.Join(200); i++)
+				{
+					if (m_hGlobalStoper != null)
+					{
+						NativeMethods.SetEvent(m_hGlobalStoper);
+					}
+				}
+			}
+		}
+
+		private void StartUploadManager(string token)
+		{
+			UploadManager manager = new UploadManager(token, m_IpcChannel);
+			manager.NotifyUploadManagerStopped = OnUploadManagerStopped;
+			manager.NotifyDisconnectTimeout = OnDisconnectTimeout;
+
+			m_UploadManager = manager;
+
+			m_UploadThread = new Thread(new ThreadStart(manager.ThreadMain));
+			m_UploadThread.IsBackground = true;
+			m_UploadThread.Name = "UploadManager";
+			m_UploadThread.Start();
+		}
+
+		/// <summary>
+		/// The stop is repeated until the thread has ended, as the thread makes its stop event
+		/// only when it starts.
+		/// </summary>
+		private void StopUploadManager()
+		{
+			UploadManager manager = m_UploadManager;
+			Thread thread = m_UploadThread;
+
+			if (manager != null && thread != null)
+			{
+				do
+				{
+					manager.StopUploadManager();
+				} while (!thread.Join(200));
+
+				OnUploadManagerStopped();
+			}
+		}
+
 		protected void OnUploadManagerStopped()
 		{
 			Logging.Debug("Upload Manager stopped");
@@ -661,5 +862,14 @@ namespace Telmetra.Service
 		/// </summary>
 		[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
 		public static extern long _time64(IntPtr timer);
+
+		[DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+		public static extern void* CreateEventW(IntPtr lpEventAttributes, int bManualReset, int bInitialState, IntPtr lpName);
+
+		[DllImport("kernel32.dll")]
+		public static extern int SetEvent(void* hEvent);
+
+		[DllImport("kernel32.dll")]
+		public static extern int CloseHandle(void* hObject);
 	}
 }

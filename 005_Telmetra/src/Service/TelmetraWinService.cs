@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Reflection;
 
 using Telmetra.Lib;
+using Utilities = Telmetra.Lib.Utilities;
 using Telmetra.Data;
 using Telmetra.Data.IPC;
 using Telmetra.Data.WebApi;
@@ -19,7 +20,7 @@ using Telmetra.Data.nisUpdate.IPC;
 
 namespace Telmetra.Service 
 {
-	partial class TelmetraWinService : ServiceBase, IControl
+	partial class TelmetraWinService : ServiceBase, Telmetra.Data.IPC.IControl
 	{
 		/// <summary>
 		/// Re-adopts an imbackup process started from this service's own directory, for example one
@@ -28,19 +29,19 @@ namespace Telmetra.Service
 		/// </summary>
 		private void CheckRunningBackupOnStartup()
 		{
-			Process[] backups = Process.GetProcessesByName("imbackup");
+			Process[] backups = Processes.GetProcessesByName("imbackup");
 
 			if (backups.Length > 0)
 			{
 				Process proc;
-				string strDataPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+				string strDataPath = Path.GetDirectoryName(Processes.ProgramPath(Process.GetCurrentProcess()));
 
 				for (int i = 0; i < backups.Length; i++)
 				{
 					proc = backups[i];
 					// MainModule can throw for processes this account cannot inspect, and such an
 					// exception leaves this method.
-					if (Path.GetDirectoryName(proc.MainModule.FileName) == strDataPath)
+					if (Path.GetDirectoryName(Processes.ProgramPath(proc)) == strDataPath)
 					{
 						Logging.Debug("Got backup process running with pid {0}, connecting signals", proc.Id);
 
@@ -188,7 +189,7 @@ namespace Telmetra.Service
 		{
 			// Runs on a thread-pool thread when the child exits. Error and Aborted states are
 			// kept, and any other state becomes Finished.
-			int nExitCode = m_oBackupProcess.ExitCode;
+			int nExitCode = Processes.ExitCode(m_oBackupProcess);
 			m_iBackupProcessExitCode = nExitCode;
 
 			Logging.Debug("Backup process finished, Exit Code {0}", nExitCode);
