@@ -75,7 +75,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
             } catch (Exception) {
             }
         }
-        m_SnapshotFileName = String.Format("{0}\\Snapshot_{1}.dat", PathUtils.TelmetraDataPath, DateTime.Now.ToString("yyMMddHHmmss"));
+        m_SnapshotFileName = String.Format("{0}\\Snapshot_{1}.dat", PathUtils.TelmetraDataPath, DateTime.Now.ToString("yyMMddHHmmss")).Replace('\\', Path.DirectorySeparatorChar);
         if (File.Exists(m_SnapshotFileName)) {
             File.Delete(m_SnapshotFileName);
         }
@@ -177,7 +177,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         ProcessLog tempBackupLog = new ProcessLog(m_EngineType, sLogFileName);
         m_BackupLog = tempBackupLog;
         tempBackupLog.LogEx("Telmetra Version: ");
-        m_BackupLog.LogEx(System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString());
+        m_BackupLog.LogEx(typeof(BackupEngine).Assembly.GetName().Version.ToString());
         m_BackupLog.LogEx("\nBackup Type: ");
         m_BackupLog.LogEx((m_BackupType == BackupType.Automatic) ? "Automatic" : "Manual");
         m_BackupLog.LogEx("\nStart Time: ");
@@ -208,10 +208,10 @@ abstract unsafe partial class BackupEngine : IDisposable {
         if (m_SyncDb.LastBackupSession() != null) {
             m_SessionDbFileName = m_SyncDb.LastBackupSessionDbFile;
             if (m_SessionDbFileName == null) {
-                m_SessionDbFileName = String.Format("{0}\\LastSession.db", PathUtils.TelmetraDbPath);
+                m_SessionDbFileName = String.Format("{0}\\LastSession.db", PathUtils.TelmetraDbPath).Replace('\\', Path.DirectorySeparatorChar);
             }
         } else {
-            m_SessionDbFileName = String.Format("{0}\\LastSession.db", PathUtils.TelmetraDbPath);
+            m_SessionDbFileName = String.Format("{0}\\LastSession.db", PathUtils.TelmetraDbPath).Replace('\\', Path.DirectorySeparatorChar);
         }
         m_SessionDb = new SessionDb(m_SessionDbFileName);
         try {
@@ -381,7 +381,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
                 }
             }
         }
-        m_SystemVolume = Path.GetPathRoot(Environment.SystemDirectory);
+        m_SystemVolume = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
         return 0;
     }
     private int InitExclusions() {
@@ -426,12 +426,12 @@ abstract unsafe partial class BackupEngine : IDisposable {
         m_ExcludePaths.Add(updateDllCache, id++);
         String tempFolder = String.Format("{0}\\Temp\\", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
         m_ExcludePaths.Add(tempFolder, id++);
-        // The Users folder is taken from the root of the drive that holds Windows. GetDirectories
-        // throws if that folder does not exist.
-        String Users = String.Format("{0}Users\\", Path.GetPathRoot(m_WindowsRoot));
+        // The Users folder is taken from the root of the drive that holds Windows. Where there is
+        // no such folder, no user folders are excluded.
+        String Users = String.Format("{0}Users\\", Path.GetPathRoot(m_WindowsRoot + Path.DirectorySeparatorChar));
         m_UsersRoot = Users;
         m_UsersRoot2 = Users.ToLower();
-        string[] folders = Directory.GetDirectories(m_UsersRoot);
+        string[] folders = Directory.Exists(m_UsersRoot) ? Directory.GetDirectories(m_UsersRoot) : new string[0];
         for (int userFolder = 0; userFolder < folders.Length; userFolder++) {
             String userPath = folders[userFolder];
             String dir = String.Format("{0}\\AppData\\Local\\Temp\\", userPath);

@@ -416,9 +416,9 @@ namespace Telmetra.Backup
 
             string fileName = fsItem.Name;
             // Only the last path segment is kept, so a full path in Name still produces the
-            // "pathId\name" key used by DoesFileExist.
-            if (fileName.Contains("\\"))
-                fileName = Path.GetFileName(fileName);
+            // "pathId\name" key used by DoesFileExist. Both separators count, for paths of either
+            // system.
+            fileName = PathUtils.GetFileName(fileName);
             
             cmd = new SQLiteCommand("INSERT INTO FileSystem (FileId, LastTime, Size, TemplateId, BackupDone, FileHash, SecHash) " +
                                     "VALUES(@fileId, @lastTime, @size, @templateId, @done, @fileHash, @secHash)", m_Connection);
@@ -459,8 +459,7 @@ namespace Telmetra.Backup
             SQLiteCommand cmd;
 
             string fileName = fsItem.Name;
-            if (fileName.Contains("\\"))
-                fileName = PathUtils.GetFileName(fileName);
+            fileName = PathUtils.GetFileName(fileName);
 
             cmd = new SQLiteCommand("UPDATE FileSystem SET LastTime=@lastTime, Size=@size, TemplateId=@templateId, " +
                                     "BackupDone=@done, FileHash=@fileHash, SecHash=@secHash WHERE FileId=@fileId", m_Connection);
@@ -1002,7 +1001,7 @@ namespace Telmetra.Backup
 
             // The template list is read from a separate file named after the template id. Id 7
             // reads tds7.db in the database folder.
-            string tmplFile = string.Format("{0}\\tds{1}.db", PathUtils.TelmetraDbPath, templ.Id);
+            string tmplFile = string.Format("{0}\\tds{1}.db", PathUtils.TelmetraDbPath, templ.Id).Replace('\\', Path.DirectorySeparatorChar);
             if (File.Exists(tmplFile) == false)
                 return -1;
 
@@ -1106,7 +1105,7 @@ namespace Telmetra.Backup
         /// </summary>
         void OpenMainDb()
         {
-            m_DbFileName = string.Format("{0}\\telmetra_v7.db", PathUtils.TelmetraDbPath);
+            m_DbFileName = string.Format("{0}\\telmetra_v7.db", PathUtils.TelmetraDbPath).Replace('\\', Path.DirectorySeparatorChar);
 
             // Whether the file exists must be checked before Open, because opening creates the
             // file and it would always look present afterwards.
@@ -1133,7 +1132,7 @@ namespace Telmetra.Backup
         /// </summary>
         void OpenBlkDb()
         {
-            m_BlkDbFileName = string.Format("{0}\\telmetra_blk_v7.db", PathUtils.TelmetraDbPath);
+            m_BlkDbFileName = string.Format("{0}\\telmetra_blk_v7.db", PathUtils.TelmetraDbPath).Replace('\\', Path.DirectorySeparatorChar);
 
             bool bCreate = !File.Exists(m_BlkDbFileName);
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Telmetra.Data.WebApi;
 using Telmetra.Data;
-using Telmetra.Data.Interprocess;
 using Telmetra.Lib;
 
 namespace Telmetra.Backup
@@ -56,6 +55,47 @@ namespace Telmetra.Backup
 			}
 
 			return 0;
+		}
+
+		/// <summary>
+		/// Waits until the stage takes the next archive: the staged archives and the write cache
+		/// fit in MaxBackupStageSize (an empty stage always takes it) and the stage drive has room
+		/// for the cache. The state reads UPLOADING_FINAL while the uploads make room. Returns 1,
+		/// or -1 when the backup is aborted meanwhile. The last archive takes the same test.
+		/// </summary>
+		protected override unsafe int CheckAndWaitForStageFree(bool bLast)
+		{
+			BackupProcessStates state = m_IpcChannel.Engine.BackupProcessState;
+			int hr = 1;
+			while (true)
+			{
+				if (CheckForPauseOrAbort() < 0)
+				{
+					hr = -1;
+					break;
+				}
+
+				int nArchives;
+				long staged = m_BackupWriter.GetStageSize(&nArchives);
+				long needed = m_BackupWriter.GetCurrentSize();
+				if ((nArchives == 0 || staged + needed <= m_Settings.MaxBackupStageSize) && m_BackupWriter.GetStageFreeSpace() > needed)
+				{
+					break;
+				}
+
+				if (m_IpcChannel.Engine.BackupProcessState != BackupProcessStates.UPLOADING_FINAL)
+				{
+					m_BackupLog.Log("Waiting for the upload of {0} staged archives", nArchives);
+					m_IpcChannel.Engine.BackupProcessState = BackupProcessStates.UPLOADING_FINAL;
+				}
+				System.Threading.Thread.Sleep(1000);
+			}
+
+			if (m_IpcChannel.Engine.BackupProcessState == BackupProcessStates.UPLOADING_FINAL)
+			{
+				m_IpcChannel.Engine.BackupProcessState = state;
+			}
+			return hr;
 		}
 
 		/// <summary>

@@ -81,7 +81,6 @@ namespace Telmetra.Backup
             // step fails. That outcome is visible only through RestoreProcessState, which stays at
             // the last state reached.
             int result;
-            int initResult;
 
             int initResult2;
             initResult2 = InitialzeIpc();
@@ -97,50 +96,7 @@ namespace Telmetra.Backup
                 {
                     if (m_IpcChannel.License.Valid)
                     {
-                        Thread.Sleep(300);
-                        m_IpcChannel.Restore.Reset();
-                        m_IpcChannel.Engine.EngineState = EngineStates.EngineState_Restoring;
-                        m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_Starting;
-                        initResult = Initialize();
-                        // No session exists yet at this point, so returning skips
-                        // EndRestoreSession and DoCleanUp.
-                        if ((initResult < 0))
-                        {
-                            System.Console.WriteLine("Failed to initialize engine");
-                            result = -1;
-                            return result;
-                        }
-                        System.Console.WriteLine("Got {0} files to restore", m_IpcChannel.Restore.TotalFiles);
-                        if ((m_IpcChannel.Restore.TotalFiles == 0))
-                        {
-                            m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_NoChanges;
-                        }
-                        else
-                        {
-                            m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_InProgress;
-                            if ((StartRestoreSession() >= 0))
-                            {
-                                m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_InitComplete;
-                                if ((SendListOfFiles() >= 0))
-                                {
-                                    m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_FileTransfer;
-                                    if ((RestoreZeroSizedFiles() >= 0))
-                                    {
-                                        if ((ReceiveAssembledFiles() >= 0))
-                                        {
-                                            m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_FilesReceived;
-                                            Thread.Sleep(1000);
-                                        }
-                                    }
-                                }
-                            }
-                        }
-                        // This runs whether or not the steps above succeeded. EndRestoreSession
-                        // does nothing unless a restore id was obtained.
-                        EndRestoreSession();
-                        DoCleanUp();
-                        result = 0;
-                        return result;
+                        return RunRestoreSession();
                     }
                 }
                 System.Console.WriteLine("License is not valid");
@@ -148,6 +104,59 @@ namespace Telmetra.Backup
                 m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_Failed;
                 result = -1;
             }
+            return result;
+        }
+
+        /// <summary>
+        /// The restore behind the licence gate, with m_IpcChannel and m_AuthToken set.
+        /// </summary>
+        internal int RunRestoreSession()
+        {
+            int result;
+            int initResult;
+            Thread.Sleep(300);
+            m_IpcChannel.Restore.Reset();
+            m_IpcChannel.Engine.EngineState = EngineStates.EngineState_Restoring;
+            m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_Starting;
+            initResult = Initialize();
+            // No session exists yet at this point, so returning skips
+            // EndRestoreSession and DoCleanUp.
+            if ((initResult < 0))
+            {
+                System.Console.WriteLine("Failed to initialize engine");
+                result = -1;
+                return result;
+            }
+            System.Console.WriteLine("Got {0} files to restore", m_IpcChannel.Restore.TotalFiles);
+            if ((m_IpcChannel.Restore.TotalFiles == 0))
+            {
+                m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_NoChanges;
+            }
+            else
+            {
+                m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_InProgress;
+                if ((StartRestoreSession() >= 0))
+                {
+                    m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_InitComplete;
+                    if ((SendListOfFiles() >= 0))
+                    {
+                        m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_FileTransfer;
+                        if ((RestoreZeroSizedFiles() >= 0))
+                        {
+                            if ((ReceiveAssembledFiles() >= 0))
+                            {
+                                m_IpcChannel.Engine.RestoreProcessState = RestoreProcessStates.RestoreProcess_FilesReceived;
+                                Thread.Sleep(1000);
+                            }
+                        }
+                    }
+                }
+            }
+            // This runs whether or not the steps above succeeded. EndRestoreSession
+            // does nothing unless a restore id was obtained.
+            EndRestoreSession();
+            DoCleanUp();
+            result = 0;
             return result;
         }
 
@@ -193,7 +202,7 @@ namespace Telmetra.Backup
         }
 
         // IPC client, get base address etc
-        unsafe int InitialzeIpc()
+        internal unsafe int InitialzeIpc()
         {
             int result;
             Client ipcClient;
@@ -793,7 +802,7 @@ namespace Telmetra.Backup
                 // its prefix does not count as inside it. For example, "C:\Data\RestoreX\a" does
                 // not start with "C:\Data\Restore\". GetFullPath resolves ".." segments before the
                 // comparison, so a name that climbs out of the base fails the check.
-                string root = Path.GetFullPath(baseFolder).TrimEnd('\\', '/') + "\\";
+                string root = Path.GetFullPath(baseFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)

@@ -8,6 +8,8 @@
 //   machines/<key>/backups/<BackupTicket>/snapshot/<file>      the snapshot sent with SaveSnapshot
 //   machines/<key>/backups/<BackupTicket>/<SubTicket>/<file>   the archives sent with UploadTBA
 //   machines/<key>/logs/<yyyyMMddHHmmss> <kind> <file>         logs sent to the debug log store
+//   machines/<key>/fs.db                                       the last fs.db built (Restore.cs)
+//   machines/<key>/restores/<RestoreId>/session.json, <part>   a restore session and its parts
 // <key> is Program.MachineKey(token). Tickets and ids are 32 hex digits.
 using System;
 using System.Collections.Generic;
@@ -106,6 +108,17 @@ namespace Telmetra.Stubs.BackupCloud
             { "/bw/debuglog/Save", SaveDebugLog },
             { "/bw/templates/GetTemplate", GetTemplate },
             { "/bw/templates/GetTemplateDB", GetTemplateDB },
+            { "/restore/GetFSDB", GetFSDB },
+            { "/restore/StartSession", StartRestoreSession },
+            { "/restore-session/Ping", RestorePing },
+            { "/restore-session/AddCommand", AddRestoreCommand },
+            { "/restore-session/CommandStatus", RestoreCommandStatus },
+            { "/restore-session/AddFileList", AddFileList },
+            { "/restore-session/FileDataList", FileDataList },
+            { "/restore-session/MarkFileListFetched", MarkFileListFetched },
+            { "/restore-session/DelFileData", DelFileData },
+            { "/restore-session/EndSession", EndRestoreSession },
+            { "/asm/", GetPart },
         };
 
         /// <summary>

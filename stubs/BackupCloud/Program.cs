@@ -1,13 +1,14 @@
 // Stand-in for the backup cloud servers that Telmetra calls: auth01.backup.example (registration,
 // licence, backup server list, server time), auth01.example (server time), bw01.backup.example
-// (machine status, settings, backup sessions, snapshot, logs, templates) and the upload server that
-// BackupServers names (bw01.backup.example again, for UploadTBA and DoneSubSession). setup.sh maps
-// every name to 127.0.0.1, so one HttpListener on https://*:443/ serves them all, by path.
+// (machine status, settings, backup sessions, snapshot, logs, templates), the upload server that
+// BackupServers names (bw01.backup.example again, for UploadTBA and DoneSubSession) and
+// rw01.backup.example (the restore: fs.db, restore sessions, the parts of files; Restore.cs).
+// setup.sh maps every name to 127.0.0.1, so one HttpListener on https://*:443/ serves them all.
 // The licence always refuses: Authenticate, FixSession, CommitSession and GetLicenseInfo answer
 // ExpiredLicense, so it issues no token. Every other call except Register and ServerTime takes any
 // non-empty Authorization header as the token, and each token is a machine of its own.
-// Replies are JSON (Newtonsoft, PascalCase) with HTTP 200; a missing token gets 401, an unknown
-// path 404. State lives in files under the data folder (first argument, else $BACKUPCLOUD_DATA,
+// Replies are JSON (Newtonsoft, PascalCase) with HTTP 200, or a file's bytes; a missing token
+// gets 401, an unknown path or part 404. State lives in files under the data folder (first argument, else $BACKUPCLOUD_DATA,
 // else /tmp/backupcloud); see Calls.cs for the layout.
 // Run: mono bin/BackupCloud.exe [data folder] (as root, after setup.sh); SIGTERM or Ctrl+C ends it.
 using System;
@@ -30,6 +31,10 @@ namespace Telmetra.Stubs.BackupCloud
     {
         public HttpListenerContext Context;
         public string Token;
+        /// <summary>
+        /// The HTTP status of the reply, which a handler may set.
+        /// </summary>
+        public int Status = 200;
 
         public HttpListenerRequest Request { get { return Context.Request; } }
 
@@ -94,6 +99,9 @@ namespace Telmetra.Stubs.BackupCloud
         static void Serve(HttpListenerContext ctx)
         {
             string path = ctx.Request.Url.AbsolutePath;
+            // The parts' paths name the session and the part after the route.
+            if (path.StartsWith("/asm/"))
+                path = "/asm/";
             var call = new Call { Context = ctx, Token = ctx.Request.Headers["Authorization"] };
             int status = 200;
             object reply;
@@ -113,6 +121,7 @@ namespace Telmetra.Stubs.BackupCloud
                 else
                 {
                     reply = handler(call);
+                    status = call.Status;
                 }
             }
             catch (Exception e)

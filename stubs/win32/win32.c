@@ -111,6 +111,12 @@ void *LocalFree(void *hMem)
     return NULL;
 }
 
+/* Committed memory, zeroed as VirtualAlloc's is. Reserving without committing is not kept apart. */
+void *VirtualAlloc(void *lpAddress, size_t dwSize, uint32_t flAllocationType, uint32_t flProtect)
+{
+    return calloc(1, dwSize);
+}
+
 void *CreateFileMappingW(void *hFile, void *lpAttributes, uint32_t flProtect,
                          uint32_t dwMaximumSizeHigh, uint32_t dwMaximumSizeLow, const uint16_t *lpName)
 {
