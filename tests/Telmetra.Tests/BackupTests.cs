@@ -20,7 +20,7 @@ namespace Telmetra.Tests
     /// the backup volume, the service's shared block hosted here and the BackupCloud stand-in
     /// (HTTPS on 443, its names mapped to 127.0.0.1) as the server.
     /// </summary>
-    public class BackupTests : IDisposable
+    public class BackupTests : IClassFixture<BackupCloudServer>, IDisposable
     {
         readonly DataFolder m_Folder = new DataFolder();
         readonly IpcChannel m_Server = new IpcChannel(true);

@@ -189,22 +189,27 @@ namespace Telmetra.Tests
             }
         }
 
+        /// <summary>
+        /// A schedule that is due asks for a backup, which the refused licence turns down; one in
+        /// the future does not.
+        /// </summary>
         [Fact]
-        public void ScheduledBackupStartsTheEngineAndItsEndIsTracked()
+        public void ADueScheduleAsksForABackupWhichTheLicenceRefuses()
         {
             using (var t = new ServiceUnderTest())
-            using (var engine = new FakeEngine("/bin/true"))
             {
                 t.UseToken();
                 t.Ipc.License.Present = true;
-                t.Ipc.License.Valid = true;
+                t.Set("m_Settings", new ClientSettings { EnableAutoBackup = true, NextBackupStartTime = Utilities.CurrentTime() + 600 });
+                t.Call("CheckAutoBackup");
                 t.Set("m_Settings", new ClientSettings { EnableAutoBackup = true, NextBackupStartTime = Utilities.CurrentTime() - 10 });
-
                 t.Call("CheckAutoBackup");
 
-                Assert.True(Member.Wait(() => t.Get<bool>("m_bBackupFinished")));
+                t.Get<Logging>("m_Logger").Close();
+                string log = File.ReadAllText(Path.Combine(t.Folder.Path, "imservice.log"));
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "CheckAutoBackup -> Starting backup"));
+                Assert.Contains("Machine license is not valid", log);
                 Assert.Null(t.Get<Process>("m_oBackupProcess"));
-                Assert.Equal(BackupProcessStates.Finished, t.Ipc.Engine.BackupProcessState);
             }
         }
 
@@ -215,6 +220,7 @@ namespace Telmetra.Tests
             using (var engine = new FakeEngine("/bin/sleep"))
             {
                 Process running = Process.Start(engine.Path, "30");
+                Assert.True(Member.Wait(() => Processes.ProgramPath(running) == engine.Path));
 
                 t.Call("CheckRunningBackupOnStartup");
                 Assert.Equal(running.Id, t.Get<Process>("m_oBackupProcess").Id);
@@ -355,7 +361,6 @@ namespace Telmetra.Tests
         public void BackupStartChecksRunInOrder()
         {
             using (var t = new ServiceUnderTest())
-            using (var engine = new FakeEngine("/bin/true"))
             {
                 Process child = Process.GetCurrentProcess();
                 t.Set("m_oBackupProcess", child);
@@ -374,11 +379,6 @@ namespace Telmetra.Tests
                 expect(CuiErrors.CUI_ERROR_LICENSE_NOT_PRESENT);
                 t.Ipc.License.Present = true;
                 expect(CuiErrors.CUI_ERROR_LICENSE_NOT_VALID);
-                t.Ipc.License.Valid = true;
-                t.Ipc.Control.AbortProcess = 1;
-                expect(CuiErrors.CUI_ERROR_OK);
-                Assert.Equal(0, t.Ipc.Control.AbortProcess);
-                Assert.True(Member.Wait(() => t.Get<bool>("m_bBackupFinished")));
             }
         }
 

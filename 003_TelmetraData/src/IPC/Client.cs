@@ -61,7 +61,7 @@ namespace Telmetra.Data.IPC
             Close();
         }
 
-        static void CloseOrAbort(ICommunicationObject obj)
+        internal static void CloseOrAbort(ICommunicationObject obj)
         {
             try
             {

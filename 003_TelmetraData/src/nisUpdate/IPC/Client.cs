@@ -38,30 +38,15 @@ namespace Telmetra.Data.nisUpdate.IPC
             var channel = Control as ICommunicationObject;
             Control = null;
             if (channel != null)
-                CloseOrAbort(channel);
+                Telmetra.Data.IPC.Client.CloseOrAbort(channel);
             if (m_Factory != null)
-                CloseOrAbort(m_Factory);
+                Telmetra.Data.IPC.Client.CloseOrAbort(m_Factory);
             m_Factory = null;
         }
 
         public void Dispose()
         {
             Close();
-        }
-
-        static void CloseOrAbort(ICommunicationObject obj)
-        {
-            try
-            {
-                if (obj.State == CommunicationState.Faulted)
-                    obj.Abort();
-                else
-                    obj.Close();
-            }
-            catch (Exception)
-            {
-                obj.Abort();
-            }
         }
     }
 }
