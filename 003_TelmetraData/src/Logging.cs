@@ -12,6 +12,11 @@ namespace Telmetra.Data
     {
         private static Logging s_Singleton;
 
+        /// <summary>
+        /// The levels' names in the log; several LogLevel names share a value.
+        /// </summary>
+        private static readonly string[] s_LevelNames = { "Disabled", "Error", "Warning", "Info", "Verbose", "Debug" };
+
         private readonly object m_Lock = new object();
         private StreamWriter m_Writer;
         private LogLevel m_Level;
@@ -160,7 +165,7 @@ namespace Telmetra.Data
                 return;
 
             string mes = args == null || args.Length == 0 ? fmt : String.Format(fmt, args);
-            string line = String.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}", DateTime.Now, level, mes);
+            string line = String.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}", DateTime.Now, s_LevelNames[(int)level], mes);
             lock (m_Lock)
             {
                 if (m_Level == LogLevel.CONSOLE_ONLY)

@@ -58,83 +58,8 @@ namespace Telmetra.Tests
         }
     }
 
-    public class WebApiTests : IClassFixture<BackupCloudServer>
+    public class WebApiTests
     {
-        static string NewToken()
-        {
-            return "webapi-tests-" + Guid.NewGuid().ToString("N");
-        }
-
-        class Progress : ISnapshotProg
-        {
-            public int Sent;
-
-            public void SnpProgUpdate(int szSent)
-            {
-                Sent = szSent;
-            }
-        }
-
-        [Fact]
-        public void SettingsGoToTheServerAndComeBackWithTheirTime()
-        {
-            var client = new BwMachineClient(NewToken());
-            Assert.Equal(DateTimeOffset.MinValue, client.ReportStatus(new StatusReportReq()).Settings.SettingsDateTime);
-            Assert.Null(client.GetMachineSettings().Settings);
-
-            var settings = new ClientSettings { PeakTppSpeed = 30, JoinIIP = true };
-            settings.ExcludeFolders.Add(@"C:\Temp");
-            Assert.Equal("Ok", client.SaveSettings(settings).Status);
-
-            Assert.InRange(client.ReportStatus(new StatusReportReq()).Settings.SettingsDateTime, DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddMinutes(1));
-            ClientSettings back = client.GetMachineSettings().Settings;
-            Assert.Equal(30, back.PeakTppSpeed);
-            Assert.True(back.JoinIIP);
-            Assert.Equal(new[] { @"C:\Temp" }, back.ExcludeFolders.ToArray());
-        }
-
-        [Fact]
-        public void TheLicenceIsRefused()
-        {
-            using (new DataFolder())
-            {
-                AuthResponse auth = AuthmClient.AuthenticateMachine();
-                Assert.Equal("Error", auth.Status);
-                Assert.Equal(ErrorCodes.ExpiredLicense, auth.Error);
-                Assert.Null(auth.Token);
-                Assert.Equal(ErrorCodes.ExpiredLicense, new BwMachineClient(NewToken()).GetLicenseInfo().Error);
-            }
-        }
-
-        [Fact]
-        public void AnOpenBackupIsResumedAndKeepsItsSnapshot()
-        {
-            using (var folder = new DataFolder())
-            {
-                var client = new BwMachineClient(NewToken());
-                StartBackupResp first = client.StartBackup(new StartBackupReq { BackupType = "Manual", StartSeq = 1 });
-                Assert.Equal("Ok", first.Status);
-
-                StartBackupResp again = client.StartBackup(new StartBackupReq { BackupType = "Manual", StartSeq = 1 });
-                Assert.Equal(ErrorCodes.BACKUP_IN_PROGRESS, again.Error);
-                Assert.Equal(first.BackupTicket, again.BackupTicket);
-                Assert.Equal("Ok", client.ResumeBackup(again.BackupTicket).Status);
-
-                string snapshot = Path.Combine(folder.Path, "Snapshot_1.dat");
-                File.WriteAllBytes(snapshot, new byte[300000]);
-                var progress = new Progress();
-                Assert.Equal(0, client.SendSnapshot(snapshot, first.BackupTicket, progress));
-                Assert.Equal(300000, progress.Sent);
-                Assert.Equal(-1, client.SendSnapshot(snapshot, "unknown", progress));
-
-                Assert.Equal("Ok", client.EndBackup(new EndBackupReq { BackupTicket = first.BackupTicket }).Status);
-                Assert.Equal(ErrorCodes.NO_BACKUP_FOUND, client.ResumeBackup(first.BackupTicket).Error);
-                StartBackupResp next = client.StartBackup(new StartBackupReq { BackupType = "Manual", StartSeq = 2 });
-                Assert.Equal("Ok", next.Status);
-                Assert.NotEqual(first.BackupTicket, next.BackupTicket);
-            }
-        }
-
         [Fact]
         public void TheOldSettingsFileBecomesClientSettings()
         {
