@@ -9,17 +9,11 @@ namespace Telmetra.Data.WebApi
     /// Sends the program's logs to the Bw server's debug log store, for the improvement program
     /// and after a crash of the engine.
     /// </summary>
-    public class IIPClient : IDisposable
+    public class IIPClient : ApiClientBase, IDisposable
     {
-        private HttpClient m_HttpClient;
-
         public IIPClient(string token)
+            : base(BaseAddresses.Bw.Server, token, false)
         {
-            m_HttpClient = new HttpClient();
-            m_HttpClient.Timeout = TimeSpan.FromMinutes(30);
-            m_HttpClient.BaseAddress = new Uri(BaseAddresses.Bw.Server);
-            m_HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            m_HttpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
         }
 
         /// <summary>
@@ -39,20 +33,22 @@ namespace Telmetra.Data.WebApi
                     fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                     content.Add(fileContent, "log", Path.GetFileName(path));
 
-                    var response = m_HttpClient.PostAsync(address, content).GetAwaiter().GetResult();
-                    response.EnsureSuccessStatusCode();
-                    return response.Content.ReadAsAsync<GenericResponse>().GetAwaiter().GetResult();
+                    return ExecuteRequest<GenericResponse>(address, content);
                 }
             }
             catch (Exception e)
             {
+                // The file could not be opened.
                 return new GenericResponse { Status = "Error", Error = ErrorCodes.SYSTEM_EXCEPTION, ErrorMessage = $"{e}" };
             }
         }
 
+        /// <summary>
+        /// Nothing to release: the HttpClient of ApiClientBase goes with the object, as for the
+        /// other server clients.
+        /// </summary>
         public void Dispose()
         {
-            m_HttpClient.Dispose();
         }
     }
 }
