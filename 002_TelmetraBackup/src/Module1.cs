@@ -16,7 +16,7 @@ namespace Telmetra.Backup
         /// </summary>
         public static Int64 _time64(Int64 timer)
         {
-            return DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            return Lib.Utilities.CurrentTime();
         }
 
         public static void delete(void* p)

@@ -26,6 +26,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Telmetra.Data;
 using Telmetra.Data.WebApi;
+using Telmetra.Lib;
 
 namespace Telmetra.Backup
 {
@@ -51,11 +52,6 @@ namespace Telmetra.Backup
         /// The write cache holds one archive: the header and its records.
         /// </summary>
         const Int32 WriteCacheSize = 10487808;
-
-        /// <summary>
-        /// The service's upload manager waits on this event for new archives.
-        /// </summary>
-        public const string ArchiveSignalName = "Global\\TelmetraArchiveSignal";
 
         /// <summary>
         /// Prepares the first archive. The stage folder is the default one unless stagePath names
@@ -95,7 +91,7 @@ namespace Telmetra.Backup
 
            // Null while no service has created the event; the upload manager then finds the
            // archives on its own rounds.
-           m_hArchiveSignal = Module1.OpenEventW(Module1.EVENT_MODIFY_STATE, false, ArchiveSignalName);
+           m_hArchiveSignal = Module1.OpenEventW(Module1.EVENT_MODIFY_STATE, false, IpcChannel.ArchiveSignalName);
 
            m_Logger.LogDebug("StageWriter.cpp", 120, "Telmetra::Backup::StageWriter::Initialize", "Stage {0}, last sequence {1}", m_StagePath, m_CurrSeqNum);
            return 0;

@@ -18,6 +18,12 @@ namespace Telmetra.Lib
         public RestoreInfo Restore;
         public ABLInfo ABL;
 
+        /// <summary>
+        /// The named event that the engine sets when it has staged an archive and the service's
+        /// upload manager waits on.
+        /// </summary>
+        public const string ArchiveSignalName = "Global\\TelmetraArchiveSignal";
+
         private bool              m_bIsServer;
         private SharedMemory      m_ShMem;
         private unsafe _IM_IPC_PERF*  m_pStatus;

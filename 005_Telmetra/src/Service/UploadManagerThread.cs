@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using Telmetra.Data;
 using Telmetra.Data.WebApi;
+using Telmetra.Lib;
 using Telmetra.Service.Interop;
 
 namespace Telmetra.Service
@@ -15,24 +16,20 @@ namespace Telmetra.Service
     partial class UploadManager : IArchProg
     {
         /// <summary>
-        /// Named, so that imbackup can signal an archive it has staged.
-        /// </summary>
-        private const string ArchiveSignalName = "Global\\TelmetraArchiveSignal";
-
-        /// <summary>
         /// Seconds without uploads (a server error, or no server) before the service is told.
         /// </summary>
         private const long DisconnectTimeoutSecs = 30 * 60;
 
         /// <summary>
-        /// Seconds between two tries to find a server.
+        /// Seconds between two tries to find a server, and between two scans of sync.db for
+        /// archives staged without a signal (by an engine that found no event to open).
         /// </summary>
         private const long ServerRetrySecs = 60;
 
         private void ThreadMain2()
         {
             m_hStoper = Win32.CreateEvent(IntPtr.Zero, true, false, null);
-            m_hArchiveSignal = Win32.CreateEvent(IntPtr.Zero, false, false, ArchiveSignalName);
+            m_hArchiveSignal = Win32.CreateEvent(IntPtr.Zero, false, false, IpcChannel.ArchiveSignalName);
             m_hQueueMutex = Win32.CreateMutex(IntPtr.Zero, false, null);
 
             m_SyncDb.OpenDb();
@@ -52,6 +49,8 @@ namespace Telmetra.Service
             // No server yet: the first pass picks one.
             m_StopUploads = true;
             long lastServerCheck = 0;
+            long lastArchiveScan = 0;
+            bool bArchiveSignalled = true;
 
             while (Win32.WaitForSingleObject(m_hStoper, 0) == Win32.WAIT_TIMEOUT)
             {
@@ -84,7 +83,14 @@ namespace Telmetra.Service
 
                 if (!m_StopUploads)
                 {
-                    LoadUploadItems();
+                    // sync.db is scanned when an archive was staged or an upload ended, and
+                    // otherwise once a period; a failed archive stays queued in between.
+                    if (bArchiveSignalled || now - lastArchiveScan >= ServerRetrySecs)
+                    {
+                        LoadUploadItems();
+                        lastArchiveScan = now;
+                        bArchiveSignalled = false;
+                    }
                     ProcessUploads();
                 }
 
@@ -96,7 +102,7 @@ namespace Telmetra.Service
                 // archive is sent again once a second.
                 int queued = m_UploadItems.Count;
                 int start = Environment.TickCount;
-                Win32.WaitForSingleObject(m_hArchiveSignal, 1000);
+                bArchiveSignalled |= Win32.WaitForSingleObject(m_hArchiveSignal, 1000) == Win32.WAIT_OBJECT_0;
                 int rest = 1000 - (Environment.TickCount - start);
                 if (m_UploadItems.Count >= queued && rest > 0)
                 {
