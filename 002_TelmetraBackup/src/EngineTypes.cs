@@ -8,8 +8,7 @@ namespace Telmetra.Backup
     {
         BACKUP,
         ONLINE = BACKUP,
-        USBSTICK,
-        DVD
+        USBSTICK
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Data.SQLite;
 
 namespace Telmetra.Data
 {
@@ -38,24 +37,6 @@ namespace Telmetra.Data
     /// </summary>
     public class ReparsePoint
     {
-        public ReparsePoint()
-        {
-        }
-
-        /// <summary>
-        /// Reads the Name, Target, Type, Attribs, CreateTime, LastTime and SecHash columns.
-        /// </summary>
-        public ReparsePoint(SQLiteDataReader reader)
-        {
-            Name = (string)reader["Name"];
-            TargetName = reader["Target"] == DBNull.Value ? null : (string)reader["Target"];
-            TagType = Convert.ToUInt32(reader["Type"]);
-            Attribs = Convert.ToUInt32(reader["Attribs"]);
-            CreateTime = Convert.ToInt64(reader["CreateTime"]);
-            LastTime = Convert.ToInt64(reader["LastTime"]);
-            SecHash = reader["SecHash"] == DBNull.Value ? null : (byte[])reader["SecHash"];
-        }
-
         public string Name { get; set; }
         public string TargetName { get; set; }
         public uint TagType { get; set; }

@@ -1,7 +1,6 @@
 // The calls of the BackupCloud stand-in (see Program.cs) and the state they keep. Files under the
 // data folder:
 //   registered/<MachineId>.json                               a registration and the identity issued
-//   templates/<Id>.json, templates/<Id>.db                     dedupe templates (none unless put there)
 //   machines/<key>/machine.json                                settings, portal commands, block size,
 //                                                              open backup, sub-session -> backup
 //   machines/<key>/backups/<BackupTicket>/backup.json          a backup session and its sub-sessions
@@ -106,11 +105,8 @@ namespace Telmetra.Stubs.BackupCloud
             { "/bw/backup/UploadTBA", UploadTBA },
             { "/bw/backup/SaveSnapshot", SaveSnapshot },
             { "/bw/debuglog/Save", SaveDebugLog },
-            { "/bw/templates/GetTemplate", GetTemplate },
-            { "/bw/templates/GetTemplateDB", GetTemplateDB },
             { "/restore/GetFSDB", GetFSDB },
             { "/restore/StartSession", StartRestoreSession },
-            { "/restore-session/Ping", RestorePing },
             { "/restore-session/AddCommand", AddRestoreCommand },
             { "/restore-session/CommandStatus", RestoreCommandStatus },
             { "/restore-session/AddFileList", AddFileList },
@@ -506,36 +502,5 @@ namespace Telmetra.Stubs.BackupCloud
         }
 
         #endregion Backup sessions
-
-        #region Templates
-
-        /// <summary>
-        /// Finds the template by name; one that is not registered answers InvalidParameters.
-        /// </summary>
-        static object GetTemplate(Call c)
-        {
-            var req = c.Body<Template>();
-            string dir = Path.Combine(Data, "templates");
-            Template found = Directory.Exists(dir)
-                ? Directory.GetFiles(dir, "*.json").Select(f => Load<Template>(f)).FirstOrDefault(t => t.Name == req.Name)
-                : null;
-            if (found == null)
-                return Fail(new TemplateResp(), ErrorCodes.InvalidParameters, "No template {0}", req.Name);
-            return Ok(new TemplateResp { Template = found });
-        }
-
-        /// <summary>
-        /// The template's db file.
-        /// </summary>
-        static object GetTemplateDB(Call c)
-        {
-            var req = c.Body<Template>();
-            string path = Path.Combine(Data, "templates", req.Id + ".db");
-            if (!File.Exists(path))
-                return Fail(ErrorCodes.TEMPLATE_NOT_FOUND, "No template db {0}", req.Id);
-            return new FileReply { Path = path };
-        }
-
-        #endregion Templates
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the backup cloud servers that Telmetra calls: auth01.backup.example (registration,
 // licence, backup server list, server time), auth01.example (server time), bw01.backup.example
-// (machine status, settings, backup sessions, snapshot, logs, templates), the upload server that
+// (machine status, settings, backup sessions, snapshot, logs), the upload server that
 // BackupServers names (bw01.backup.example again, for UploadTBA and DoneSubSession) and
 // rw01.backup.example (the restore: fs.db, restore sessions, the parts of files; Restore.cs).
 // setup.sh maps every name to 127.0.0.1, so one HttpListener on https://*:443/ serves them all.

@@ -207,11 +207,6 @@ namespace Telmetra.Stubs.BackupCloud
             return Ok(new SessionStartResp { RestoreId = restore.RestoreId, Store = 1 });
         }
 
-        static object RestorePing(Call c)
-        {
-            return Ok();
-        }
-
         static object AddRestoreCommand(Call c)
         {
             var req = c.Body<CommandReq>();

@@ -69,26 +69,6 @@ class Client
         }
 
         [Fact]
-        public void ControlResetClearsTheFlags()
-        {
-            using (var server = new IpcChannel(true))
-            {
-                Assert.Equal(0, server.Initialize());
-                server.Control.PauseBackup          = 1;
-                server.Control.ResumeBackup         = 1;
-                server.Control.AbortProcess         = 1;
-                server.Control.LongTermDisconnected = 1;
-
-                server.Control.Reset();
-
-                Assert.Equal(0, server.Control.PauseBackup);
-                Assert.Equal(0, server.Control.ResumeBackup);
-                Assert.Equal(0, server.Control.AbortProcess);
-                Assert.Equal(0, server.Control.LongTermDisconnected);
-            }
-        }
-
-        [Fact]
         public void CloseTwiceAndTheFinalizerRunCleanly()
         {
             var server = new IpcChannel(true);

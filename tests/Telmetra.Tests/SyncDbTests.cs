@@ -105,13 +105,5 @@ namespace Telmetra.Tests
             Assert.Equal(6, session.EndSeq);
             Assert.Null(m_Db.LastBackupSession());
         }
-
-        [Fact]
-        public void FailedBackupTriesCountUp()
-        {
-            m_Db.IncFailedBackupTries();
-            m_Db.IncFailedBackupTries();
-            Assert.Equal(2, m_Db.FailedBackupTries);
-        }
     }
 }

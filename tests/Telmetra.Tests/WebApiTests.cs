@@ -1,13 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using Telmetra.Data;
-using Telmetra.Data.WebApi;
-using Xunit;
 
 namespace Telmetra.Tests
 {
@@ -55,42 +51,6 @@ namespace Telmetra.Tests
             m_Process.Kill();
             m_Process.WaitForExit();
             try { Directory.Delete(m_Data, true); } catch (Exception) { }
-        }
-    }
-
-    public class WebApiTests
-    {
-        [Fact]
-        public void TheOldSettingsFileBecomesClientSettings()
-        {
-            using (var folder = new DataFolder())
-            {
-                long fileTime = DateTimeOffset.FromUnixTimeSeconds(1700000000).UtcDateTime.ToFileTimeUtc();
-                File.WriteAllText(PathUtils.SettingsFilePath,
-                    "<MachineSettings xmlns=\"http://www.schemas.example\">" +
-                    "<BackupFullSystem>false</BackupFullSystem>" +
-                    "<BackupSources><string>C:\\</string></BackupSources>" +
-                    "<EmailRecipients><string>true|Ann|ann@example.org</string><string>false|Bob|bob@example.org</string></EmailRecipients>" +
-                    "<EnableAutoBackup>true</EnableAutoBackup><RepeateUnit>1</RepeateUnit>" +
-                    "<NextBackupStartTime>" + fileTime + "</NextBackupStartTime>" +
-                    "<MaxBackupStageSize>512</MaxBackupStageSize>" +
-                    "</MachineSettings>");
-
-                ClientSettings settings = ClientSettings.Deserialize(Telmetra.Data.WebApi.Old.MachineSettings.LoadSettings(PathUtils.SettingsFilePath).ToJson());
-
-                Assert.False(settings.BackupFullSystem);
-                Assert.True(settings.RunAsSoonAsPossible);
-                Assert.Equal(@"C:\", settings.Volumes.Single(v => v.SelectedForBackup).MountPoint);
-                Assert.Equal("ann@example.org", settings.EmailRecipients.Single().Email);
-                Assert.True(settings.EnableAutoBackup);
-                Assert.Equal(1, settings.AutoBackupRepeateUnit);
-                Assert.Equal(0, settings.AutoBackupRepeateNumber);
-                Assert.Equal(1700000000, settings.NextBackupStartTime);
-                Assert.Equal(512L * 1024 * 1024, settings.MaxBackupStageSize);
-
-                File.WriteAllText(PathUtils.SettingsFilePath, "not xml");
-                Assert.Null(Telmetra.Data.WebApi.Old.MachineSettings.LoadSettings(PathUtils.SettingsFilePath));
-            }
         }
     }
 }

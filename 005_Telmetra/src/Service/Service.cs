@@ -868,8 +868,5 @@ namespace Telmetra.Service
 
 		[DllImport("kernel32.dll")]
 		public static extern int SetEvent(void* hEvent);
-
-		[DllImport("kernel32.dll")]
-		public static extern int CloseHandle(void* hObject);
 	}
 }
