@@ -1,5 +1,6 @@
 // The calls of the BackupCloud stand-in (see Program.cs) and the state they keep. Files under the
 // data folder:
+//   client/version.txt                                         the newest client version (written by hand)
 //   registered/<MachineId>.json                               a registration and the identity issued
 //   machines/<key>/machine.json                                settings, portal commands, block size,
 //                                                              open backup, sub-session -> backup
@@ -123,7 +124,15 @@ namespace Telmetra.Stubs.BackupCloud
         static readonly HashSet<string> s_OpenRoutes = new HashSet<string>
         {
             "/auth/authm/Register", "/auth/authm/Authenticate", "/auth/authm/FixSession", "/auth/authm/CommitSession",
-            "/bw/machine/GetLicenseInfo", "/options/ServerTime",
+            "/bw/machine/GetLicenseInfo", "/options/ServerTime", "/client/version.txt",
+        };
+
+        /// <summary>
+        /// The one call on plain HTTP (port 80): the vendor's site.
+        /// </summary>
+        static readonly Dictionary<string, Func<Call, object>> s_PlainRoutes = new Dictionary<string, Func<Call, object>>
+        {
+            { "/client/version.txt", ClientVersionFile },
         };
 
         #region State
@@ -256,6 +265,23 @@ namespace Telmetra.Stubs.BackupCloud
         }
 
         #endregion Auth server
+
+        #region Vendor site
+
+        /// <summary>
+        /// The newest client version, as the vendor's site publishes it: the text of
+        /// client/version.txt in the data folder, written by whoever runs the stand-in; 404 without it.
+        /// </summary>
+        static object ClientVersionFile(Call c)
+        {
+            string path = Path.Combine(Data, "client", "version.txt");
+            if (File.Exists(path))
+                return new FileReply { Path = path };
+            c.Status = 404;
+            return Fail(ErrorCodes.API_ERROR, "No {0}", path);
+        }
+
+        #endregion Vendor site
 
         #region Machine status and settings
 

@@ -4,6 +4,8 @@
 // BackupServers names (bw01.backup.example again, for UploadTBA and DoneSubSession) and
 // rw01.backup.example (the restore: fs.db, restore sessions, the parts of files; Restore.cs).
 // setup.sh maps every name to 127.0.0.1, so one HttpListener on https://*:443/ serves them all.
+// The same listener answers plain HTTP on port 80 for www.vendor.example, whose only call is
+// GET /client/version.txt (the window's new-version check).
 // The licence always refuses: Authenticate, FixSession, CommitSession and GetLicenseInfo answer
 // ExpiredLicense, so it issues no token. Every other call except Register and ServerTime takes any
 // non-empty Authorization header as the token, and each token is a machine of its own.
@@ -78,16 +80,17 @@ namespace Telmetra.Stubs.BackupCloud
 
             var listener = new HttpListener();
             listener.Prefixes.Add("https://*:443/");
+            listener.Prefixes.Add("http://*:80/");
             try
             {
                 listener.Start();
             }
             catch (Exception e)
             {
-                Console.Error.WriteLine("Cannot listen on https://*:443/: {0}", e.Message);
+                Console.Error.WriteLine("Cannot listen on https://*:443/ and http://*:80/: {0}", e.Message);
                 return 1;
             }
-            Console.WriteLine("BackupCloud on https://*:443/, data in {0}", Data);
+            Console.WriteLine("BackupCloud on https://*:443/ and http://*:80/, data in {0}", Data);
 
             while (true)
             {
@@ -108,7 +111,7 @@ namespace Telmetra.Stubs.BackupCloud
             try
             {
                 Func<Call, object> handler;
-                if (!s_Routes.TryGetValue(path, out handler))
+                if (!(ctx.Request.IsSecureConnection ? s_Routes : s_PlainRoutes).TryGetValue(path, out handler))
                 {
                     status = 404;
                     reply = Fail(ErrorCodes.API_ERROR, "No such call: {0}", path);

@@ -1,6 +1,6 @@
 #!/bin/sh
 # Sets this machine up for the BackupCloud stand-in (run as root; running it again changes nothing):
-# - /etc/hosts maps the servers' names to 127.0.0.1;
+# - /etc/hosts maps the servers' names to 127.0.0.1, and www.vendor.example (plain HTTP, port 80);
 # - a self-signed certificate for those names (made once with openssl, kept in $BACKUPCLOUD_CERTS,
 #   default /etc/backupcloud) is given to Mono's HttpListener for port 443 (httpcfg) and trusted
 #   by Mono for the user that runs this script (cert-sync --user), root for the service and tests.
@@ -10,7 +10,7 @@ set -e
 NAMES="auth01.backup.example bw01.backup.example rw01.backup.example auth01.example"
 CERTS=${BACKUPCLOUD_CERTS:-/etc/backupcloud}
 
-for name in $NAMES; do
+for name in $NAMES www.vendor.example; do
     if ! awk -v n="$name" '$1 == "127.0.0.1" { for (i = 2; i <= NF; i++) if ($i == n) f = 1 } END { exit !f }' /etc/hosts; then
         echo "127.0.0.1 $name" >> /etc/hosts
     fi
