@@ -567,6 +567,10 @@ namespace Telmetra.Tray
         private void ShowError(string mes)
         {
             MessageBox.Show(mes, "Telmetra", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            // Under Mono the box's own loop takes the quit that Close Tray App posts while the box
+            // is open, so it is posted again once the box has gone.
+            if (IsDisposed)
+                Application.ExitThread();
         }
 
         /// <summary>
@@ -679,6 +683,9 @@ namespace Telmetra.Tray
             // Aborting needs an explicit Yes.
             DialogResult result = MessageBox.Show("Are you sure to abort backup?\t", "Telmetra",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            // As in ShowError.
+            if (IsDisposed)
+                Application.ExitThread();
 
             if (result != DialogResult.Yes)
                 return;

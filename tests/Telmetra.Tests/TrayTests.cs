@@ -99,6 +99,57 @@ namespace Telmetra.Tests
         }
 
         /// <summary>
+        /// Main in an application domain of its own, whose WinForms it is the first to use, as in
+        /// imtray.exe: Mono posts a quit to the queue of the first thread that used WinForms.
+        /// </summary>
+        public class TrayDomain : MarshalByRefObject
+        {
+            /// <summary>
+            /// No service: Start Backup opens its message box, and Close Tray App, clicked from
+            /// inside the box's loop, must still end Main's loop.
+            /// </summary>
+            public bool CloseWhileAMessageBoxIsOpenEndsMain()
+            {
+                var main = new Thread(() =>
+                {
+                    var start = new System.Windows.Forms.Timer { Interval = 200 };
+                    var close = new System.Windows.Forms.Timer { Interval = 200 };
+                    start.Tick += (s, e) =>
+                    {
+                        start.Stop();
+                        close.Start();
+                        ToolStripManager.FindToolStrip("mnuTray").Items["startBackupToolStripMenuItem"].PerformClick();
+                    };
+                    close.Tick += (s, e) =>
+                    {
+                        // Once the box is up.
+                        if (Application.OpenForms.Count == 0)
+                            return;
+                        close.Stop();
+                        ToolStripManager.FindToolStrip("mnuTray").Items["closeTrayAppToolStripMenuItem"].PerformClick();
+                    };
+                    start.Start();
+                    typeof(MainForm).Assembly.GetType("Telmetra.Tray.Program").GetMethod("Main", Private).Invoke(null, null);
+                });
+                main.IsBackground = true;
+                main.Start();
+                return main.Join(10000) && Application.OpenForms.Count == 0;
+            }
+        }
+
+        [Fact]
+        public void CloseWhileAMessageBoxIsOpenEndsMain()
+        {
+            using (new DataFolder())
+            {
+                AppDomain domain = AppDomain.CreateDomain("imtray", null, AppDomain.CurrentDomain.SetupInformation);
+                var tray = (TrayDomain)domain.CreateInstanceAndUnwrap(typeof(TrayDomain).Assembly.FullName, typeof(TrayDomain).FullName);
+                Assert.True(tray.CloseWhileAMessageBoxIsOpenEndsMain());
+                AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>
         /// One tick: a running backup comes before the licence, the licence before the backup's
         /// age. Times are days from now; null is none stored.
         /// </summary>
