@@ -97,6 +97,11 @@ namespace Telmetra.Lib
         {
              // Views point into the mapping, so they are dropped before it is unmapped. Each field
              // is nulled after release, so a second Close from Dispose or the finalizer skips it.
+            if (Control != null)
+            {
+                (Control as IDisposable)?.Dispose();
+                Control = null;
+            }
              if (Engine != null)
             {
                 (Engine as IDisposable)?.Dispose();
@@ -124,6 +129,12 @@ namespace Telmetra.Lib
             {
                 (ABL as IDisposable)?.Dispose();
                 ABL = null;
+            }
+
+            if (License != null)
+            {
+                (License as IDisposable)?.Dispose();
+                License = null;
             }
 
             if (m_ShMem != null)

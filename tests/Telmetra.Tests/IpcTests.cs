@@ -74,6 +74,8 @@ class Client
             var server = new IpcChannel(true);
             Assert.Equal(0, server.Initialize());
             server.Close();
+            Assert.Null(server.Control);
+            Assert.Null(server.License);
             server.Close();
             AssertNoServer();
 
