@@ -80,9 +80,6 @@ namespace Telmetra.Tray
                         {
                             trayIcon.Icon = Properties.Resources.icon_normal;
                             trayIcon.Text = "Telmetra - Updating Status";
-                            // The timer starts only once the channel is up, so the tick handlers
-                            // can read m_IpcChannel.Engine.
-                            statusTimer.Enabled = true;
                         }
                     ));
 
@@ -151,6 +148,9 @@ namespace Telmetra.Tray
                     m_SyncDb.DeleteOldTrayNotifications();
                     m_Notifications = m_SyncDb.GetTrayNotifications();
                     NextDbCheckTime = DateTime.Now.AddMinutes(10);
+                    // The timer starts only once the channel is up and sync.db is open, so the tick
+                    // handlers can read m_IpcChannel.Engine and the notifications.
+                    this.BeginInvoke(new Action(() => statusTimer.Enabled = true));
                 }));
 
             // A background thread, so that it does not keep the program alive after Close while
