@@ -398,10 +398,11 @@ namespace Telmetra.Service
 			{
 				Process proc = Process.Start(new ProcessStartInfo(strImbackupPath, strArgs));
 				m_oBackupProcess = proc;
-				proc.EnableRaisingEvents = true;
-				// The Exited handler fires only because EnableRaisingEvents was set on the line
-				// above. OnBackupExited clears m_oBackupProcess, which allows the next start.
+				// The Exited handler is attached before EnableRaisingEvents is set, so it fires
+				// also for a process that has already ended. OnBackupExited clears
+				// m_oBackupProcess, which allows the next start.
 				m_oBackupProcess.Exited += OnBackupExited;
+				proc.EnableRaisingEvents = true;
 				return (int)CuiErrors.CUI_ERROR_OK;
 			}
 			catch (Exception e)
@@ -425,9 +426,10 @@ namespace Telmetra.Service
 		{
 			Logging.Debug("Received PauseBackup IPC command");
 
-			// Saves the current state so ResumeBackup can restore it. Pausing twice overwrites the
-			// saved state with Pausing.
-			m_BackupProcessStateBeforePause = m_IpcChannel.Engine.BackupProcessState;
+			// Saves the current state so ResumeBackup can restore it. Pausing again keeps the state
+			// saved by the first pause.
+			if (m_IpcChannel.Engine.BackupProcessState != BackupProcessStates.Pausing && m_IpcChannel.Engine.BackupProcessState != BackupProcessStates.Paused)
+				m_BackupProcessStateBeforePause = m_IpcChannel.Engine.BackupProcessState;
 			m_IpcChannel.Engine.BackupProcessState = BackupProcessStates.Pausing;
 			m_IpcChannel.Control.PauseBackup = 1;
 			return (int)CuiErrors.CUI_ERROR_OK;
@@ -497,8 +499,8 @@ namespace Telmetra.Service
 
 				Process proc = Process.Start(new ProcessStartInfo(strImbackupPath, strArgs));
 				m_oBackupProcess = proc;
-				proc.EnableRaisingEvents = true;
 				m_oBackupProcess.Exited += OnBackupExited;
+				proc.EnableRaisingEvents = true;
 
 				return (int)CuiErrors.CUI_ERROR_OK;
 			}

@@ -46,8 +46,8 @@ namespace Telmetra.Service
 						Logging.Debug("Got backup process running with pid {0}, connecting signals", proc.Id);
 
 						m_oBackupProcess = proc;
-						proc.EnableRaisingEvents = true;
 						m_oBackupProcess.Exited += OnBackupExited;
+						proc.EnableRaisingEvents = true;
 						break;
 					}
 				}
@@ -623,7 +623,7 @@ namespace Telmetra.Service
 		/// <summary>
 		/// Converts a legacy settings file into the database only when the database holds no
 		/// settings yet. Migrated settings get Info logging and JoinIIP off. Failures are only
-		/// written to the console.
+		/// logged.
 		/// </summary>
 		void MigrateSettings()
 		{
@@ -658,7 +658,7 @@ namespace Telmetra.Service
 					}
 					catch (Exception e)
 					{
-						Console.WriteLine("Exception {0}", e);
+						Logging.Debug("Exception migrating settings {0}", e);
 					}
 				}
 			}
@@ -666,13 +666,14 @@ namespace Telmetra.Service
 
 		private void nisUpdateRegStatusCheck()
 		{
+			Telmetra.Data.nisUpdate.IPC.Client client = null;
 			try
 			{
 				if (m_bRegedWithUpdater == false)
 				{
 					Logging.Debug("Registering myself with nisUpdate");
 
-					Telmetra.Data.nisUpdate.IPC.Client client = new Telmetra.Data.nisUpdate.IPC.Client();
+					client = new Telmetra.Data.nisUpdate.IPC.Client();
 					client.Connect();
 
 					// The registration flag is set only after a successful call, so a failure is
@@ -694,6 +695,7 @@ namespace Telmetra.Service
 			}
 			catch(Exception e)
 			{
+				client?.Close();
 				Logging.Debug("Error registering with nisUpdate {0}", e);
 			}
 		}
@@ -797,7 +799,7 @@ namespace Telmetra.Service
 
 		/// <summary>
 		/// Writes a crash report to the data folder. If that fails it writes to a fixed C: path,
-		/// and if that fails too it writes the second error there instead.
+		/// and if that fails too it tries to write the second error there instead, and then gives up.
 		/// </summary>
 		void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
 		{
@@ -828,7 +830,13 @@ namespace Telmetra.Service
 				}
 				catch (Exception err)
 				{
-					File.AppendAllText(@"C:\imservice_crash.log", string.Format("FATAL!\n{0}", err));
+					try
+					{
+						File.AppendAllText(@"C:\imservice_crash.log", string.Format("FATAL!\n{0}", err));
+					}
+					catch (Exception)
+					{
+					}
 				}
 			}
 		}

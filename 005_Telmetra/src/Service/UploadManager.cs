@@ -571,14 +571,18 @@ namespace Telmetra.Service
             {
                 Win32.WaitForSingleObject(m_hQueueMutex, 10000u);
                 // The keys are copied under the mutex because completion callbacks remove entries.
-                // Each key is checked again before use, since its entry may be gone by then.
+                // Each key is looked up again under the mutex before use, since its entry may be
+                // gone by then.
                 List<string> uploadKeys = m_UploadItems.Keys.ToList<string>();
                 Win32.ReleaseMutex(m_hQueueMutex);
                 foreach (string key in uploadKeys)
                 {
-                    if (m_UploadItems.ContainsKey(key))
+                    UploadItem archInfo;
+                    Win32.WaitForSingleObject(m_hQueueMutex, 10000u);
+                    m_UploadItems.TryGetValue(key, out archInfo);
+                    Win32.ReleaseMutex(m_hQueueMutex);
+                    if (archInfo != null)
                     {
-                        UploadItem archInfo = m_UploadItems[key];
                         if ((archInfo.Uploading == false) && CheckAndSendFile(archInfo))
                         {
                             // Stops as soon as all slots are taken, so m_MaxUploads is never
