@@ -74,8 +74,8 @@ class Client
             var server = new IpcChannel(true);
             Assert.Equal(0, server.Initialize());
             server.Close();
-            Assert.Null(server.Control);
-            Assert.Null(server.License);
+            // Compared, not printed: a view left over reads unmapped memory.
+            Assert.True(server.Control == null && server.License == null);
             server.Close();
             AssertNoServer();
 
