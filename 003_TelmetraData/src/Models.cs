@@ -94,8 +94,8 @@ namespace Telmetra.Data
 
             try
             {
-                System.Management.ManagementObjectSearcher hddSearcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
-                var hardDisks = hddSearcher.Get();
+                using System.Management.ManagementObjectSearcher hddSearcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+                using var hardDisks = hddSearcher.Get();
 
                 foreach (var hdd in hardDisks)
                 {
@@ -164,8 +164,8 @@ namespace Telmetra.Data
 
                     try
                     {
-                        var diskPartSearcher = new System.Management.ManagementObjectSearcher(qryDiskPartition);
-                        var diskPartMOC = diskPartSearcher.Get();
+                        using var diskPartSearcher = new System.Management.ManagementObjectSearcher(qryDiskPartition);
+                        using var diskPartMOC = diskPartSearcher.Get();
 
                         foreach (var diskPart in diskPartMOC)
                         {
@@ -181,8 +181,8 @@ namespace Telmetra.Data
                                     obj.ToString());
 
 
-                            var partVolSearcher = new System.Management.ManagementObjectSearcher(qryPartitionVolume);
-                            var partVolMOC = partVolSearcher.Get();
+                            using var partVolSearcher = new System.Management.ManagementObjectSearcher(qryPartitionVolume);
+                            using var partVolMOC = partVolSearcher.Get();
 
                             foreach (var partVol in partVolMOC)
                             {
@@ -202,7 +202,7 @@ namespace Telmetra.Data
                                 part.Size = (ulong)obj;
 
                                 obj = partVol.GetPropertyValue("VolumeName");
-                                part.VolumeName = obj.ToString();
+                                part.VolumeName = obj?.ToString();
 
                                 usbDrive.Partitions.Add(part);
                             }

@@ -226,8 +226,11 @@ namespace Telmetra.Data
 
         public List<FilePart> GetFileParts(String hash)
         {
-            var parts = FileParts.AsParallel().Where(p => p.FileHash == hash).ToList();
-            return parts;
+            lock (FileParts)
+            {
+                var parts = FileParts.AsParallel().Where(p => p.FileHash == hash).ToList();
+                return parts;
+            }
         }
 
         public ItemStats GetPartStats()

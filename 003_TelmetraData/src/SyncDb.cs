@@ -187,6 +187,8 @@ namespace Telmetra.Data
                         }
                         catch (Exception )
                         {
+                            // A failed creation makes OpenDb fail too, not report a db without its schema.
+                            throw;
                         }
                     }
                 }

@@ -67,16 +67,19 @@ namespace Telmetra.Data.WebApi
         {
             // Only a host name is expected here; the https scheme is always prepended.
             server = string.Format("https://{0}", server);
+            string previous = m_BaseAddress;
             m_BaseAddress = server;
 
             try
             {
                 // Failures while rebuilding, such as a malformed host, are swallowed and the
-                // previous address stays in m_BaseAddress.
+                // client is rebuilt on the previous address.
                 SetToken(m_AuthToken);
             }
             catch (System.Exception)
             {
+                m_BaseAddress = previous;
+                SetToken(m_AuthToken);
             }
         }
 
@@ -95,7 +98,7 @@ namespace Telmetra.Data.WebApi
                     var upload_id = boundary == null ? "None" : boundary.Value.Replace("\"", "");
                     if (upload_id != "None")
                     {
-                        OnArchiveProgress(upload_id, e.BytesTransferred, e.TotalBytes);
+                        OnArchiveProgress?.Invoke(upload_id, e.BytesTransferred, e.TotalBytes);
                     }
                 });
         }

@@ -19,16 +19,17 @@ namespace Telmetra.Data.WebApi
         public BackupServer m_LastSelectedServer;
 
         /// <summary>
-        /// Night is the UTC range from NightStartTime up to DayStartTime; with the defaults 08:30
-        /// to 21:30 UTC counts as night.
+        /// Night is the UTC range from NightStartTime up to DayStartTime, across midnight when
+        /// NightStartTime is the later one; with the defaults 08:30 to 21:30 UTC counts as night.
         /// </summary>
         public bool IsNightTime
         {
             get
             {
                 var currUtcTime = DateTime.UtcNow.TimeOfDay;
-                bool isNight = currUtcTime >= NightStartTime &&
-                               currUtcTime < DayStartTime;
+                bool isNight = NightStartTime > DayStartTime ?
+                               currUtcTime >= NightStartTime || currUtcTime < DayStartTime :
+                               currUtcTime >= NightStartTime && currUtcTime < DayStartTime;
                 return isNight;
             }
         }
@@ -118,7 +119,7 @@ namespace Telmetra.Data.WebApi
         public BackupServer SelectByPingTest(List<BackupServer> servers)
         {
             var pingedServers = new List<BackupServer>();
-            var pingSender = new System.Net.NetworkInformation.Ping();
+            using var pingSender = new System.Net.NetworkInformation.Ping();
             foreach (var server in servers)
             {
                 try
@@ -180,7 +181,7 @@ namespace Telmetra.Data.WebApi
         {
             try
             {
-                var pingSender = new System.Net.NetworkInformation.Ping();
+                using var pingSender = new System.Net.NetworkInformation.Ping();
                 var reply = pingSender.Send(address);
                 return reply;
             }

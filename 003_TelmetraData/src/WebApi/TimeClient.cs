@@ -33,30 +33,36 @@ namespace Telmetra.Data.WebApi
         #endregion Constructors
 
         /// <summary>
-        /// Retries up to 10 times; m_Diff is reset on the first attempt, then averaged once a later
-        /// attempt succeeds.
+        /// Retries up to 10 times and returns at the first success from the third attempt on, adding
+        /// the average half round trip of the successful attempts after the first; m_Diff is reset
+        /// on the first attempt.
         /// </summary>
         public DateTimeOffset GetServerTime()
         {
             m_Diff = 0;
+            int samples = 0;
+            TimeSpan? lastOffset = null;
             var srvTime = DateTimeOffset.MinValue;
             for (int trial = 0; trial < 10; trial++)
             {
                 srvTime = GetTime();
                 // Drops the half round trip of the first attempt from the average.
                 if (trial == 0) { m_Diff = 0; }
+                if (srvTime == DateTimeOffset.MinValue) { continue; }
+                lastOffset = srvTime - DateTimeOffset.Now;
+                if (trial > 0) { samples++; }
 
-                if (trial > 1 && srvTime != DateTimeOffset.MinValue)
+                if (trial > 1)
                 {
-                    // Divides by trial - 1 even when some of those attempts failed; for example
-                    // successes on trials 1 and 2 add two halves and divide by 1.
-                    m_Diff /= (trial - 1);
+                    m_Diff /= samples;
                     return srvTime.AddMilliseconds(m_Diff);
                 }
 
             }
-            // MinValue here means no usable reply arrived in any of the 10 attempts.
-            return srvTime;
+            // MinValue here means no usable reply arrived in any of the 10 attempts; else the last
+            // reply's offset from the local clock is applied to the time now.
+            if (lastOffset == null) { return srvTime; }
+            return (DateTimeOffset.Now + lastOffset.Value).AddMilliseconds(samples > 0 ? m_Diff / samples : 0);
         }
 
         private DateTimeOffset GetTime()

@@ -260,6 +260,7 @@ namespace Telmetra.Data.WebApi
                     if (m_Stop)
                     {
                         m_Logger.LogDebug("Stop requested");
+                        request.Abort();
                         throw new Exception("Stop requested");
                     }
                     st.Write(m_Buffer, 0, nBytes);
@@ -288,6 +289,7 @@ namespace Telmetra.Data.WebApi
             }
 
             st.Write(byteTrailer, 0, byteTrailer.Length);
+            st.Close();
 
             // A non-2xx status normally makes GetResponse throw a WebException, so the OK check
             // below sees only other success codes.
@@ -295,7 +297,9 @@ namespace Telmetra.Data.WebApi
 
             if (evSynStatus.StatusCode != HttpStatusCode.OK)
             {
-                throw new Exception(evSynStatus.StatusDescription);
+                string description = evSynStatus.StatusDescription;
+                evSynStatus.Close();
+                throw new Exception(description);
             }
             Stream instream = evSynStatus.GetResponseStream();
             StreamReader idr = new StreamReader(instream);
