@@ -48,9 +48,10 @@ namespace Telmetra.UI
 		{
 			try
 			{
-				ServiceController sc = new ServiceController("Telmetra");
-
-				return sc.Status == ServiceControllerStatus.Running;
+				using (ServiceController sc = new ServiceController("Telmetra"))
+				{
+					return sc.Status == ServiceControllerStatus.Running;
+				}
 			}
 			catch (Exception)
 			{
@@ -187,11 +188,12 @@ namespace Telmetra.UI
 				return;
 			}
 
+			// Any other argument, such as the tray's "/about", shows the UI as no argument does.
 			if (e.Args[0] == "/debug")
 			{
 				this.AppWithDebugFlag = true;
-				StartOrShowUI();
 			}
+			StartOrShowUI();
 		}
 
 		public bool StartService()
@@ -200,18 +202,20 @@ namespace Telmetra.UI
 			{
 				try
 				{
-					var service = new ServiceController("Telmetra");
-					var timeout = TimeSpan.FromSeconds(10);
-
-					if (service.Status != ServiceControllerStatus.Running)
+					using (var service = new ServiceController("Telmetra"))
 					{
-						// WaitForStatus throws after 10 seconds if the service is still not
-						// running; the catch turns that into false.
-						service.Start();
-						service.WaitForStatus(ServiceControllerStatus.Running, timeout);
+						var timeout = TimeSpan.FromSeconds(10);
+
+						if (service.Status != ServiceControllerStatus.Running)
+						{
+							// WaitForStatus throws after 10 seconds if the service is still not
+							// running; the catch turns that into false.
+							service.Start();
+							service.WaitForStatus(ServiceControllerStatus.Running, timeout);
+							return true;
+						}
 						return true;
 					}
-					return true;
 				}
 				catch (Exception)
 				{
@@ -220,8 +224,8 @@ namespace Telmetra.UI
 			} else
 			{
 				// Without admin rights, this relaunches itself with "runas" and "/startservice"
-				// and blocks until that copy exits. Declining the elevation prompt throws, which
-				// is caught as false.
+				// and blocks until that copy exits; the result is whether the service runs then.
+				// Declining the elevation prompt throws, which is caught as false.
 				var startInfo = new ProcessStartInfo();
 				startInfo.UseShellExecute = true;
 				startInfo.WorkingDirectory = Environment.CurrentDirectory;
@@ -232,7 +236,7 @@ namespace Telmetra.UI
 				{
 					var p = Process.Start(startInfo);
 					p.WaitForExit();
-					return true;
+					return IsServiceRunning();
 				}
 				catch (Exception)
 				{

@@ -530,11 +530,11 @@ namespace Telmetra.UI
 					else
 					{
 						// skip paths like "\\host...", drive letter missing
-						if (i == 0)
+						if (child == currItem)
 						{
 							// A new first segment is kept only if its key reads like "C:\"; other
 							// roots are dropped from the tree.
-							string colon = newPath.Substring(1, 2);
+							string colon = newPath.Length > 2 ? newPath.Substring(1, 2) : "";
 							if (colon != ":\\")
 								return;
 						}
@@ -554,8 +554,8 @@ namespace Telmetra.UI
 				}
 				else
 				{
-					// assign the pathid to this node
-					if (i > 0)
+					// assign the pathid to this node, never to the root
+					if (child != currItem)
 						child.PathId = pathId;
 				}
 			}
@@ -703,7 +703,9 @@ namespace Telmetra.UI
 
 			new Thread(() =>
 			{
-				PrepareFileList(selectedRestorePath);
+				// A list that could not be written in full has been reported; nothing is started.
+				if (!PrepareFileList(selectedRestorePath))
+					return;
 
 				// if nothing was found, then cancel
 				if (m_TotalFiles == 0)
@@ -766,7 +768,7 @@ namespace Telmetra.UI
 			}
 		}
 
-		void PrepareFileList(string targetPath)
+		bool PrepareFileList(string targetPath)
 		{
 			string msg;
 			if (string.IsNullOrEmpty(targetPath))
@@ -809,7 +811,7 @@ namespace Telmetra.UI
 			{
 				// If fs.db cannot be opened, the totals stay zero and OnRunRestore reports that
 				// nothing was found.
-				return;
+				return true;
 			}
 
 			try
@@ -833,7 +835,13 @@ namespace Telmetra.UI
 			}
 			catch (Exception exp)
 			{
-
+				string mes = string.Format("Error starting restore process\n{0}", exp);
+				this.Dispatcher.BeginInvoke(new Action(() =>
+				{
+					ShowError(mes);
+					OnRestWindowClosing("");
+				}));
+				return false;
 			}
 			finally
 			{
@@ -843,6 +851,7 @@ namespace Telmetra.UI
 				dbConn.Close(); dbConn.Dispose(); dbConn = null;
 			}
 
+			return true;
 		}
 
 		void RestAddFile(RestoreRow ent, SQLiteConnection dbConn, TextWriter tw)

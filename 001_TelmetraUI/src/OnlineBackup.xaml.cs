@@ -948,9 +948,9 @@ namespace Telmetra.UI
                 return;
             }
 
-            // When the backup is paused, Play resumes it instead of starting a new one. Errors
-            // from the resume call are discarded. Play stays hidden until a later state change
-            // redraws the buttons.
+            // When the backup is paused, Play resumes it instead of starting a new one. A failed
+            // resume call is reported and leaves Play shown. Otherwise Play stays hidden until a
+            // later state change redraws the buttons.
             if (app.IpcChannel.Engine.BackupProcessState == Lib.BackupProcessStates.PAUSED)
             {
                 using (Data.IPC.Client ipcClient = new Data.IPC.Client())
@@ -960,8 +960,10 @@ namespace Telmetra.UI
                         ipcClient.Connect();
                         ipcClient.Control.ResumeBackup();
                     }
-                    catch (Exception)
+                    catch (Exception exp)
                     {
+                        ShowError("Could not resume backup\n" + exp.Message);
+                        return;
                     }
                 }
 
@@ -1041,8 +1043,10 @@ namespace Telmetra.UI
                             break;
                     }
                 }
-                catch (Exception)
+                catch (Exception exp)
                 {
+                    btnPlay.Visibility = Visibility.Visible;
+                    ShowError("Could not start backup process\n" + exp.Message);
                 }
             }
         }
@@ -1059,7 +1063,7 @@ namespace Telmetra.UI
             }
 
             // Controls are hidden straight away. The PAUSING and PAUSED states redraw them once
-            // the service reports them.
+            // the service reports them; a failed call shows the running controls again.
             btnPlay.Visibility = Visibility.Collapsed;
             btnPause.Visibility = Visibility.Collapsed;
             btnStop.Visibility = Visibility.Collapsed;
@@ -1071,8 +1075,10 @@ namespace Telmetra.UI
                 {
                     ipcClient.Control.PauseBackup();
                 }
-                catch (Exception)
+                catch (Exception exp)
                 {
+                    ShowBackupRunning();
+                    ShowError("Could not pause backup\n" + exp.Message);
                 }
             }
         }
@@ -1106,8 +1112,8 @@ namespace Telmetra.UI
             // handling until the service reports a different state. Without this, a tick could
             // redraw the old state's buttons over the hidden ones.
             WaitStateChange = true;
-            // App State wil not get chagned even if engine is process due to this 
-            // exception !!
+            // A failed abort call changes no state, so its catch drops the wait and shows the
+            // buttons of the current state again.
             ProcessWaitState = app.IpcChannel.Engine.BackupProcessState;
 
             using (Data.IPC.Client ipcClient = new Data.IPC.Client())
@@ -1117,8 +1123,18 @@ namespace Telmetra.UI
                 {
                     ipcClient.Control.AbortBackup();
                 }
-                catch (Exception)
+                catch (Exception exp)
                 {
+                    WaitStateChange = false;
+                    if (ProcessWaitState == Lib.BackupProcessStates.PAUSED)
+                    {
+                        ShowPausedCtrls();
+                    }
+                    else
+                    {
+                        ShowBackupRunning();
+                    }
+                    ShowError("Could not abort backup\n" + exp.Message);
                 }
             }
         }

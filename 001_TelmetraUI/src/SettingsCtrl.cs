@@ -193,7 +193,10 @@ namespace Telmetra.UI
                 }
             }
 
-            this.settings.ExcludeFileTypes.Add(value);
+            if (!this.settings.ExcludeFileTypes.Contains(value))
+            {
+                this.settings.ExcludeFileTypes.Add(value);
+            }
         }
 
         /// <summary>
@@ -579,7 +582,10 @@ namespace Telmetra.UI
                     return;
                 }
 
-                if (Convert.ToInt32(this.settings.ABLMaxRTT) == 0)
+                // The input filter lets '.' and '-' through, so a target that is no whole number is
+                // rejected here like zero.
+                int nMaxRTT;
+                if (!int.TryParse(this.settings.ABLMaxRTT, out nMaxRTT) || nMaxRTT == 0)
                 {
                     ShowError("Please set non-zero ping target.\t");
                     return;
@@ -587,7 +593,7 @@ namespace Telmetra.UI
             }
 
             // The save runs on a pool thread, so the button returns before the save finishes.
-            // Exceptions from SaveSettings are caught and not reported to the user.
+            // A failed or refused save is reported to the user on the UI thread.
             var saveSettingsThread = new System.Threading.Tasks.Task(() =>
             {
                 using (Client client = new Client())
@@ -596,10 +602,18 @@ namespace Telmetra.UI
 
                     try
                     {
-                        client.Control.SaveSettings(this.settings);
+                        int ret = client.Control.SaveSettings(this.settings);
+                        if (ret != 0)
+                        {
+                            throw new Exception(string.Format("Error Code: {0}", ret));
+                        }
                     }
-                    catch (Exception)
+                    catch (Exception exp)
                     {
+                        Dispatcher.BeginInvoke(new System.Action(() =>
+                            {
+                                ShowError(string.Format("Could not save settings\n{0}", exp.Message));
+                            }));
                     }
                 }
             });

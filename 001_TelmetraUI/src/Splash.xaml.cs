@@ -216,19 +216,28 @@ namespace Telmetra.UI
                 return;
             }
 
-            // The auth token comes from a short-lived client that is disposed right after.
-            using (var cli = new Data.IPC.Client())
-			{
-                cli.Connect();
-                app.AuthToken = cli.Control.GetAuthToken();
-			}
-            UpdateUI("Connecting to Telmetra Services ... Connected");
+            try
+            {
+                // The auth token comes from a short-lived client that is disposed right after.
+                using (var cli = new Data.IPC.Client())
+                {
+                    cli.Connect();
+                    app.AuthToken = cli.Control.GetAuthToken();
+                }
+                UpdateUI("Connecting to Telmetra Services ... Connected");
 
-            System.Threading.Thread.Sleep(200); // to avoid looping activities of hidden window creations
+                System.Threading.Thread.Sleep(200); // to avoid looping activities of hidden window creations
 
-            UpdateUI("Loading configurations ...");
-            app.m_SyncDb = new Data.SyncDb();
-            app.m_SyncDb.OpenDb();
+                UpdateUI("Loading configurations ...");
+                app.m_SyncDb = new Data.SyncDb();
+                app.m_SyncDb.OpenDb();
+            }
+            catch (Exception exp)
+            {
+                // The format calls the exception's ToString, as StartUI does.
+                Finished(false, string.Format("{0}", exp));
+                return;
+            }
 
             StartTrayApp();
 
