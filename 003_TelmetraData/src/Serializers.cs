@@ -74,6 +74,7 @@ namespace Telmetra.Data
             }
             catch
             {
+                throw;
             }
             finally
             {
@@ -123,6 +124,7 @@ namespace Telmetra.Data
             }
             catch
             {
+                throw;
             }
             finally
             {
@@ -174,9 +176,8 @@ namespace Telmetra.Data
                     // written by XmlWriter.
                     int o = 0; // Find '<' beginning of root element
                     while (buff[o] != '<' && o < buff.Length) o++;
-                    // ASCII decoding turns every non-ASCII character into '?', so the text is only
-                    // exact for ASCII content.
-                    xml = Encoding.ASCII.GetString(buff, o, buff.Length - o);
+                    // The bytes are UTF-8, as XmlWriter writes them by default.
+                    xml = Encoding.UTF8.GetString(buff, o, buff.Length - o);
                 }
             }
             catch (Exception)
@@ -252,8 +253,8 @@ namespace Telmetra.Data
         {
             XmlSerializer serializer = null;
             TextReader reader = null;
-            // The string is encoded as ASCII, so non-ASCII characters reach the parser as '?'.
-            MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(str));
+            // The string is encoded as UTF-8, which the StreamReader below reads by default.
+            MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(str));
             try
             {
                 serializer = new XmlSerializer(typeof(T), NamespaceUri);

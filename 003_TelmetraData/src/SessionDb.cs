@@ -364,7 +364,6 @@ namespace Telmetra.Data
 
         /// <summary>
         /// Reads all rows of the query into a list. No match gives an empty list, never null.
-        /// PathId and TemplateId are not read here, so they keep their FSItem defaults.
         /// </summary>
         private List<FSItem> MakeItems(SQLiteCommand cmd)
         {
@@ -385,6 +384,8 @@ namespace Telmetra.Data
                     item.BlkIdx = Convert.ToInt32(rdr["BlkIdx"]);
                     item.Status = (FSItemStatus)System.Enum.Parse(typeof(FSItemStatus),
                                                                   rdr["Status"].ToString());
+                    item.PathId = (long)rdr["PathId"];
+                    item.TemplateId = Convert.ToInt32(rdr["TemplateId"]);
                     item.SecHash = rdr["SecHash"] == DBNull.Value ? null : (byte[])rdr["SecHash"];
                     item.FileHash = rdr["FileHash"] == DBNull.Value ? null : (byte[])rdr["FileHash"];
                     item.IsCritical = ((long)rdr["Critical"] == 0) ? false : true;

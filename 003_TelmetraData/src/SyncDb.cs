@@ -1183,7 +1183,7 @@ namespace Telmetra.Data
             {
                 FileSecurity fileSecurity = File.GetAccessControl(fileName);
                 SecurityIdentifier identifier = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                FileSystemAccessRule rule = new FileSystemAccessRule(identifier, FileSystemRights.FullControl, AccessControlType.Allow);
+                FileSystemAccessRule rule = new FileSystemAccessRule(identifier, FileSystemRights.Modify, AccessControlType.Allow);
                 fileSecurity.AddAccessRule(rule);
                 File.SetAccessControl(fileName, fileSecurity);
             }

@@ -40,7 +40,10 @@ namespace Telmetra.Data
                         }
                         catch (Exception)
                         {
-
+                            // A half-built file is removed, so that the next open creates it again.
+                            m_Connection.Close();
+                            File.Delete(PathUtils.TelmetraSyncDbV2File);
+                            throw;
                         }
                     }
                 }

@@ -277,6 +277,36 @@ namespace Telmetra.Tests
         }
 
         [Fact]
+        public void APartThatComesBackWithTheWrongSizeEndsFaultyAfterItsTries()
+        {
+            string volume = Path.Combine(m_Folder.Path, "vol");
+            Directory.CreateDirectory(volume);
+            File.WriteAllText(Path.Combine(volume, "a.txt"), "hello");
+            Backup(volume);
+            var db = new RestoreDb();
+            string hash;
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                hash = BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.ASCII.GetBytes("hello"))).Replace("-", "").ToLower();
+            RestoreFile2 file = AddFile(db, hash, 5, "a.txt");
+            var session = new RestoreSession(m_Token);
+            string restoreId = session.StartSession().RestoreId;
+            session.SetRestoreId(restoreId);
+            session.AddFileList(db.GetListOfDownloadFiles());
+            session.SendCommand("StartFiles");
+            // The server lists a size that its part does not have.
+            FilePart part = session.GetReadyFileParts().PartList.Single();
+            part.Size = 4;
+            part.DownloadName = Path.Combine(m_Downloads, "a_0.db");
+            db.AddFilePart(part);
+
+            new PartDownloader(m_Token, restoreId, 0, db, new Logging()).DownloadPart(part);
+            session.EndSession();
+
+            Assert.Equal(ItemState.Faulty, part.State);
+            Assert.Equal(ItemState.Faulty, file.State);
+        }
+
+        [Fact]
         public void TheAssemblyLoopEndsWhenNoFileWaitsOrTheServerStopsExecuting()
         {
             var db = new RestoreDb();

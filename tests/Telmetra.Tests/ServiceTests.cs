@@ -293,11 +293,16 @@ namespace Telmetra.Tests
                 string arch = Path.Combine(PathUtils.DefaultStagePath, "imarch_abc1.ima");
                 Directory.CreateDirectory(PathUtils.DefaultStagePath);
                 File.WriteAllText(arch, "12345");
+                // The slowest upload speeds, day and night.
+                t.Db.SaveSettings(new ClientSettings { PeakTppSpeed = 0, NightTppSpeed = 0 });
 
                 var manager = new UploadManager(token, t.Ipc);
                 var thread = new Thread(manager.ThreadMain);
                 thread.Start();
                 Assert.True(Member.Wait(() => t.Db.GetSubSessionById(sub)?.Status == SessionStatus.Done));
+                var uploader = (ArchiveUploader)Member.Field(manager, "m_Uploader").GetValue(manager);
+                foreach (object upl in (System.Collections.IEnumerable)Member.Field(uploader, "m_Uploaders").GetValue(uploader))
+                    Assert.Equal(0, (int)Member.Field(upl, "PeakTppSpeed").GetValue(upl) + (int)Member.Field(upl, "NightTppSpeed").GetValue(upl));
                 manager.StopUploadManager();
                 thread.Join();
                 manager.Dispose();

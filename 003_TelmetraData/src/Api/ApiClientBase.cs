@@ -116,9 +116,10 @@ namespace Telmetra.Data.Api
             using (var fs = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None, 16384, true))
             {
                 // ResponseHeadersRead returns once headers arrive so the body can be copied as it
-                // streams; the status code is not checked.
+                // streams; an error status throws.
                 using (var resp = await m_HttpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
                 {
+                    resp.EnsureSuccessStatusCode();
                     using (var stream = await resp.Content.ReadAsStreamAsync())
                     {
                         await stream.CopyToAsync(fs);

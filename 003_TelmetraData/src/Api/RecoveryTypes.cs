@@ -215,7 +215,7 @@ namespace Telmetra.Data.Api
             if (rfi != null)
                 rfi.State = ItemState.Receiving;
 
-            // Up to five attempts; only an exception triggers another try.
+            // Up to five attempts; an exception or a size mismatch triggers another try.
             for (int i = 0; i < 5; i++)
             {
                 try
@@ -224,8 +224,8 @@ namespace Telmetra.Data.Api
                     downloadTask.Wait();
 
                     FileInfo fi = new FileInfo(dli.DownloadName);
-                    // A size mismatch does not retry: the partial file is removed and both states
-                    // are reset to None, and the loop exits.
+                    // On a size mismatch the partial file is removed, both states are reset to
+                    // None, and the mismatch counts as a failed try.
                     if (fi.Length != dli.Size)
                     {
                         m_RestoreLog.Warn("file part expected size {0} and received size {1} mismatch",
@@ -234,6 +234,7 @@ namespace Telmetra.Data.Api
                         if (rfi != null)
                             rfi.State = ItemState.None;
                         dli.State = ItemState.None;
+                        throw new InvalidDataException("file part size mismatch");
                     }
                     else
                     {

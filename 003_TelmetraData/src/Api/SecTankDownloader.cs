@@ -48,6 +48,7 @@ namespace Telmetra.Data.Api
                 using (HttpResponseMessage response = await m_HttpClient.
                     GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
                 {
+                    response.EnsureSuccessStatusCode();
                     using (Stream streamToBeReadFrom =
                         await response.Content.ReadAsStreamAsync())
                     {

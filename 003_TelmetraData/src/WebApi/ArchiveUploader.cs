@@ -17,10 +17,11 @@ namespace Telmetra.Data.WebApi
         private string m_Address;
         private string m_AuthToken;
         /// <summary>
-        /// Last applied limits, compared so an unchanged call does nothing.
+        /// Last applied limits, compared so an unchanged call does nothing; an uploader starts at
+        /// 100 and is given them when it is made.
         /// </summary>
-        private int LastDaySpeed = 0;
-        private int LastNightSpeed = 0;
+        private int LastDaySpeed = 100;
+        private int LastNightSpeed = 100;
         /// <summary>
         /// One cookie container shared by every uploader so they run in one server session.
         /// </summary>
@@ -70,6 +71,7 @@ namespace Telmetra.Data.WebApi
                     upl.OnSendCompleted += m_SendCompleteDelegate;
                     upl.OnSendProgress += m_ProgressDelegate;
                     upl.m_BaseAddress = m_Address;
+                    upl.UpdateSpeeds(LastDaySpeed, LastNightSpeed);
                     upl.StartUploader();
                     m_Uploaders.Add(upl);
                 }
@@ -160,6 +162,7 @@ namespace Telmetra.Data.WebApi
                 upl.OnSendCompleted += m_SendCompleteDelegate;
                 upl.OnSendProgress += m_ProgressDelegate;
                 upl.m_BaseAddress = m_Address;
+                upl.UpdateSpeeds(LastDaySpeed, LastNightSpeed);
                 upl.StartUploader();
                 m_Uploaders.Add(upl);
             }
@@ -176,6 +179,7 @@ namespace Telmetra.Data.WebApi
                 upl.OnSendCompleted += m_SendCompleteDelegate;
                 upl.OnSendProgress += m_ProgressDelegate;
                 upl.m_BaseAddress = m_Address;
+                upl.UpdateSpeeds(LastDaySpeed, LastNightSpeed);
                 upl.StartUploader();
                 m_Uploaders.Add(upl);
             }

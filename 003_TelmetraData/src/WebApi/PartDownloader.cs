@@ -156,8 +156,8 @@ namespace Telmetra.Data.WebApi
         }
 
         /// <summary>
-        /// Ends with State Received, or Faulty after five failures; a size mismatch sets None and
-        /// the next try runs.
+        /// Ends with State Received, or Faulty after five failures; a size mismatch counts as a
+        /// failure and the next try runs.
         /// </summary>
         public void DownloadPart(FilePart dli)
         {
@@ -176,6 +176,7 @@ namespace Telmetra.Data.WebApi
                         m_RestoreLog.LogWarn("file part expected size {0} and received size {1} mismatch", dli.Size, fi.Length);
                         fi.Delete();
                         dli.State = ItemState.None;
+                        throw new InvalidDataException("file part size mismatch");
                     }
                     else
                     {
@@ -185,8 +186,8 @@ namespace Telmetra.Data.WebApi
                 catch(Exception ex)
                 {
                     m_RestoreLog.LogWarn("while downloading file part {0}", ex);
-                    // Only exceptions count toward faulty; on the fifth failure every file sharing
-                    // the hash is marked faulty too.
+                    // Exceptions and size mismatches count toward faulty; on the fifth failure every
+                    // file sharing the hash is marked faulty too.
                     if (i == 4)
                     {
                         dli.State = ItemState.Faulty;
