@@ -187,8 +187,6 @@ namespace Telmetra.Data
                         }
                         catch (Exception )
                         {
-                            // A failed creation makes OpenDb fail too, not report a db without its schema.
-                            throw;
                         }
                     }
                 }
