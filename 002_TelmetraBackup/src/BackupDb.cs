@@ -114,6 +114,12 @@ namespace Telmetra.Backup
     [HandleProcessCorruptedStateExceptions]
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
+      if (m_Connection != null)
+      {
+        m_Connection.Close();
+        m_Connection.Dispose();
+        m_Connection = null;
+      }
     }
 
     public void Dispose()

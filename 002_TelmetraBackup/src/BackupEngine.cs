@@ -354,6 +354,8 @@ abstract unsafe partial class BackupEngine : IDisposable {
                     m_Logger.LogDebug("BackupEngine.cpp", 490, "Telmetra::Backup::BackupEngine::CheckBlockSize", "Error setting block size, Error: {0} [{1}]", resp2.Error, resp2.ErrorMessage);
                     error = resp2.Error;
                     bError = true;
+                } else {
+                    return 0;
                 }
             } else {
                 m_Logger.LogDebug("BackupEngine.cpp", 510, "Telmetra::Backup::BackupEngine::CheckBlockSize", "Error checking block size, Error: {0} Message: --->\r\n{1}\r\n<---\r\n Details:--->\r\n{2}\r\n<---", resp.Error, resp.ErrorMessage, resp.ErrorDetails);
@@ -385,7 +387,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         return 0;
     }
     private int InitExclusions() {
-        m_ExcludeFiles = new SortedList<String, Int32>();
+        m_ExcludeFiles = new SortedList<String, Int32>(StringComparer.OrdinalIgnoreCase);
         m_ExcludePaths = new SortedList<String, Int32>();
         m_ExcludeFileTypes = new SortedList<String, Int32>();
         m_ExcludeIndividualFiles = new SortedList<String, Int32>();
@@ -409,8 +411,8 @@ abstract unsafe partial class BackupEngine : IDisposable {
         foreach (String file in m_Settings.ExcludeFiles) {
             m_ExcludeIndividualFiles.Add(file, id++);
         }
-        // These names are matched against the bare file name as stored, so only these exact
-        // lower-case forms hit.
+        // These names are matched against the bare file name in any case, as Windows names
+        // them "$Recycle.Bin" and "System Volume Information".
         m_ExcludeFiles.Add(".", id++);
         m_ExcludeFiles.Add("..", id++);
         m_ExcludeFiles.Add(".rnd", id++);
@@ -701,12 +703,12 @@ abstract unsafe partial class BackupEngine : IDisposable {
                 } else {
                     message = String.Format("Telmetra backup completed on {0}", DateTime.Now);
                 }
-                var notif2 = new Notification(NotificationType.Failure, "Telmetra backup completed", message, true);
+                var notif2 = new Notification(NotificationType.Success, "Telmetra backup completed", message, true);
                 m_SyncDb.AddNotification(notif2);
                 // Automatic backups get a second completion notice, which differs only in its last
                 // argument.
                 if (m_BackupType == BackupType.Automatic) {
-                    var notif3 = new Notification(NotificationType.Failure, "Telmetra backup completed", message, false);
+                    var notif3 = new Notification(NotificationType.Success, "Telmetra backup completed", message, false);
                     m_SyncDb.AddNotification(notif3);
                 }
             }

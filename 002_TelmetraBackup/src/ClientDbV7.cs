@@ -41,10 +41,10 @@ namespace Telmetra.Backup
         }
 
         /// <summary>
-        /// The finalizer also closes the databases; Dispose suppresses it, so an explicitly
-        /// disposed object is not closed twice through this path.
+        /// The finalizer closes nothing: the connections and transactions are managed objects that
+        /// may be finalized already, and their own finalizers release them.
         /// </summary>
-        ~ClientDbV7() { CloseDatabase(); }
+        ~ClientDbV7() { Dispose(false); }
 
         void DisposeManaged()
         {
@@ -53,7 +53,7 @@ namespace Telmetra.Backup
 
         void DisposeUnmanaged()
         {
-            CloseDatabase();
+            // No handle of its own is held here.
         }
 
         /// <summary>
@@ -1162,8 +1162,7 @@ namespace Telmetra.Backup
                 m_Transaction = null;
             }
 
-            // The connection field is nulled, so a second close from Dispose or the finalizer
-            // skips this block.
+            // The connection field is nulled, so a second close from Dispose skips this block.
             if (m_Connection != null)
             {
                 m_Connection.Close();
@@ -1427,7 +1426,7 @@ namespace Telmetra.Backup
         public void Dispose()
         {
             Dispose(true);
-            // Stops the finalizer from running CloseDatabase again after an explicit Dispose.
+            // The finalizer has nothing left to do after an explicit Dispose.
             GC.SuppressFinalize(this);
         }
 

@@ -205,7 +205,7 @@ namespace Telmetra.Backup
         internal unsafe int InitialzeIpc()
         {
             int result;
-            Client ipcClient;
+            Client ipcClient = null;
             // The field is assigned before Initialize, so CloseIpc also disposes a channel that
             // failed to open.
             IpcChannel channel = m_IpcChannel = new IpcChannel(false);
@@ -237,6 +237,7 @@ namespace Telmetra.Backup
                 }
                 catch (Exception exception)
                 {
+                    (ipcClient as IDisposable)?.Dispose();
                     object[] objArray6 = new object[1];
                     objArray6[0] = exception;
                     m_Logger.LogDebug("RestoreEngine.cpp", 155, "Telmetra::Backup::RestoreEngine::InitialzeIpc", "Error in IPC auth, {0}", objArray6);
@@ -321,20 +322,23 @@ namespace Telmetra.Backup
         {
             object[] objArray;
             CommandStatusResp resp;
+            int failedTries = 0;
 
             object[] objArray3 = new object[2];
             objArray3[0] = cmdId;
             objArray3[1] = waitStatus;
             m_Logger.LogInfo("WaitForCommandStatus {0} - ForStatus: {1}", objArray3);
-            // This polls every two seconds and returns only when the request succeeds and the
-            // status matches. As a result, it always returns 0 and its callers' failure branches
-            // depend on SendCommand alone.
+            // This polls every two seconds and returns 0 when the request succeeds and the status
+            // matches. A failed request, or a status that is neither the one waited for nor
+            // "Executing", is a failed try; the fifth one returns -1.
             while (true)
             {
                 Thread.Sleep(2000);
                 resp = m_RestoreSession.GetCommandStatus(cmdId);
                 if (String.Compare(resp.Status, "Ok") == 0 && String.Compare(resp.CommandStatus, waitStatus) == 0)
                     break;
+                if ((String.Compare(resp.Status, "Ok") != 0 || String.Compare(resp.CommandStatus, "Executing") != 0) && ++failedTries >= 5)
+                    return -1;
             }
             objArray = new object[0];
             m_Logger.LogInfo("Command status matched", objArray);
@@ -380,10 +384,10 @@ namespace Telmetra.Backup
             int trys;
 
             files = m_RestoreDb.GetListOfDownloadFiles();
-            // An empty download list returns -1, which makes RunRestore skip every transfer step,
-            // including zero-size files.
+            // An empty download list (only zero-size files) has nothing to submit, and the
+            // transfer steps go on.
             if (files.Count == 0)
-                return -1;
+                return 0;
             splitList = ApiHelper.SplitList(files);
             fileCount = 0;
             var chunks = splitList.GetEnumerator();
@@ -516,7 +520,19 @@ namespace Telmetra.Backup
                             result = -1;
                             return result;
                         }
-                        srcStream.CopyTo(asmStream);
+                        try
+                        {
+                            srcStream.CopyTo(asmStream);
+                        }
+                        catch (Exception)
+                        {
+                            // A copy that fails (a full disk) releases both files, and the
+                            // caller removes the partial assembly.
+                            srcStream.Close();
+                            asmStream.Close();
+                            result = -1;
+                            return result;
+                        }
                         srcStream.Close();
                         // A part is marked only after its bytes have been copied into the
                         // assembly.
@@ -716,7 +732,7 @@ namespace Telmetra.Backup
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
-        unsafe bool ShouldStopAssembly(int commandId, int* iFailedTries)
+        unsafe bool ShouldStopAssembly(ref int commandId, int* iFailedTries)
         {
             bool result;
             CommandStatusResp resp;
@@ -753,11 +769,18 @@ namespace Telmetra.Backup
                         m_Logger.LogWarn("Server command status '{0} is not as expected '{1}'", objArray8);
                         objArray10 = new object[0];
                         m_Logger.LogInfo("sending command 'StartFiles' again", objArray10);
-                        // The new command id replaces only the local parameter.
-                        commandId = SendCommand("StartFiles");
-                        WaitForCommandStatus(commandId, "Executing");
-                        objArray11 = new object[0];
-                        m_Logger.LogInfo("command 'StartFiles' worked", objArray11);
+                        // The new command id goes back to the caller. A failed send keeps the old
+                        // one, whose next check counts another try.
+                        int newCommandId = SendCommand("StartFiles");
+                        if (newCommandId >= 0)
+                        {
+                            commandId = newCommandId;
+                            if (WaitForCommandStatus(commandId, "Executing") >= 0)
+                            {
+                                objArray11 = new object[0];
+                                m_Logger.LogInfo("command 'StartFiles' worked", objArray11);
+                            }
+                        }
                     }
                 }
                 else

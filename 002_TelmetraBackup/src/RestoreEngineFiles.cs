@@ -41,7 +41,7 @@ namespace Telmetra.Backup
 
             // Each round takes the parts the server has ready, restores the files whose parts
             // have all arrived and shows the progress, until no file waits for parts.
-            while (!ShouldStopAssembly(commandId, &iFailedTries))
+            while (!ShouldStopAssembly(ref commandId, &iFailedTries))
             {
                 resp = m_RestoreSession.GetReadyFileParts();
                 if (String.Compare(resp.Status, "Ok") == 0)

@@ -107,8 +107,10 @@ namespace Telmetra.Backup
           ProcessStartInfo info = new ProcessStartInfo("vssadmin.exe");
           info.Arguments = String.Format("delete shadows /shadow={0} /quiet", onem.Value.Id);
           info.CreateNoWindow = true;
-          Process p = Process.Start(info);
-          p.WaitForExit();
+          using (Process p = Process.Start(info))
+          {
+            p.WaitForExit();
+          }
           done.Add(onem.Key);
           onem.Value.Deleted = true;
         }

@@ -35,13 +35,14 @@ namespace Telmetra.Backup
 
       ~SnapshotDb()
       {
-         Cleanup();
+         Dispose(false);
       }
 
       void Cleanup()
       {
-         // The finalizer and Dispose commit pending rows rather than roll them back. Work that was
-         // not committed through CloseDb is still saved.
+         // Dispose commits pending rows rather than roll them back. Work that was not committed
+         // through CloseDb is still saved. The finalizer leaves the connection and transaction,
+         // which may be finalized already, to their own finalizers.
          if (m_Transaction != null)
          {
             m_Transaction.Commit();
@@ -339,7 +340,8 @@ namespace Telmetra.Backup
 
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
       {
-         Cleanup();
+         if (disposing)
+            Cleanup();
       }
 
       public void Dispose()

@@ -126,7 +126,7 @@ namespace Telmetra.Backup
            DateTime dt = DateTime.Now;
            Random rnd = new Random((int)dt.Ticks);
 
-           m_SessionPrefix = String.Format("{0}{1}{2}", (sbyte)rnd.Next('A', 'Z' + 1), (sbyte)rnd.Next('A', 'Z' + 1), (sbyte)rnd.Next('A', 'Z' + 1));
+           m_SessionPrefix = String.Format("{0}{1}{2}", (char)rnd.Next('A', 'Z' + 1), (char)rnd.Next('A', 'Z' + 1), (char)rnd.Next('A', 'Z' + 1));
 
            IDisposable disposable = rnd as IDisposable;
            if (disposable != null)

@@ -56,8 +56,7 @@ namespace Telmetra.Backup
 
 			int ret = 0;
 
-			// An exception from RunSync leaves ret at 0, so it is logged but not reported through
-			// the return value.
+			// An exception from RunSync is logged and returns -1.
 			try
 			{
 				ret = RunSync();
@@ -66,6 +65,7 @@ namespace Telmetra.Backup
 			{
 				String errmsg = String.Format("Exception occurred while updating a template\n{0}",e);
 				WriteToLog(errmsg);
+				ret = -1;
 			}
 
 			WriteToLog("Telmetra Template Syncer Finished");
@@ -83,8 +83,9 @@ namespace Telmetra.Backup
 			// fails. TemplSyncTime is set only on success.
 			Settings.TemplCheckTime = curTime;
 
-			// wasClosed marks a database opened here. Only that one is closed and disposed here; a
-			// database assigned to m_ClientDb by the caller stays open.
+			// wasClosed marks a database opened here. Only that one is closed, disposed and let go
+			// here, so the next run opens its own again; a database assigned to m_ClientDb by the
+			// caller stays open.
 			if (m_ClientDb == null)
 			{
 				wasClosed = true;
@@ -96,6 +97,7 @@ namespace Telmetra.Backup
 					if (m_ClientDb != null)
 					{
 						m_ClientDb.Dispose();
+						m_ClientDb = null;
 					}
 					return -1;
 				}
@@ -117,6 +119,7 @@ namespace Telmetra.Backup
 					if (m_ClientDb != null)
 					{
 						m_ClientDb.Dispose();
+						m_ClientDb = null;
 					}
 				}
 
@@ -136,6 +139,7 @@ namespace Telmetra.Backup
 				if (m_ClientDb != null)
 				{
 					m_ClientDb.Dispose();
+					m_ClientDb = null;
 				}
 			}
 

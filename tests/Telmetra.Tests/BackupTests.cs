@@ -159,7 +159,7 @@ namespace Telmetra.Tests
             BackupSubSession sub = db.GetSubSessions(m_Ticket, SessionStatus.All).Single();
             Assert.Equal(SessionStatus.Completed, sub.Status);
             Assert.Equal(Archives().Length, db.CountSubSessionArchives(sub.Id, ArchStatus.Created));
-            Assert.Contains(db.GetNotifications(true), n => n.Title == "Telmetra backup completed");
+            Assert.Contains(db.GetNotifications(true), n => n.Title == "Telmetra backup completed" && n.Type == NotificationType.Success);
             db.CloseDb();
             Assert.InRange(Settings.LastBackupTime, before, Utilities.CurrentTime());
             Assert.Equal(10005, Settings.LastBackupSize);

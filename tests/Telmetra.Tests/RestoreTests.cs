@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Telmetra.Backup;
 using Telmetra.Data;
 using Telmetra.Data.IPC;
@@ -167,7 +168,7 @@ namespace Telmetra.Tests
         }
 
         [Fact]
-        public void AnInvalidLicenceStopsAtTheGateAndAnEmptyListEndsAsNoChanges()
+        public void AnInvalidLicenceStopsAtTheGateAnEmptyListEndsAsNoChangesAndEmptyFilesNeedNoDownload()
         {
             File.WriteAllText(Path.Combine(m_Folder.Path, "Restore.dat"), "");
 
@@ -177,6 +178,12 @@ namespace Telmetra.Tests
 
             Assert.Equal(0, RunRestore());
             Assert.Equal(RestoreProcessStates.RestoreProcess_NoChanges, m_Server.Engine.RestoreProcessState);
+
+            string target = Path.Combine(m_Folder.Path, "out");
+            File.WriteAllText(Path.Combine(m_Folder.Path, "Restore.dat"), RestoreDb.EmptyFileHash + "|0|0|0|128|-1|" + target + "|empty.txt");
+            Assert.Equal(0, RunRestore());
+            Assert.Equal(RestoreProcessStates.RestoreProcess_FilesReceived, m_Server.Engine.RestoreProcessState);
+            Assert.True(File.Exists(Path.Combine(target, "empty.txt")));
         }
 
         /// <summary>
@@ -339,6 +346,42 @@ namespace Telmetra.Tests
             {
                 Marshal.FreeHGlobal(tries);
                 session.EndSession();
+            }
+        }
+
+        [Fact]
+        public void AStartFilesSentAgainIsFollowedAndNoCommandIsWaitedOnForever()
+        {
+            var db = new RestoreDb();
+            AddFile(db, "a", 3, "a.bin");
+            var session = new RestoreSession(m_Token);
+            session.SetRestoreId(session.StartSession().RestoreId);
+            var args = new object[] { session.SendCommand("StartSession").CommandId, Marshal.AllocHGlobal(4) };
+            Marshal.WriteInt32((IntPtr)args[1], 0);
+            try
+            {
+                using (RestoreEngine engine = Engine(db))
+                {
+                    Member.Field(engine, "m_RestoreSession").SetValue(engine, session);
+                    // The command is executed, no longer executing: StartFiles is sent again, and
+                    // the next check asks for that one, which is executing.
+                    Assert.False((bool)Member.Call(engine, "ShouldStopAssembly", args));
+                    Assert.False((bool)Member.Call(engine, "ShouldStopAssembly", args));
+                    Assert.Equal(1, Marshal.ReadInt32((IntPtr)args[1]));
+                    // The session ends, so StartFiles is executed and cannot be sent again.
+                    session.EndSession();
+                    Task<object> wait = Task.Run(() => Member.Call(engine, "WaitForCommandStatus", args[0], "Executing"));
+                    Assert.True(wait.Wait(30000));
+                    Assert.Equal(-1, wait.Result);
+                    wait = Task.Run(() => Member.Call(engine, "ShouldStopAssembly", args));
+                    Assert.True(wait.Wait(5000));
+                    Assert.False((bool)wait.Result);
+                    Assert.Equal(2, Marshal.ReadInt32((IntPtr)args[1]));
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)args[1]);
             }
         }
     }
