@@ -368,7 +368,7 @@ namespace Telmetra.Stubs.BackupCloud
         }
 
         /// <summary>
-        /// Rebuilds each file from the machine's archives (format in 002_TelmetraBackup
+        /// Rebuilds each file from the machine's archives (format in Telmetra.Backup
         /// StageWriterArchive.cs) and cuts it into parts; a file that cannot be rebuilt gets one
         /// part "NotFound".
         /// </summary>
