@@ -283,7 +283,7 @@ namespace Telmetra.Tray
 
             // Whole days since the last backup. For example, 432000 s ago gives 5, which falls in
             // the 3-day warning band (3 to 13 days). 14 or more days shows the danger icon.
-            var hoursHave = (CurrTimeLong - LastBackupTime) / (86400);
+            var daysSinceBackup = (CurrTimeLong - LastBackupTime) / (86400);
 
             switch (backupState)
             {
@@ -297,12 +297,12 @@ namespace Telmetra.Tray
                     break;
                 case BackupStates.OverThreeDays:
                     trayIcon.Text = string.Format("Telmetra - No backup since {0} days",
-                        hoursHave);
+                        daysSinceBackup);
                     trayIcon.Icon = Properties.Resources.icon_warning;
                     break;
                 case BackupStates.OverTwoWeeks:
                     trayIcon.Text = string.Format("Telmetra - No backup since {0} days",
-                        hoursHave);
+                        daysSinceBackup);
                     trayIcon.Icon = Properties.Resources.icon_danger;
                     break;
                 case BackupStates.None:
