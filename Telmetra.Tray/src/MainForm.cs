@@ -35,7 +35,7 @@ namespace Telmetra.Tray
         bool m_bBackupWasPaused = false;
         IpcChannel m_IpcChannel = null;
         EngineStates m_OldEngineState;
-        bool BackupHasRunOnce = false;
+        bool BackupJustEnded = false;
         DateTime LastRegCheck;
         DateTime NextDbCheckTime;
         LicenseStates LastLicenseState;
@@ -247,13 +247,13 @@ namespace Telmetra.Tray
         bool CheckBackupStatus()
         {
             if (CurrTime < NextBackupCheckTime &&
-                !BackupHasRunOnce)
+                !BackupJustEnded)
             {
                 return false;
             }
 
-            if (BackupHasRunOnce)
-                BackupHasRunOnce = false;
+            if (BackupJustEnded)
+                BackupJustEnded = false;
 
             NextBackupCheckTime = CurrTime.AddMinutes(1);
 
@@ -440,7 +440,7 @@ namespace Telmetra.Tray
                     if (m_IpcChannel.Engine.BackupProcessState ==
                         BackupProcessStates.BackingUpEnded)
                     {
-                        BackupHasRunOnce = true;
+                        BackupJustEnded = true;
                     }
                 }
 
