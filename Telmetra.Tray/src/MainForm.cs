@@ -182,8 +182,7 @@ namespace Telmetra.Tray
             try
             {
                 // Show the applcation window
-                var ps = new ProcessStartInfo(executable);
-                Process.Start(ps);
+                Process.Start(new ProcessStartInfo(executable));
             }
             catch (Exception)
             {
@@ -629,8 +628,7 @@ namespace Telmetra.Tray
                 }
                 catch (Exception ex)
                 {
-                    string mes = string.Format("Error {0}", ex);
-                    ShowError(mes);
+                    ShowError(string.Format("Error {0}", ex));
                 }
             }
         }
@@ -649,8 +647,7 @@ namespace Telmetra.Tray
                 }
                 catch (Exception ex)
                 {
-                    string mes = string.Format("Error {0}", ex);
-                    ShowError(mes);
+                    ShowError(string.Format("Error {0}", ex));
                 }
             }
         }
@@ -669,8 +666,7 @@ namespace Telmetra.Tray
                 }
                 catch (Exception ex)
                 {
-                    string mes = string.Format("Error {0}", ex);
-                    ShowError(mes);
+                    ShowError(string.Format("Error {0}", ex));
                 }
             }
         }
@@ -699,8 +695,7 @@ namespace Telmetra.Tray
                 }
                 catch (Exception ex)
                 {
-                    string mes = string.Format("Error {0}", ex);
-                    ShowError(mes);
+                    ShowError(string.Format("Error {0}", ex));
                 }
             }
         }
@@ -713,8 +708,7 @@ namespace Telmetra.Tray
             try
             {
                 // Show the applcation window
-                var ps = new ProcessStartInfo(executable, "/about");
-                Process.Start(ps);
+                Process.Start(new ProcessStartInfo(executable, "/about"));
             }
             catch (Exception)
             {
