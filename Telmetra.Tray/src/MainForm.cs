@@ -383,14 +383,10 @@ namespace Telmetra.Tray
             {
                 var notif = m_Notifications[0];
                 m_Notifications.Remove(notif);
-                Action remove = () =>
-                {
-                    m_SyncDb.DeleteNotification(notif.Id);
-                };
 
                 LastNotificationTime = CurrTime;
                 ShowNotification(notif);
-                remove();
+                m_SyncDb.DeleteNotification(notif.Id);
             }
         }
 
