@@ -31,7 +31,7 @@ namespace Telmetra.Service
 
 		UploadManager m_UploadManager;
 
-		unsafe void* m_hGlobalStoper;
+		unsafe void* m_hGlobalStopper;
 		unsafe void* m_hAuthMutex;
 
 		ClientSettings m_Settings;
@@ -104,7 +104,7 @@ namespace Telmetra.Service
 				m_NextTimeSync = DateTime.MinValue;
 				m_TimeDiff = 0;
 
-				m_hGlobalStoper = null;
+				m_hGlobalStopper = null;
 				m_ReportingFlags = new Flags32();
 
 				m_bUpdateVersion = true;
@@ -594,7 +594,7 @@ namespace Telmetra.Service
 
 		/// <summary>
 		/// Sets up the shared memory, sync.db, the settings, the cached licence and the IControl
-		/// server, then works every m_dwWaitTime ms until OnStop sets m_hGlobalStoper. A failed
+		/// server, then works every m_dwWaitTime ms until OnStop sets m_hGlobalStopper. A failed
 		/// pass is logged and the next one runs.
 		/// </summary>
 		protected unsafe void ServiceMain2()
@@ -602,7 +602,7 @@ namespace Telmetra.Service
 			AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
 			m_Logger.AutoFlush = true;
 
-			m_hGlobalStoper = NativeMethods.CreateEventW(IntPtr.Zero, 1, 0, IntPtr.Zero);
+			m_hGlobalStopper = NativeMethods.CreateEventW(IntPtr.Zero, 1, 0, IntPtr.Zero);
 
 			try
 			{
@@ -640,7 +640,7 @@ namespace Telmetra.Service
 				string strToken = null;
 				bool bLicenseChecked = false;
 
-				while (NativeMethods.WaitForSingleObject(m_hGlobalStoper, m_dwWaitTime) == NativeMethods.WAIT_TIMEOUT)
+				while (NativeMethods.WaitForSingleObject(m_hGlobalStopper, m_dwWaitTime) == NativeMethods.WAIT_TIMEOUT)
 				{
 					try
 					{
@@ -752,9 +752,9 @@ namespace Telmetra.Service
 				// thread has ended.
 				for (int i = 0; i < 300 && !thread.Join(200); i++)
 				{
-					if (m_hGlobalStoper != null)
+					if (m_hGlobalStopper != null)
 					{
-						NativeMethods.SetEvent(m_hGlobalStoper);
+						NativeMethods.SetEvent(m_hGlobalStopper);
 					}
 				}
 			}

@@ -33,7 +33,7 @@ namespace Telmetra.Service
         private IntPtr m_FileBuffer;
         private long m_DisconnectTime;
         private IntPtr m_hArchiveSignal;
-        private IntPtr m_hStoper;
+        private IntPtr m_hStopper;
         private IntPtr m_hQueueMutex;
         private string m_AuthToken;
         private string m_StagePath;
@@ -84,7 +84,7 @@ namespace Telmetra.Service
             m_Logger.AutoFlush = true;
             m_Logger.LogDebug("UploadManager created");
             m_hArchiveSignal = IntPtr.Zero;
-            m_hStoper = IntPtr.Zero;
+            m_hStopper = IntPtr.Zero;
             m_FileBuffer = IntPtr.Zero;
             m_LastNightSpeed = -1;
             m_LastPeakSpeed = -1;
@@ -112,10 +112,10 @@ namespace Telmetra.Service
         /// </summary>
         private void ReleaseHandles()
         {
-            if (m_hStoper != IntPtr.Zero)
+            if (m_hStopper != IntPtr.Zero)
             {
-                Win32.CloseHandle(m_hStoper);
-                m_hStoper = IntPtr.Zero;
+                Win32.CloseHandle(m_hStopper);
+                m_hStopper = IntPtr.Zero;
             }
             if (m_hArchiveSignal != IntPtr.Zero)
             {
@@ -163,8 +163,8 @@ namespace Telmetra.Service
         {
             m_Logger.LogDebug("Stop requested");
             // Before the stop event exists, a stop request is only logged.
-            if (m_hStoper != IntPtr.Zero)
-                Win32.SetEvent(m_hStoper);
+            if (m_hStopper != IntPtr.Zero)
+                Win32.SetEvent(m_hStopper);
         }
 
         public void UpdateSettings()

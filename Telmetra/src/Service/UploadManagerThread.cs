@@ -28,7 +28,7 @@ namespace Telmetra.Service
 
         private void ThreadMain2()
         {
-            m_hStoper = Win32.CreateEvent(IntPtr.Zero, true, false, null);
+            m_hStopper = Win32.CreateEvent(IntPtr.Zero, true, false, null);
             m_hArchiveSignal = Win32.CreateEvent(IntPtr.Zero, false, false, IpcChannel.ArchiveSignalName);
             m_hQueueMutex = Win32.CreateMutex(IntPtr.Zero, false, null);
 
@@ -52,7 +52,7 @@ namespace Telmetra.Service
             long lastArchiveScan = 0;
             bool bArchiveSignalled = true;
 
-            while (Win32.WaitForSingleObject(m_hStoper, 0) == Win32.WAIT_TIMEOUT)
+            while (Win32.WaitForSingleObject(m_hStopper, 0) == Win32.WAIT_TIMEOUT)
             {
                 long now = UnixTimeNow();
 
