@@ -34,14 +34,14 @@ namespace Telmetra.Service
 			if (backups.Length > 0)
 			{
 				Process proc;
-				string strDataPath = Path.GetDirectoryName(Processes.ProgramPath(Process.GetCurrentProcess()));
+				string strProgramDir = Path.GetDirectoryName(Processes.ProgramPath(Process.GetCurrentProcess()));
 
 				for (int i = 0; i < backups.Length; i++)
 				{
 					proc = backups[i];
 					// MainModule can throw for processes this account cannot inspect, and such an
 					// exception leaves this method.
-					if (Path.GetDirectoryName(Processes.ProgramPath(proc)) == strDataPath)
+					if (Path.GetDirectoryName(Processes.ProgramPath(proc)) == strProgramDir)
 					{
 						Logging.Debug("Got backup process running with pid {0}, connecting signals", proc.Id);
 
