@@ -234,18 +234,18 @@ namespace Telmetra.Service
 		{
 			TimeSpan diff = DateTime.Now - m_LastReportTime;
 
-			double frequency;
+			double interval;
 
 			if (this.m_IpcChannel.Engine.EngineState == EngineStates.Off)
 			{
-				frequency = 15.0;
+				interval = 15.0;
 			}
 			else
 			{
-				frequency = 5.0;
+				interval = 5.0;
 			}
 
-			if (diff.TotalSeconds >= frequency)
+			if (diff.TotalSeconds >= interval)
 			{
 				m_LastReportTime = DateTime.Now;
 
