@@ -169,9 +169,9 @@ namespace Telmetra.Service
 
         public void UpdateSettings()
         {
-            var oldSettings = m_SyncDb.GetSettings();
-            m_Settings = oldSettings;
-            m_Logger.AdjustLogLevel(oldSettings);
+            var settings = m_SyncDb.GetSettings();
+            m_Settings = settings;
+            m_Logger.AdjustLogLevel(settings);
         }
 
         public void OnUploadProgress(UploadItem uploadArch)
