@@ -77,7 +77,7 @@ namespace Telmetra.Service
 		/// </summary>
 		public unsafe TelmetraWinService()
 		{
-			bool bShutOk = false;
+			bool bCreated = false;
 			try
 			{
 				InitializeComponent();
@@ -138,11 +138,11 @@ namespace Telmetra.Service
 
 				m_LastLogOpenTime = DateTime.Now;
 			
-				bShutOk = true;
+				bCreated = true;
 			}
 			finally
 			{
-				if (bShutOk == false)
+				if (bCreated == false)
 				{
 					Dispose();
 				}
