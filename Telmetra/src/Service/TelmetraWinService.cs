@@ -111,18 +111,18 @@ namespace Telmetra.Service
 
 				// NextBackupStartTime is compared against local epoch seconds plus the server
 				// offset, so the schedule follows server time.
-				long dstart = m_Settings.NextBackupStartTime;
+				long nextStart = m_Settings.NextBackupStartTime;
 
 				long now = NativeMethods._time64(IntPtr.Zero);
-				long cnow = m_TimeDiff + now;
+				long serverNow = m_TimeDiff + now;
 
-				if (dstart > cnow)
+				if (nextStart > serverNow)
 				{
 					// Logs only when the remaining seconds modulo 500 equal 1, which limits
 					// repeated log lines while waiting.
-					if ((dstart - cnow) % 500 == 1)
+					if ((nextStart - serverNow) % 500 == 1)
 					{
-						Logging.Debug("CheckAutoBackup -> Run time in future, {0}-{1}", dstart, cnow);
+						Logging.Debug("CheckAutoBackup -> Run time in future, {0}-{1}", nextStart, serverNow);
 					}
 				}
 				else if (m_oBackupProcess != null)
