@@ -787,7 +787,7 @@ namespace Telmetra.Service
 						m_Logger.Close();
 						resp = iipClient.SendLog("Service", m_Logger.LogFileName);
 
-						((IDisposable)iipClient).Dispose();
+						iipClient.Dispose();
 
 						m_Logger.Rotate();
 
