@@ -187,7 +187,7 @@ namespace Telmetra.Service
         {
             m_Logger.LogDebug("{0}|Status {1}|Error {2}|{3}", Path.GetFileName(uploadArch.ArchName), result.Status, result.Error, result.ErrorMessage);
             // Any status other than "Ok", or any nonzero error, counts as a failed upload.
-            if ((result.Status != "Ok") || (result.Error != 0))
+            if ((result.Status != "Ok") || (result.Error != ErrorCodes.NoError))
             {
                 // Only a disk-space error halts all uploads. Repeated failures keep the time of
                 // the first disconnect.
