@@ -540,8 +540,7 @@ namespace Telmetra.Service
 			{
 				Logging.Debug("Starting service main thread");
 
-				ThreadStart ts = new ThreadStart(ServiceMain);
-				Thread threadMain = new Thread(ts);
+				Thread threadMain = new Thread(new ThreadStart(ServiceMain));
 
 				m_MainThread = threadMain;
 				{

@@ -173,9 +173,7 @@ namespace Telmetra.Service
 				m_BwMachineClient.UpdateClientVersion();
 			}
 
-			DateTime now = DateTime.Now;
-
-			if (m_NextTimeSync < now)
+			if (m_NextTimeSync < DateTime.Now)
 			{
 				SyncTime();
 			}
@@ -272,8 +270,7 @@ namespace Telmetra.Service
 					{
 						// Multiplies by 100 before dividing. For example, 250 of 1000 bytes gives
 						// 25 percent.
-						int nPercent = (int)(this.m_IpcChannel.Backup.FilesToWriteSizeDone * 100 / this.m_IpcChannel.Backup.FilesToWriteSize);
-						req.BackupProgress = nPercent;
+						req.BackupProgress = (int)(this.m_IpcChannel.Backup.FilesToWriteSizeDone * 100 / this.m_IpcChannel.Backup.FilesToWriteSize);
 					}
 				}
 				else
@@ -348,9 +345,8 @@ namespace Telmetra.Service
 				TimeSpan diff = serverTime - now;
 				m_TimeDiff = Convert.ToInt64(diff.TotalSeconds);
 
-				DateTime nextSync = DateTime.Now;
 				// The next sync is due one hour after a successful one.
-				m_NextTimeSync = nextSync.AddHours(1);
+				m_NextTimeSync = DateTime.Now.AddHours(1);
 			}
 		}
 

@@ -605,8 +605,7 @@ namespace Telmetra.Service
             {
                 m_IpcChannel.ABL.Active = 1;
                 m_AblStarted = true;
-                bool enabled = m_Settings.EnableABLLogs;
-                m_AblLogger.Disabled = !enabled;
+                m_AblLogger.Disabled = !m_Settings.EnableABLLogs;
                 m_AblLogger.LogInfo("Resting ABL, starting to determine route");
                 // The ABL log is rotated once it passes 8192000 bytes.
                 if (m_AblLogger.LogFileSize() > 8192000L)
