@@ -34,14 +34,14 @@ namespace Telmetra.Service
 			if (backups.Length > 0)
 			{
 				Process proc;
-				string strDataPath = Path.GetDirectoryName(Processes.ProgramPath(Process.GetCurrentProcess()));
+				string strProgramDir = Path.GetDirectoryName(Processes.ProgramPath(Process.GetCurrentProcess()));
 
 				for (int i = 0; i < backups.Length; i++)
 				{
 					proc = backups[i];
 					// MainModule can throw for processes this account cannot inspect, and such an
 					// exception leaves this method.
-					if (Path.GetDirectoryName(Processes.ProgramPath(proc)) == strDataPath)
+					if (Path.GetDirectoryName(Processes.ProgramPath(proc)) == strProgramDir)
 					{
 						Logging.Debug("Got backup process running with pid {0}, connecting signals", proc.Id);
 
@@ -111,18 +111,18 @@ namespace Telmetra.Service
 
 				// NextBackupStartTime is compared against local epoch seconds plus the server
 				// offset, so the schedule follows server time.
-				long dstart = m_Settings.NextBackupStartTime;
+				long nextStart = m_Settings.NextBackupStartTime;
 
 				long now = NativeMethods._time64(IntPtr.Zero);
-				long cnow = m_TimeDiff + now;
+				long serverNow = m_TimeDiff + now;
 
-				if (dstart > cnow)
+				if (nextStart > serverNow)
 				{
 					// Logs only when the remaining seconds modulo 500 equal 1, which limits
 					// repeated log lines while waiting.
-					if ((dstart - cnow) % 500 == 1)
+					if ((nextStart - serverNow) % 500 == 1)
 					{
-						Logging.Debug("CheckAutoBackup -> Run time in future, {0}-{1}", dstart, cnow);
+						Logging.Debug("CheckAutoBackup -> Run time in future, {0}-{1}", nextStart, serverNow);
 					}
 				}
 				else if (m_oBackupProcess != null)
@@ -173,9 +173,7 @@ namespace Telmetra.Service
 				m_BwMachineClient.UpdateClientVersion();
 			}
 
-			DateTime now = DateTime.Now;
-
-			if (m_NextTimeSync < now)
+			if (m_NextTimeSync < DateTime.Now)
 			{
 				SyncTime();
 			}
@@ -234,18 +232,18 @@ namespace Telmetra.Service
 		{
 			TimeSpan diff = DateTime.Now - m_LastReportTime;
 
-			double frequency;
+			double interval;
 
 			if (this.m_IpcChannel.Engine.EngineState == EngineStates.Off)
 			{
-				frequency = 15.0;
+				interval = 15.0;
 			}
 			else
 			{
-				frequency = 5.0;
+				interval = 5.0;
 			}
 
-			if (diff.TotalSeconds >= frequency)
+			if (diff.TotalSeconds >= interval)
 			{
 				m_LastReportTime = DateTime.Now;
 
@@ -272,8 +270,7 @@ namespace Telmetra.Service
 					{
 						// Multiplies by 100 before dividing. For example, 250 of 1000 bytes gives
 						// 25 percent.
-						int nPercent = (int)(this.m_IpcChannel.Backup.FilesToWriteSizeDone * 100 / this.m_IpcChannel.Backup.FilesToWriteSize);
-						req.BackupProgress = nPercent;
+						req.BackupProgress = (int)(this.m_IpcChannel.Backup.FilesToWriteSizeDone * 100 / this.m_IpcChannel.Backup.FilesToWriteSize);
 					}
 				}
 				else
@@ -348,9 +345,8 @@ namespace Telmetra.Service
 				TimeSpan diff = serverTime - now;
 				m_TimeDiff = Convert.ToInt64(diff.TotalSeconds);
 
-				DateTime nextSync = DateTime.Now;
 				// The next sync is due one hour after a successful one.
-				m_NextTimeSync = nextSync.AddHours(1);
+				m_NextTimeSync = DateTime.Now.AddHours(1);
 			}
 		}
 
@@ -787,7 +783,7 @@ namespace Telmetra.Service
 						m_Logger.Close();
 						resp = iipClient.SendLog("Service", m_Logger.LogFileName);
 
-						((IDisposable)iipClient).Dispose();
+						iipClient.Dispose();
 
 						m_Logger.Rotate();
 

@@ -33,7 +33,7 @@ namespace Telmetra.Service
         private IntPtr m_FileBuffer;
         private long m_DisconnectTime;
         private IntPtr m_hArchiveSignal;
-        private IntPtr m_hStoper;
+        private IntPtr m_hStopper;
         private IntPtr m_hQueueMutex;
         private string m_AuthToken;
         private string m_StagePath;
@@ -84,7 +84,7 @@ namespace Telmetra.Service
             m_Logger.AutoFlush = true;
             m_Logger.LogDebug("UploadManager created");
             m_hArchiveSignal = IntPtr.Zero;
-            m_hStoper = IntPtr.Zero;
+            m_hStopper = IntPtr.Zero;
             m_FileBuffer = IntPtr.Zero;
             m_LastNightSpeed = -1;
             m_LastPeakSpeed = -1;
@@ -112,10 +112,10 @@ namespace Telmetra.Service
         /// </summary>
         private void ReleaseHandles()
         {
-            if (m_hStoper != IntPtr.Zero)
+            if (m_hStopper != IntPtr.Zero)
             {
-                Win32.CloseHandle(m_hStoper);
-                m_hStoper = IntPtr.Zero;
+                Win32.CloseHandle(m_hStopper);
+                m_hStopper = IntPtr.Zero;
             }
             if (m_hArchiveSignal != IntPtr.Zero)
             {
@@ -163,15 +163,15 @@ namespace Telmetra.Service
         {
             m_Logger.LogDebug("Stop requested");
             // Before the stop event exists, a stop request is only logged.
-            if (m_hStoper != IntPtr.Zero)
-                Win32.SetEvent(m_hStoper);
+            if (m_hStopper != IntPtr.Zero)
+                Win32.SetEvent(m_hStopper);
         }
 
         public void UpdateSettings()
         {
-            var oldSettings = m_SyncDb.GetSettings();
-            m_Settings = oldSettings;
-            m_Logger.AdjustLogLevel(oldSettings);
+            var settings = m_SyncDb.GetSettings();
+            m_Settings = settings;
+            m_Logger.AdjustLogLevel(settings);
         }
 
         public void OnUploadProgress(UploadItem uploadArch)
@@ -187,7 +187,7 @@ namespace Telmetra.Service
         {
             m_Logger.LogDebug("{0}|Status {1}|Error {2}|{3}", Path.GetFileName(uploadArch.ArchName), result.Status, result.Error, result.ErrorMessage);
             // Any status other than "Ok", or any nonzero error, counts as a failed upload.
-            if ((result.Status != "Ok") || (result.Error != 0))
+            if ((result.Status != "Ok") || (result.Error != ErrorCodes.NoError))
             {
                 // Only a disk-space error halts all uploads. Repeated failures keep the time of
                 // the first disconnect.
@@ -605,8 +605,7 @@ namespace Telmetra.Service
             {
                 m_IpcChannel.ABL.Active = 1;
                 m_AblStarted = true;
-                bool enabled = m_Settings.EnableABLLogs;
-                m_AblLogger.Disabled = !enabled;
+                m_AblLogger.Disabled = !m_Settings.EnableABLLogs;
                 m_AblLogger.LogInfo("Resting ABL, starting to determine route");
                 // The ABL log is rotated once it passes 8192000 bytes.
                 if (m_AblLogger.LogFileSize() > 8192000L)
