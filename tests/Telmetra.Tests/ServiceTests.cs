@@ -17,7 +17,7 @@ namespace Telmetra.Tests
 {
     /// <summary>
     /// The service object in a data folder of its own, with its shared memory and sync.db open as
-    /// ServiceMain2 opens them. Private members are reached by name.
+    /// ServiceMainLoop opens them. Private members are reached by name.
     /// </summary>
     sealed class ServiceUnderTest : IDisposable
     {

@@ -579,14 +579,14 @@ namespace Telmetra.Service
 		{
 			try
 			{
-				ServiceMain2();
+				ServiceMainLoop();
 			}
 			catch (Exception ex)
 			{
 				Logging.Error("Service crashed\n{0}\n{1}", ex, ex.StackTrace);
 			}
 
-			// The log is closed only after ServiceMain2 returns or throws. Logging after this
+			// The log is closed only after ServiceMainLoop returns or throws. Logging after this
 			// point has no open file.
 			m_Logger.Close();
 		}
@@ -596,7 +596,7 @@ namespace Telmetra.Service
 		/// server, then works every m_dwWaitTime ms until OnStop sets m_hGlobalStopper. A failed
 		/// pass is logged and the next one runs.
 		/// </summary>
-		protected unsafe void ServiceMain2()
+		protected unsafe void ServiceMainLoop()
 		{
 			AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
 			m_Logger.AutoFlush = true;

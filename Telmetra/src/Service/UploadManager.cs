@@ -137,7 +137,7 @@ namespace Telmetra.Service
         {
             try
             {
-                ThreadMain2();
+                ThreadMainLoop();
             }
             catch (Exception ex)
             {

@@ -26,7 +26,7 @@ namespace Telmetra.Service
         /// </summary>
         private const long ServerRetrySecs = 60;
 
-        private void ThreadMain2()
+        private void ThreadMainLoop()
         {
             m_hStopper = Win32.CreateEvent(IntPtr.Zero, true, false, null);
             m_hArchiveSignal = Win32.CreateEvent(IntPtr.Zero, false, false, IpcChannel.ArchiveSignalName);
