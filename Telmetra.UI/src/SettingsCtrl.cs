@@ -304,8 +304,8 @@ namespace Telmetra.UI
         private void AnimateTabSelect(System.Windows.Shapes.Rectangle opening, double w, int idx)
         {
             // Closing tab animation
-            var storyboard = new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames();
-            var easingKeyFrame = new System.Windows.Media.Animation.EasingDoubleKeyFrame(0, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(400)));
+            var closingAnimation = new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames();
+            var closingKeyFrame = new System.Windows.Media.Animation.EasingDoubleKeyFrame(0, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(400)));
 
             System.Windows.Shapes.Rectangle closing;
             // SelectedIndex still holds the current tab here, because it changes only when the
@@ -322,31 +322,31 @@ namespace Telmetra.UI
 
             // Target names are resolved in this control's name scope, which is passed to Begin
             // below.
-            System.Windows.Media.Animation.Storyboard.SetTargetName(storyboard, closing.Name);
-            System.Windows.Media.Animation.Storyboard.SetTargetProperty(storyboard, new System.Windows.PropertyPath(System.Windows.FrameworkElement.WidthProperty));
-            storyboard.KeyFrames.Add(easingKeyFrame);
+            System.Windows.Media.Animation.Storyboard.SetTargetName(closingAnimation, closing.Name);
+            System.Windows.Media.Animation.Storyboard.SetTargetProperty(closingAnimation, new System.Windows.PropertyPath(System.Windows.FrameworkElement.WidthProperty));
+            closingAnimation.KeyFrames.Add(closingKeyFrame);
 
             // Opening tab animation
-            var storyboard1 = new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames();
+            var openingAnimation = new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames();
             // w is the marker's full width for the tab, and 62 matches the General marker's width
             // in XAML.
-            var easingKeyFrame1 = new System.Windows.Media.Animation.EasingDoubleKeyFrame(w, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(400)));
+            var openingKeyFrame = new System.Windows.Media.Animation.EasingDoubleKeyFrame(w, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(400)));
 
-            System.Windows.Media.Animation.Storyboard.SetTargetName(storyboard1, opening.Name);
-            System.Windows.Media.Animation.Storyboard.SetTargetProperty(storyboard1, new System.Windows.PropertyPath(System.Windows.FrameworkElement.WidthProperty));
-            storyboard1.KeyFrames.Add(easingKeyFrame1);
+            System.Windows.Media.Animation.Storyboard.SetTargetName(openingAnimation, opening.Name);
+            System.Windows.Media.Animation.Storyboard.SetTargetProperty(openingAnimation, new System.Windows.PropertyPath(System.Windows.FrameworkElement.WidthProperty));
+            openingAnimation.KeyFrames.Add(openingKeyFrame);
 
             // Combined
-            System.Windows.Media.Animation.Storyboard storyboard2 = new System.Windows.Media.Animation.Storyboard();
-            storyboard2.Children.Add(storyboard);
-            storyboard2.Children.Add(storyboard1);
-            storyboard2.Completed += delegate(object sender, EventArgs e)
+            System.Windows.Media.Animation.Storyboard storyboard = new System.Windows.Media.Animation.Storyboard();
+            storyboard.Children.Add(closingAnimation);
+            storyboard.Children.Add(openingAnimation);
+            storyboard.Completed += delegate(object sender, EventArgs e)
             {
                 // The tab switches only after the 400 ms marker animation ends.
                 tabControl.SelectedIndex = idx;
             };
 
-            storyboard2.Begin(this);
+            storyboard.Begin(this);
         }
 
         private void tbtnGeneral_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -416,21 +416,21 @@ namespace Telmetra.UI
         /// </summary>
         /// <param name="sender">trigger</param>
         /// <param name="e">arguments</param>
-        private void VolmeCheckBox_Checked(object sender, System.Windows.RoutedEventArgs e)
+        private void VolumeCheckBox_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
             // BackupFullSystem ends up true only when every volume is selected, and also when the
             // list is empty.
-            bool bOne = true;
+            bool bAllSelected = true;
             foreach (var volume in this.settings.Volumes)
             {
                 if (!volume.SelectedForBackup)
                 {
-                    bOne = false;
+                    bAllSelected = false;
                     break;
                 }
             }
 
-            this.settings.BackupFullSystem = bOne;
+            this.settings.BackupFullSystem = bAllSelected;
         }
 
         private void chkBackupFullSystem_Checked(object sender, System.Windows.RoutedEventArgs e)
@@ -544,8 +544,7 @@ namespace Telmetra.UI
                 // The computed start is written into settings as a side effect of the check, and
                 // UpdateUI reads it back with GetDateTime. With automatic backup off, the stored
                 // start is left as it is and true is returned.
-                long nsched_time = Telmetra.Lib.Utilities.MakeTime(nStart);
-                settings.NextBackupStartTime = nsched_time;
+                settings.NextBackupStartTime = Telmetra.Lib.Utilities.MakeTime(nStart);
             }
 
             return true;
@@ -633,31 +632,31 @@ namespace Telmetra.UI
             borDebug.Visibility = System.Windows.Visibility.Visible;
         }
 
-        private void btnLeaveSnapshot_Checked(object sender, System.Windows.RoutedEventArgs e)
+        private void chkLeaveSnapshot_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
             try
             {
-                Telmetra.Data.Settings.LeaveSnapshot = btnLeaveSnapshot.IsChecked.Value;
+                Telmetra.Data.Settings.LeaveSnapshot = chkLeaveSnapshot.IsChecked.Value;
             }
             catch (Exception)
             {
                 // On failure the box is reset to the stored value, which raises this handler again
                 // with that value.
-                btnLeaveSnapshot.IsChecked = Telmetra.Data.Settings.LeaveSnapshot;
+                chkLeaveSnapshot.IsChecked = Telmetra.Data.Settings.LeaveSnapshot;
             }
         }
 
-        private void btnEnableDebugLogs_Checked(object sender, System.Windows.RoutedEventArgs e)
+        private void chkEnableDebugLogs_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
             try
             {
-                Telmetra.Data.Settings.EnableDebugLogging = btnEnableDebugLogs.IsChecked.Value;
+                Telmetra.Data.Settings.EnableDebugLogging = chkEnableDebugLogs.IsChecked.Value;
             }
             catch (Exception)
             {
                 // On failure the box is reset to the stored value, which raises this handler again
                 // with that value.
-                btnEnableDebugLogs.IsChecked = Telmetra.Data.Settings.EnableDebugLogging;
+                chkEnableDebugLogs.IsChecked = Telmetra.Data.Settings.EnableDebugLogging;
             }
         }
 
@@ -671,7 +670,7 @@ namespace Telmetra.UI
                 return;
 
             // An indeterminate state counts as unchecked.
-            bool bChecked = (chkFirstBackupRunAnyTime.IsChecked == true) ? true : false;
+            bool bChecked = chkFirstBackupRunAnyTime.IsChecked == true;
             var app = (App)System.Windows.Application.Current;
             app.m_SyncDb.FirstBackupRunAnyTime = bChecked;
         }
