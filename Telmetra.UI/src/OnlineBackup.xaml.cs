@@ -90,8 +90,8 @@ namespace Telmetra.UI
             dtLastQueueSizeTime = DateTime.MinValue;
             
             // Reset states
-            OldEngineState = 0;
-            ProcessWaitState = 0;
+            OldEngineState = Lib.EngineStates.NONE;
+            ProcessWaitState = Lib.BackupProcessStates.NONE;
 
             // The upload queue is measured in the default staging path.
             QueueLocation = Telmetra.Data.PathUtils.DefaultStagePath;
@@ -256,7 +256,7 @@ namespace Telmetra.UI
                                     lbStatus.Text = "Backup finished with error";
                                     // An error code of -5 is handled the same way as
                                     // StorageException and shows the connection message.
-                                    if ((int)shm.Backup.ErrorCode == -5 ||
+                                    if (shm.Backup.ErrorCode == Data.WebApi.ErrorCodes.API_ERROR ||
                                         shm.Backup.ErrorCode == Data.WebApi.ErrorCodes.StorageException)
                                     {
                                         lbFilesCompleted.Text = "Unable to connect to server";
@@ -541,7 +541,7 @@ namespace Telmetra.UI
                 Data.Formater.FormatSize(shm.Backup.FilesToWriteSize),
                 Data.Formater.FormatSpeed(speed));
 
-            #region abc
+            #region current file
             // Current-file details are updated only while writing. In CHECK_FILES states, the
             // current-file labels keep their last values.
             if (OldProcessState != Lib.BackupProcessStates.WRITE_FP &&
@@ -618,7 +618,7 @@ namespace Telmetra.UI
             // Integer percent of the current file. An empty file, with ActiveFileSize of 0, shows
             // as 100 rather than dividing by zero.
             prog_CurrFile.Progress = (shm.Backup.ActiveFileSize > 0) ?
-            (100 * (long)shm.Backup.ActiveFileDone / (long)shm.Backup.ActiveFileSize) : 100;
+            (100 * shm.Backup.ActiveFileDone / shm.Backup.ActiveFileSize) : 100;
 
             #endregion            
         }
@@ -636,7 +636,7 @@ namespace Telmetra.UI
                 {
                     if (shm.Backup.FilesToWrite > 0)
                     {
-                        progress = 100 * (long)shm.Backup.FilesToWriteDone / (long)shm.Backup.FilesToWrite;
+                        progress = 100 * shm.Backup.FilesToWriteDone / shm.Backup.FilesToWrite;
                     }
                     else
                     {
@@ -646,7 +646,7 @@ namespace Telmetra.UI
                 else
                 {
                     // Long integer division truncates, so 3 of 7 bytes gives 42, not 42.86.
-                    progress = 100 * (long)shm.Backup.FilesToWriteSizeDone / (long)shm.Backup.FilesToWriteSize;
+                    progress = 100 * shm.Backup.FilesToWriteSizeDone / shm.Backup.FilesToWriteSize;
                 }
 
                 // The result is capped at 100 because the file-count fallback can also exceed its
@@ -710,8 +710,7 @@ namespace Telmetra.UI
 
             // The queue directory is scanned at most once every 3.5 s. Because dtLastQueueSizeTime
             // starts at DateTime.MinValue, the first call scans immediately.
-            TimeSpan dt4 = (DateTime.Now - dtLastQueueSizeTime);
-            if (dt4.TotalSeconds > 3.5)
+            if ((DateTime.Now - dtLastQueueSizeTime).TotalSeconds > 3.5)
             {
                 dtLastQueueSizeTime = DateTime.Now;
                 UpdateUploadQueueSize();
@@ -722,8 +721,7 @@ namespace Telmetra.UI
             #region Total Uploaded
 
             // Speed Configuration
-            TimeSpan dt1 = (DateTime.Now - dtLastSpeedTime);
-            double secs = dt1.TotalMilliseconds / 1000;
+            double secs = (DateTime.Now - dtLastSpeedTime).TotalMilliseconds / 1000;
 
             if (secs > .5) // Update around 1 second
             {                
