@@ -29,7 +29,7 @@ namespace Telmetra.UI
 	public partial class MainWindow : Window
 	{
 		PathItem RestoreRootItem;
-		ObservableCollection<RestoreRow> m_TheData;
+		ObservableCollection<RestoreRow> m_RestoreRows;
 		Dictionary<string, RestoreRow> m_VersionData;
 		Dictionary<string, VolumeRestSize> VolumeSizes;
 		string m_LastRestFileName;
@@ -288,7 +288,7 @@ namespace Telmetra.UI
 			// new download, a refresh, or at first use.
 			if (RestoreRootItem == null)
 			{
-				m_TheData = null;
+				m_RestoreRows = null;
 
 				lbRestStatus.Text = "Initializing Restore UI";
 				lbMessage1.Text = "Loading List of Files and Folders ...";
@@ -330,7 +330,7 @@ namespace Telmetra.UI
 				wnd.RunRestore += OnRunRestore;
 				wnd.WindowClosing += OnRestWindowClosing;
 
-				wnd.DoInit(RestoreRootItem, m_TheData);
+				wnd.DoInit(RestoreRootItem, m_RestoreRows);
 
 				wnd.ShowDialog();
 			}
@@ -355,9 +355,9 @@ namespace Telmetra.UI
 
 		void LoadGuiData()
 		{
-			if (m_TheData == null)
+			if (m_RestoreRows == null)
 			{
-				m_TheData = new ObservableCollection<RestoreRow>();
+				m_RestoreRows = new ObservableCollection<RestoreRow>();
 				m_VersionData = new Dictionary<string, RestoreRow>();
 			}
 
@@ -463,7 +463,7 @@ namespace Telmetra.UI
 						restrow.Versions.Add(ver);
 						restrow.SelectedVersion = ver;
 
-						m_TheData.Add(restrow);
+						m_RestoreRows.Add(restrow);
 
 						m_VersionData[combId] = restrow;
 					}
@@ -579,19 +579,19 @@ namespace Telmetra.UI
 			{
 				// In a folder row, PathId is the parent node and ChildId is the folder itself.
 				// RestAddChildren follows ChildId to the rows whose PathId matches.
-				RestoreRow path = new RestoreRow();
-				path.PathId = nodeid;
+				RestoreRow folderRow = new RestoreRow();
+				folderRow.PathId = nodeid;
 
 				if (item.PathId < 0)
 				{
 					// assign one
 					item.PathId = ++m_MaxPathID;
 				}
-				path.ChildId = item.PathId;
-				path.Type = EntryType.Folder;
-				path.Name = item.DisplayLabel;
+				folderRow.ChildId = item.PathId;
+				folderRow.Type = EntryType.Folder;
+				folderRow.Name = item.DisplayLabel;
 
-				m_TheData.Add(path);
+				m_RestoreRows.Add(folderRow);
 				AddNodeFolders(item);
 			}
 		}
@@ -787,7 +787,7 @@ namespace Telmetra.UI
 			string restFileName = string.Format("{0}\\Restore.dat", PathUtils.TelmetraDataPath);
 			
 			// get selected items
-			List<RestoreRow> selectedItems = (from x in m_TheData.AsParallel() where x.Selected == true select x).ToList();
+			List<RestoreRow> selectedItems = (from x in m_RestoreRows.AsParallel() where x.Selected == true select x).ToList();
 
 			TextWriter tw = null;
 
@@ -827,7 +827,7 @@ namespace Telmetra.UI
 					}
 					else
 					{
-						// get all children, files and folders from m_TheData.
+						// get all children, files and folders from m_RestoreRows.
 						RestAddChildren(selItem.ChildId, dbConn, tw);
 					}
 				}
@@ -859,7 +859,7 @@ namespace Telmetra.UI
 			if (ent.SelectedVersion == null)
 				return;
 
-			long tempId = -1;
+			long templateId = -1;
 			string fileHash = null;
 			long createTime = -1;
 			uint attribs = 0;
@@ -880,7 +880,7 @@ namespace Telmetra.UI
 							if (Convert.ToInt32(reader["FromTemplate"]) > 0)
 							{
 								// this file was from a template, so need the template id
-								tempId = Convert.ToInt32(reader["TemplateId"]);
+								templateId = Convert.ToInt32(reader["TemplateId"]);
 							}
 							attribs = Convert.ToUInt32(reader["Attributes"]);
 							createTime = Convert.ToInt64(reader["CreateTime"]);
@@ -907,7 +907,7 @@ namespace Telmetra.UI
 			// write out the current file
 			tw.WriteLine("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}",
 					fileHash, ent.SelectedVersion.Size, createTime,
-					ent.SelectedVersion.LastTime, attribs, tempId,
+					ent.SelectedVersion.LastTime, attribs, templateId,
 					fullPath, ent.Name);
 
 			++m_TotalFiles;
@@ -936,8 +936,8 @@ namespace Telmetra.UI
 
 		public void RestAddChildren(long childId, SQLiteConnection dbConn, TextWriter tw)
 		{
-			// get all children, files and folders from m_TheData.
-			List<RestoreRow> childItems = (from x in m_TheData.AsParallel() where x.PathId == childId select x).ToList();
+			// get all children, files and folders from m_RestoreRows.
+			List<RestoreRow> childItems = (from x in m_RestoreRows.AsParallel() where x.PathId == childId select x).ToList();
 
 			foreach (RestoreRow item in childItems)
 			{
@@ -1247,7 +1247,7 @@ namespace Telmetra.UI
 			// This compares against oldEngineState before CheckEngineStateChange updates it, so it
 			// must stay above that call.
 			notificationCtrl.LoadNotifications(
-				oldEngineState != shm.Engine.EngineState ? true : false);
+				oldEngineState != shm.Engine.EngineState);
 
 			if (LastNotifsCount != notificationCtrl.notifications.Count)
 			{

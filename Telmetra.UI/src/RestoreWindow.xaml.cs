@@ -96,7 +96,7 @@ namespace Telmetra.UI {
     public partial class RestoreWindow : Window {
         private List<Data.PathItem> _Folders;
         private TreeViewItem currentSelectedItem;
-        private ObservableCollection<RestoreRow> m_TheData;
+        private ObservableCollection<RestoreRow> m_RestoreRows;
         public RestoreWindow() {
             InitializeComponent();
             // The destination overlay covers the whole window. Restore selected shows it and
@@ -125,10 +125,10 @@ namespace Telmetra.UI {
                 DragMove();
         }
 
-        public void DoInit(Data.PathItem rootItem, ObservableCollection<RestoreRow> theData) {
+        public void DoInit(Data.PathItem rootItem, ObservableCollection<RestoreRow> restoreRows) {
             _Folders = new List<Data.PathItem>();
             _Folders.Add(rootItem);
-            m_TheData = theData;
+            m_RestoreRows = restoreRows;
             Binding b = new Binding();
             // The tree binds to a one-item list so the root shows as a single top node.
             b.Source = Folders;
@@ -137,7 +137,7 @@ namespace Telmetra.UI {
             tvFolders.SetBinding(TreeView.ItemsSourceProperty, b);
             tvFolders.Focus();
             // Every call clears all ticks, so a reused data set starts with nothing selected.
-            m_TheData.AsParallel().ForAll(x => x.Selected = false);
+            m_RestoreRows.AsParallel().ForAll(x => x.Selected = false);
         }
 
         private IEnumerable<Data.PathItem> Folders => _Folders;
@@ -165,9 +165,9 @@ namespace Telmetra.UI {
             Data.PathItem itm = (Data.PathItem)e.NewValue;
             // Items with PathId -1 leave the grid showing the previous folder's rows.
             if (itm.PathId == -1) { return; }
-            var filt = m_TheData.Where(x => x.PathId == itm.PathId);
+            var filt = m_RestoreRows.Where(x => x.PathId == itm.PathId);
             // Each folder change builds a new collection, but the rows are the same objects as in
-            // m_TheData. Ticks therefore survive switching folders and still count toward a
+            // m_RestoreRows. Ticks therefore survive switching folders and still count toward a
             // restore.
             ObservableCollection<RestoreRow> newView = new ObservableCollection<RestoreRow>(filt);
             dgFiles.ItemsSource = newView;
@@ -181,8 +181,8 @@ namespace Telmetra.UI {
 
         private async void dgFiles_MouseDoubleClick(object sender, MouseButtonEventArgs e) {
             if (e.LeftButton == MouseButtonState.Pressed) {
-                Point lpPos = e.GetPosition(dgFiles);
-                var hitTestResult = VisualTreeHelper.HitTest(dgFiles, lpPos);
+                Point mousePos = e.GetPosition(dgFiles);
+                var hitTestResult = VisualTreeHelper.HitTest(dgFiles, mousePos);
                 if (hitTestResult != null) {
                     RestoreRow aRow = null;
                     if (dgFiles.SelectedItems != null) {
@@ -238,12 +238,12 @@ namespace Telmetra.UI {
         private void dgFiles_TargetUpdated(object sender, DataTransferEventArgs e) {
             // Fires through NotifyOnTargetUpdated on the checkbox binding. It counts ticks across
             // all rows, not only the folder shown.
-            int selCount = (from x in m_TheData.AsParallel() where x.Selected == true  select x).Count();
+            int selCount = (from x in m_RestoreRows.AsParallel() where x.Selected == true  select x).Count();
             btnRestoreSelected.IsEnabled = (selCount > 0);
         }
 
         private void btnRestoreSelected_Click(object sender, RoutedEventArgs e) {
-            int selCount = (from x in m_TheData.AsParallel() where x.Selected == true select x).Count();
+            int selCount = (from x in m_RestoreRows.AsParallel() where x.Selected == true select x).Count();
             if (selCount == 0) {
                 ShowError("No file selected for restore!\nPlease select some files and try again.\t");
                 return;
@@ -279,10 +279,10 @@ namespace Telmetra.UI {
 
         public string SelectedRestorePath;
         private void btnSelDestPath_Click(object sender, RoutedEventArgs e) {
-            WinForms.FolderBrowserDialog FliDlg = new WinForms.FolderBrowserDialog();
-            FliDlg.RootFolder = Environment.SpecialFolder.Desktop;
-            if (FliDlg.ShowDialog() == WinForms.DialogResult.OK) {
-                SelectedRestorePath = FliDlg.SelectedPath;
+            WinForms.FolderBrowserDialog folderDlg = new WinForms.FolderBrowserDialog();
+            folderDlg.RootFolder = Environment.SpecialFolder.Desktop;
+            if (folderDlg.ShowDialog() == WinForms.DialogResult.OK) {
+                SelectedRestorePath = folderDlg.SelectedPath;
                 tbRestDest.Text = String.Format("Your files will be restored to '{0}'", SelectedRestorePath);
             } else {
                 // Cancelling the browser falls back to the original location, which runs
