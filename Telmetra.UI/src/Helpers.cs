@@ -26,10 +26,10 @@ namespace Telmetra.UI
 				// behaves the same way.
 				foreach (ManagementObject mo in moc)
 				{
-					var j = mo.GetPropertyValue("SerialNumber");
-					if (j != null)
+					var serial = mo.GetPropertyValue("SerialNumber");
+					if (serial != null)
 					{
-						req.BiosSerial = j.ToString();
+						req.BiosSerial = serial.ToString();
 					}
 					else
 					{
@@ -77,13 +77,12 @@ namespace Telmetra.UI
 				{
 					// WMI returns ProductType as uint, so it is unboxed as uint before the cast to
 					// int. An empty result makes First() throw.
-					var mosProductType = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get().OfType<ManagementObject>().Select(o => (uint)o.GetPropertyValue("ProductType")).First();
-					req.ProductType = (int)mosProductType;
+					var productType = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get().OfType<ManagementObject>().Select(o => (uint)o.GetPropertyValue("ProductType")).First();
+					req.ProductType = (int)productType;
 				}
 				catch (Exception e)
 				{
-					var ex = new Exception("Failed to get Win32_OperatingSystem object", e);
-					throw ex;
+					throw new Exception("Failed to get Win32_OperatingSystem object", e);
 				}
 
 				req.MachineName = Environment.MachineName;
@@ -95,9 +94,8 @@ namespace Telmetra.UI
 			}
 			catch (Exception e)
 			{
-				var x = string.Format("{0}\nSource: {1}\nStack: {2}", e.Message, e.Source, e.StackTrace);
-				var ex = new Exception(x, e);
-				throw ex;
+				var mes = string.Format("{0}\nSource: {1}\nStack: {2}", e.Message, e.Source, e.StackTrace);
+				throw new Exception(mes, e);
 			}
 			return req;
 		}
