@@ -66,10 +66,8 @@ namespace Telmetra.UI
 				// "-1" is the "not set" marker. GetValue returns that default when the value is
 				// missing, null when the key itself is missing, and any exception also maps to
 				// "-1".
-				var ptr = Registry.GetValue(this.RegKeyRoot, name, "-1");
-				var val = ptr == null ? "-1" : ptr.ToString();
-
-				return val;
+				var value = Registry.GetValue(this.RegKeyRoot, name, "-1");
+				return value == null ? "-1" : value.ToString();
 			}
 			catch
 			{

@@ -118,7 +118,7 @@ namespace Telmetra.UI
 			statusTimer.Start();
 
 			//animate in, call in loaded for proper visual size and pos
-			splashCtrl.SlideAndFade1();
+			splashCtrl.SlideAndFade();
 
 			App app = (App)Application.Current;
 			// With an expired licence, the method returns early: no licence details are shown and

@@ -125,9 +125,9 @@ namespace Telmetra.UI
                 // instead of the main window.
                 if (Data.Settings.SettingsTime.Year > 2014)
                 {
-                    MainWindow fen = new MainWindow();
-                    fen.Show();
-                    fen.Activate();
+                    MainWindow mainWnd = new MainWindow();
+                    mainWnd.Show();
+                    mainWnd.Activate();
                 }
                 else
                 {
@@ -167,9 +167,9 @@ namespace Telmetra.UI
                 // try start tray app
                 string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + "\\imtray.exe ";
 
-                System.Diagnostics.ProcessStartInfo hwp = new System.Diagnostics.ProcessStartInfo(path);
+                System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo(path);
 
-                System.Diagnostics.Process.Start(hwp);
+                System.Diagnostics.Process.Start(startInfo);
             }
             catch (Exception)
             {

@@ -25,14 +25,14 @@ namespace Telmetra.UI
         /// Slides the grid 400 px right while fading it out over half a second, then collapses the
         /// control so it no longer takes space.
         /// </summary>
-        public void SlideAndFade1()
+        public void SlideAndFade()
         {
-            Storyboard b = (Storyboard)this.FindResource("SlidRightAndFade");
-            b.Completed += new EventHandler(Slide1_Completed);
+            Storyboard b = (Storyboard)this.FindResource("SlideRightAndFade");
+            b.Completed += new EventHandler(Slide_Completed);
             b.Begin();
         }
 
-        private void Slide1_Completed(object sender, EventArgs e)
+        private void Slide_Completed(object sender, EventArgs e)
         {
             this.Visibility = System.Windows.Visibility.Collapsed;
         }
