@@ -55,10 +55,10 @@ namespace Telmetra.UI
             settings.GlobalLogLevel = LogLevel.CONSOLE_ONLY;
             settings.JoinIIP = false;
 
-            var moFillingList = new System.Collections.ObjectModel.ObservableCollection<String>();
+            var dayList = new System.Collections.ObjectModel.ObservableCollection<String>();
             // Items are " 1" to " 31" for every month.
-            for (int i = 0; i < 31; i++) { moFillingList.Add(" " + (i + 1)); }
-            combDay.ItemsSource = moFillingList;
+            for (int i = 0; i < 31; i++) { dayList.Add(" " + (i + 1)); }
+            combDay.ItemsSource = dayList;
 
             // Bind Controls
             dgRecipients.ItemsSource = settings.EmailRecipients;
@@ -200,9 +200,9 @@ namespace Telmetra.UI
                 // Backup All is being clicked
                 if (chkBackupAll.IsChecked == true)
                 {
-                    foreach (var hardDisk in driveList)
+                    foreach (var driveBox in driveList)
                     {
-                        hardDisk.IsChecked = true;
+                        driveBox.IsChecked = true;
                     }
                 }
             }
@@ -277,20 +277,20 @@ namespace Telmetra.UI
                     break;
                 case 4:
                     this.currentPage = PageBackupSchedule;
-                    this.DoBackAnimation(PageBackupSchedule1, PageBackupSchedule);
+                    this.DoBackAnimation(PageScheduleOptions, PageBackupSchedule);
                     break;
                 case 5:
                     if (chkEnableAutoBackup.IsChecked.Value)
                     {
-                        this.currentPage = PageBackupSchedule1;
-                        this.DoBackAnimation(PageDiskSpeed, PageBackupSchedule1);
+                        this.currentPage = PageScheduleOptions;
+                        this.DoBackAnimation(PageDiskSpeed, PageScheduleOptions);
                     }
                     else
                     {
                         this.currentPage = PageBackupSchedule;
                         this.DoBackAnimation(PageDiskSpeed, PageBackupSchedule);
                         // Set to 4 so the decrement below lands on 3, which skips
-                        // PageBackupSchedule1 on the way back.
+                        // PageScheduleOptions on the way back.
                         iWizardPage = 4;
                     }
                     break;
@@ -332,21 +332,21 @@ namespace Telmetra.UI
                 case 3:
                     if (chkEnableAutoBackup.IsChecked.Value)
                     {
-                        this.currentPage = PageBackupSchedule1;
-                        this.DoAnimation(PageBackupSchedule1, PageBackupSchedule);
+                        this.currentPage = PageScheduleOptions;
+                        this.DoAnimation(PageScheduleOptions, PageBackupSchedule);
                     }
                     else
                     {
                         this.currentPage = PageDiskSpeed;
                         this.DoAnimation(PageDiskSpeed, PageBackupSchedule);
-                        // Skips PageBackupSchedule1 when auto backup is off; the ++ below then
+                        // Skips PageScheduleOptions when auto backup is off; the ++ below then
                         // lands on 5 (disk speed).
                         iWizardPage = 4;
                     }
                     break;
                 case 4:
                     this.currentPage = PageDiskSpeed;
-                    this.DoAnimation(PageDiskSpeed, PageBackupSchedule1);
+                    this.DoAnimation(PageDiskSpeed, PageScheduleOptions);
                     break;
                 case 5:
                     this.currentPage = PageUploadSpeeds;
@@ -495,12 +495,12 @@ namespace Telmetra.UI
         }
         private void btnAddFolder_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.FolderBrowserDialog sfd = new System.Windows.Forms.FolderBrowserDialog();
-            if (sfd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            System.Windows.Forms.FolderBrowserDialog folderDialog = new System.Windows.Forms.FolderBrowserDialog();
+            if (folderDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                if (!settings.ExcludeFolders.Contains(sfd.SelectedPath))
+                if (!settings.ExcludeFolders.Contains(folderDialog.SelectedPath))
                 {
-                    settings.ExcludeFolders.Add(sfd.SelectedPath);
+                    settings.ExcludeFolders.Add(folderDialog.SelectedPath);
                 }
             }
         }
