@@ -10,7 +10,7 @@ namespace Telmetra.Data
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Minor Code Smell", "S1104:Fields should not have public accessibility", Justification = "<Pending>")]
     public static class Settings
     {
-        private const string RegSetttingsRoot = @"HKEY_LOCAL_MACHINE\Software\Telmetra\telmetra\Settings";
+        private const string RegSettingsRoot = @"HKEY_LOCAL_MACHINE\Software\Telmetra\telmetra\Settings";
         private const string RegKeyRoot = @"HKEY_LOCAL_MACHINE\Software\Telmetra\telmetra";
         /// <summary>
         /// Reads a string value from the product key, not the Settings subkey. Returns "-1" when
@@ -112,28 +112,28 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "SettingsExist", false);
+                object val = Registry.GetValue(RegSettingsRoot, "SettingsExist", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "SettingsExist", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "SettingsExist", value, RegistryValueKind.DWord);
             }
         }
         public static bool FirstWizardDone
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "FirstWizardDone", false);
+                object val = Registry.GetValue(RegSettingsRoot, "FirstWizardDone", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "FirstWizardDone", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "FirstWizardDone", value, RegistryValueKind.DWord);
             }
         }
 
@@ -141,14 +141,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "InitBackupDone", false);
+                object val = Registry.GetValue(RegSettingsRoot, "InitBackupDone", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "InitBackupDone", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "InitBackupDone", value, RegistryValueKind.DWord);
             }
         }
 
@@ -218,14 +218,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "SettingsSyncTime", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "SettingsSyncTime", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt64(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "SettingsSyncTime", value);
+                Registry.SetValue(RegSettingsRoot, "SettingsSyncTime", value);
             }
         }
 
@@ -237,14 +237,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "BlockSize", 0);
+                object val = Registry.GetValue(RegSettingsRoot, "BlockSize", 0);
                 if (val == null)
                     return 0;
                 return Convert.ToUInt32(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "BlockSize", value);
+                Registry.SetValue(RegSettingsRoot, "BlockSize", value);
             }
         }
 
@@ -252,14 +252,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "LeaveSnapshot", false);
+                object val = Registry.GetValue(RegSettingsRoot, "LeaveSnapshot", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "LeaveSnapshot", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "LeaveSnapshot", value, RegistryValueKind.DWord);
             }
         }
 
@@ -267,14 +267,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "EnableDebugLogging", false);
+                object val = Registry.GetValue(RegSettingsRoot, "EnableDebugLogging", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "EnableDebugLogging", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "EnableDebugLogging", value, RegistryValueKind.DWord);
             }
         }
 
@@ -307,14 +307,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "TemplSyncTime", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "TemplSyncTime", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt64(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "TemplSyncTime", value);
+                Registry.SetValue(RegSettingsRoot, "TemplSyncTime", value);
             }
         }
 
@@ -323,14 +323,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "TemplCheckTime", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "TemplCheckTime", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt64(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "TemplCheckTime", value);
+                Registry.SetValue(RegSettingsRoot, "TemplCheckTime", value);
             }
         }
 
@@ -387,14 +387,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "UseTpp", false);
+                object val = Registry.GetValue(RegSettingsRoot, "UseTpp", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "UseTpp", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "UseTpp", value, RegistryValueKind.DWord);
             }
         }
         /// <summary>
@@ -404,28 +404,28 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "RunAsSoonAsPossible", true);
+                object val = Registry.GetValue(RegSettingsRoot, "RunAsSoonAsPossible", true);
                 if (val == null)
                     return true;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "RunAsSoonAsPossible", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "RunAsSoonAsPossible", value, RegistryValueKind.DWord);
             }
         }
         private static bool BackupRunning
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "BackupRunning", false);
+                object val = Registry.GetValue(RegSettingsRoot, "BackupRunning", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "BackupRunning", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "BackupRunning", value, RegistryValueKind.DWord);
             }
         }
 
@@ -434,28 +434,28 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "LastStartTime", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "LastStartTime", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt64(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "LastStartTime", value, RegistryValueKind.QWord);
+                Registry.SetValue(RegSettingsRoot, "LastStartTime", value, RegistryValueKind.QWord);
             }
         }
         private static Int64 LastAVPTTime
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "LastAVPTTime", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "LastAVPTTime", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt64(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "LastAVPTTime", value, RegistryValueKind.QWord);
+                Registry.SetValue(RegSettingsRoot, "LastAVPTTime", value, RegistryValueKind.QWord);
             }
         }
         // last end time of a backup process in UTC FILE_TIME format.
@@ -463,14 +463,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "LastEndTime", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "LastEndTime", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt64(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "LastEndTime", value, RegistryValueKind.QWord);
+                Registry.SetValue(RegSettingsRoot, "LastEndTime", value, RegistryValueKind.QWord);
             }
         }
 
@@ -479,14 +479,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "LastRestFetch", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "LastRestFetch", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt64(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "LastRestFetch", value, RegistryValueKind.QWord);
+                Registry.SetValue(RegSettingsRoot, "LastRestFetch", value, RegistryValueKind.QWord);
             }
         }
 
@@ -495,14 +495,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "LastResult", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "LastResult", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt32(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "LastResult", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "LastResult", value, RegistryValueKind.DWord);
             }
         }
         /// <summary>
@@ -512,14 +512,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "ScheduleBits", 0);
+                object val = Registry.GetValue(RegSettingsRoot, "ScheduleBits", 0);
                 if (val == null)
                     return 0;
                 return Convert.ToInt32(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "ScheduleBits", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "ScheduleBits", value, RegistryValueKind.DWord);
             }
         }
 
@@ -530,14 +530,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "BackupFullSystem", true);
+                object val = Registry.GetValue(RegSettingsRoot, "BackupFullSystem", true);
                 if (val == null)
                     return true;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "BackupFullSystem", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "BackupFullSystem", value, RegistryValueKind.DWord);
             }
         }
 
@@ -550,7 +550,7 @@ namespace Telmetra.Data
         {
             get
             {
-                string[] paths = (string[])Registry.GetValue(RegSetttingsRoot, "BackupSources", null);
+                string[] paths = (string[])Registry.GetValue(RegSettingsRoot, "BackupSources", null);
                 if (paths == null)
                 {
                     return new List<string>();
@@ -561,7 +561,7 @@ namespace Telmetra.Data
             {
                 // A string[] without a RegistryValueKind is written as REG_MULTI_SZ. A null value
                 // throws here.
-                Registry.SetValue(RegSetttingsRoot, "BackupSources", value.ToArray());
+                Registry.SetValue(RegSettingsRoot, "BackupSources", value.ToArray());
             }
         }
 
@@ -573,7 +573,7 @@ namespace Telmetra.Data
         {
             get
             {
-                string[] paths = (string[])Registry.GetValue(RegSetttingsRoot, "ExcludePaths", null);
+                string[] paths = (string[])Registry.GetValue(RegSettingsRoot, "ExcludePaths", null);
                 if (paths == null)
                 {
                     return new ObservableCollection<string>();
@@ -582,7 +582,7 @@ namespace Telmetra.Data
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "ExcludePaths", value.ToArray());
+                Registry.SetValue(RegSettingsRoot, "ExcludePaths", value.ToArray());
             }
         }
 
@@ -590,7 +590,7 @@ namespace Telmetra.Data
         {
             get
             {
-                string[] paths = (string[])Registry.GetValue(RegSetttingsRoot, "ExcludeFiles", null);
+                string[] paths = (string[])Registry.GetValue(RegSettingsRoot, "ExcludeFiles", null);
                 if (paths == null)
                 {
                     return new ObservableCollection<string>();
@@ -599,7 +599,7 @@ namespace Telmetra.Data
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "ExcludeFiles", value.ToArray());
+                Registry.SetValue(RegSettingsRoot, "ExcludeFiles", value.ToArray());
             }
         }
         /// <summary>
@@ -611,7 +611,7 @@ namespace Telmetra.Data
         {
             get
             {
-                string[] recipients = (string[])Registry.GetValue(RegSetttingsRoot, "EmailRecipients", null);
+                string[] recipients = (string[])Registry.GetValue(RegSettingsRoot, "EmailRecipients", null);
                 DataTable tbl = new DataTable();
                 tbl.Columns.Add("Selected", typeof(bool));
                 tbl.Columns.Add("Recipient Name", typeof(string));
@@ -671,7 +671,7 @@ namespace Telmetra.Data
                 }
                 // If every row is filtered out, an empty multi-string is written, and the getter
                 // then returns the single blank row.
-                Registry.SetValue(RegSetttingsRoot, "EmailRecipients", vals.ToArray());
+                Registry.SetValue(RegSettingsRoot, "EmailRecipients", vals.ToArray());
             }
         }
 
@@ -679,14 +679,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "EnableBackupLogging", false);
+                object val = Registry.GetValue(RegSettingsRoot, "EnableBackupLogging", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "EnableBackupLogging", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "EnableBackupLogging", value, RegistryValueKind.DWord);
             }
         }
 
@@ -694,14 +694,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "SaveOnlyLastLog", false);
+                object val = Registry.GetValue(RegSettingsRoot, "SaveOnlyLastLog", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "SaveOnlyLastLog", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "SaveOnlyLastLog", value, RegistryValueKind.DWord);
             }
         }
 
@@ -709,14 +709,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "LogFileLocation", "");
+                object val = Registry.GetValue(RegSettingsRoot, "LogFileLocation", "");
                 if (val == null)
                     return "";
                 return val.ToString();
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "LogFileLocation", value);
+                Registry.SetValue(RegSettingsRoot, "LogFileLocation", value);
             }
         }
 
@@ -724,14 +724,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "SelectedRestorePath", "");
+                object val = Registry.GetValue(RegSettingsRoot, "SelectedRestorePath", "");
                 if (val == null)
                     return "";
                 return val.ToString();
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "SelectedRestorePath", value);
+                Registry.SetValue(RegSettingsRoot, "SelectedRestorePath", value);
             }
         }
 
@@ -739,14 +739,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "EnableCallLogging", false);
+                object val = Registry.GetValue(RegSettingsRoot, "EnableCallLogging", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "EnableCallLogging", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "EnableCallLogging", value, RegistryValueKind.DWord);
             }
         }
 
@@ -754,14 +754,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "CallLogLocation", "");
+                object val = Registry.GetValue(RegSettingsRoot, "CallLogLocation", "");
                 if (val == null)
                     return "";
                 return val.ToString();
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "CallLogLocation", value);
+                Registry.SetValue(RegSettingsRoot, "CallLogLocation", value);
             }
         }
 
@@ -769,28 +769,28 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "EnableEmailAlerts", false);
+                object val = Registry.GetValue(RegSettingsRoot, "EnableEmailAlerts", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "EnableEmailAlerts", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "EnableEmailAlerts", value, RegistryValueKind.DWord);
             }
         }
         private static bool EnableAutoBackup
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "EnableAutoBackup", false);
+                object val = Registry.GetValue(RegSettingsRoot, "EnableAutoBackup", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "EnableAutoBackup", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "EnableAutoBackup", value, RegistryValueKind.DWord);
             }
         }
 
@@ -801,14 +801,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "RepeateUnit", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "RepeateUnit", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt32(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "RepeateUnit", value);
+                Registry.SetValue(RegSettingsRoot, "RepeateUnit", value);
             }
         }
 
@@ -816,14 +816,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "RepeateNumber", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "RepeateNumber", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt32(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "RepeateNumber", value);
+                Registry.SetValue(RegSettingsRoot, "RepeateNumber", value);
             }
         }
 
@@ -832,14 +832,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "NextBackupStartTime", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "NextBackupStartTime", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt64(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "NextBackupStartTime", value, RegistryValueKind.QWord);
+                Registry.SetValue(RegSettingsRoot, "NextBackupStartTime", value, RegistryValueKind.QWord);
             }
         }
 
@@ -848,14 +848,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "MaxBackupStageSize", -1);
+                object val = Registry.GetValue(RegSettingsRoot, "MaxBackupStageSize", -1);
                 if (val == null)
                     return -1;
                 return Convert.ToInt64(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "MaxBackupStageSize", value, RegistryValueKind.QWord);
+                Registry.SetValue(RegSettingsRoot, "MaxBackupStageSize", value, RegistryValueKind.QWord);
             }
         }
 
@@ -864,14 +864,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "BackupStageLocation", "");
+                object val = Registry.GetValue(RegSettingsRoot, "BackupStageLocation", "");
                 if (val == null)
                     return "";
                 return val.ToString();
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "BackupStageLocation", value);
+                Registry.SetValue(RegSettingsRoot, "BackupStageLocation", value);
             }
         }
 
@@ -882,14 +882,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "DriveReadSpeed", 3);
+                object val = Registry.GetValue(RegSettingsRoot, "DriveReadSpeed", 3);
                 if (val == null)
                     return 3;
                 return Convert.ToInt32(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "DriveReadSpeed", value);
+                Registry.SetValue(RegSettingsRoot, "DriveReadSpeed", value);
             }
         }
         /// <summary>
@@ -899,42 +899,42 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "PeakTppSpeed", 100);
+                object val = Registry.GetValue(RegSettingsRoot, "PeakTppSpeed", 100);
                 if (val == null)
                     return 100;
                 return Convert.ToInt32(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "PeakTppSpeed", value);
+                Registry.SetValue(RegSettingsRoot, "PeakTppSpeed", value);
             }
         }
         private static int NightTppSpeed
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "NightTppSpeed", 100);
+                object val = Registry.GetValue(RegSettingsRoot, "NightTppSpeed", 100);
                 if (val == null)
                     return 100;
                 return Convert.ToInt32(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "NightTppSpeed", value);
+                Registry.SetValue(RegSettingsRoot, "NightTppSpeed", value);
             }
         }
         private static bool EnableBackupTimeout
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "EnableBackupTimeout", false);
+                object val = Registry.GetValue(RegSettingsRoot, "EnableBackupTimeout", false);
                 if (val == null)
                     return false;
                 return Convert.ToBoolean(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "EnableBackupTimeout", value, RegistryValueKind.DWord);
+                Registry.SetValue(RegSettingsRoot, "EnableBackupTimeout", value, RegistryValueKind.DWord);
             }
         }
 
@@ -945,14 +945,14 @@ namespace Telmetra.Data
         {
             get
             {
-                object val = Registry.GetValue(RegSetttingsRoot, "BackupTimeoutIdx", 0);
+                object val = Registry.GetValue(RegSettingsRoot, "BackupTimeoutIdx", 0);
                 if (val == null)
                     return 0;
                 return Convert.ToInt32(val);
             }
             set
             {
-                Registry.SetValue(RegSetttingsRoot, "BackupTimeoutIdx", value);
+                Registry.SetValue(RegSettingsRoot, "BackupTimeoutIdx", value);
             }
         }
     }
