@@ -38,7 +38,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         String s = String.Format("{0}\\imbackup.log", PathUtils.TelmetraDataPath);
         m_Logger.Open(s, LogLevel.LOGLEVEL_DEBUG);
         m_Logger.Rotate();
-        Logging.SetSinglton(m_Logger);
+        Logging.SetSingleton(m_Logger);
         m_Logger.LogDebug("BackupEngine.cpp", 44, "Telmetra::Backup::BackupEngine::BackupEngine", "BackupEngine object created");
     }
     private void _DestructorImpl() {

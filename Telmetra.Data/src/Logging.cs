@@ -6,7 +6,7 @@ namespace Telmetra.Data
     /// <summary>
     /// A log file of one program. A message is written when its level is at or below the level
     /// the log was opened with; CONSOLE_ONLY writes every message to the console and none to the
-    /// file. The static Debug, Info and Error write to the log registered with SetSinglton.
+    /// file. The static Debug, Info and Error write to the log registered with SetSingleton.
     /// </summary>
     public class Logging
     {
@@ -35,7 +35,7 @@ namespace Telmetra.Data
         /// </summary>
         public bool Disabled { get; set; }
 
-        public static void SetSinglton(Logging logger)
+        public static void SetSingleton(Logging logger)
         {
             s_Singleton = logger;
         }

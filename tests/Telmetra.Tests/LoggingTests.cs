@@ -41,14 +41,14 @@ namespace Telmetra.Tests
                 string file = Path.Combine(folder.Path, "imservice.log");
                 var log = new Logging();
                 log.Open(file, LogLevel.Debug);
-                Logging.SetSinglton(log);
+                Logging.SetSingleton(log);
                 Logging.Info("first run");
                 Assert.True(log.LogFileSize() > 0);
 
                 log.Rotate();
                 Logging.Error("second run");
                 log.Close();
-                Logging.SetSinglton(null);
+                Logging.SetSingleton(null);
 
                 Assert.Contains("first run", File.ReadAllText(file + ".old"));
                 string text = File.ReadAllText(file);

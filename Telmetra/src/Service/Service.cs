@@ -132,7 +132,7 @@ namespace Telmetra.Service
 				// The log is opened here and registered as the singleton, so the Logging calls
 				// below and in later methods write to imservice.log.
 				m_Logger.Open(logFilePath, m_LogLevel);
-				Logging.SetSinglton(m_Logger);
+				Logging.SetSingleton(m_Logger);
 
 				Logging.Info("Service object created");
 
