@@ -322,7 +322,7 @@ namespace Telmetra.Tests
                 Member.Field(manager, "m_hQueueMutex").SetValue(manager, Telmetra.Service.Interop.Win32.CreateMutex(IntPtr.Zero, false, null));
                 Member.Field(manager, "m_hArchiveSignal").SetValue(manager, Telmetra.Service.Interop.Win32.CreateEvent(IntPtr.Zero, false, false, null));
                 t.Ipc.Upload.TotalBytesSent = 100;
-                var item = new UploadItem { ArchName = "imarch_abc1.ima", Transfered = 60, Uploading = true };
+                var item = new UploadItem { ArchName = "imarch_abc1.ima", Transferred = 60, Uploading = true };
 
                 manager.OnUploadCompleted(item, new GenericResponse { Status = "Error", Error = ErrorCodes.DiskSpace });
 

@@ -273,7 +273,7 @@ namespace Telmetra.Data.WebApi
         /// </summary>
         public Int64 NewTransfer { get; set; }
 
-        public Int64 Transfered { get; set; }
+        public Int64 Transferred { get; set; }
 
         public bool Uploading { get; set; }
     }

@@ -266,8 +266,8 @@ namespace Telmetra.Data.WebApi
                     st.Write(m_Buffer, 0, nBytes);
 
                     m_UploadItem.NewTransfer = nBytes;
-                    m_UploadItem.Transfered += nBytes;
-                    ProgDelegate.ArchProgUpdate(m_Id, (int)m_UploadItem.ArchSize, (int)m_UploadItem.Transfered, 2);
+                    m_UploadItem.Transferred += nBytes;
+                    ProgDelegate.ArchProgUpdate(m_Id, (int)m_UploadItem.ArchSize, (int)m_UploadItem.Transferred, 2);
                     this.OnSendProgress(m_UploadItem);
 
                     // The speed is read again after every block, so a change between day and

@@ -38,7 +38,7 @@ namespace Telmetra.Data.WebApi
         /// <summary>
         /// Progress callback for a single archive slot; state is passed as a plain int.
         /// </summary>
-        void ArchProgUpdate(int slot, int size, int transfered, int state);
+        void ArchProgUpdate(int slot, int size, int transferred, int state);
     }
 
     public interface ISnapshotProg

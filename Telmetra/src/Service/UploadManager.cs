@@ -207,7 +207,7 @@ namespace Telmetra.Service
                 Win32.WaitForSingleObject(m_hQueueMutex, 10000u);
                 // Bytes counted during the failed attempt are taken back, because the archive
                 // stays queued. Clearing Uploading lets ProcessUploads send it again.
-                m_IpcChannel.Upload.TotalBytesSent -= uploadArch.Transfered;
+                m_IpcChannel.Upload.TotalBytesSent -= uploadArch.Transferred;
                 uploadArch.Uploading = false;
                 Win32.ReleaseMutex(m_hQueueMutex);
                 // Frees the upload slot and wakes the loop waiting on the archive signal.

@@ -131,7 +131,7 @@ namespace Telmetra.Service
 
             Win32.WaitForSingleObject(m_hQueueMutex, 10000u);
             archInfo.Uploading = true;
-            archInfo.Transfered = 0;
+            archInfo.Transferred = 0;
             archInfo.NewTransfer = 0;
             Win32.ReleaseMutex(m_hQueueMutex);
 
