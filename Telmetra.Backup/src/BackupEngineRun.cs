@@ -211,8 +211,8 @@ abstract unsafe partial class BackupEngine {
             return -1;
         }
         m_IpcChannel.Engine.BackupProcessState = Lib.BackupProcessStates.CHECK_FILES_DONE;
-        m_BackupLog.Log("{0} files [{1}], {2} to write [{3}], {4} new, {5} skipped", m_Stats1.i6TotalFiles, Formater.FormatSize(m_Stats1.i6TotalSize),
-            m_Stats1.i6FilesToWrite, Formater.FormatSize(m_Stats1.i6FilesToWriteSize), m_Stats1.i6NewFiles, m_Stats1.iNumFilesSkipped);
+        m_BackupLog.Log("{0} files [{1}], {2} to write [{3}], {4} new, {5} skipped", m_Stats1.i6TotalFiles, Formatter.FormatSize(m_Stats1.i6TotalSize),
+            m_Stats1.i6FilesToWrite, Formatter.FormatSize(m_Stats1.i6FilesToWriteSize), m_Stats1.i6NewFiles, m_Stats1.iNumFilesSkipped);
         return 0;
     }
 
@@ -329,7 +329,7 @@ abstract unsafe partial class BackupEngine {
     /// </summary>
     private int DoBackup(bool bLogFiles) {
         m_IpcChannel.Engine.BackupProcessState = Lib.BackupProcessStates.WRITE_FP;
-        m_BackupLog.Log("Writing {0} files [{1}]", m_Stats1.i6FilesToWrite, Formater.FormatSize(m_Stats1.i6FilesToWriteSize));
+        m_BackupLog.Log("Writing {0} files [{1}]", m_Stats1.i6FilesToWrite, Formatter.FormatSize(m_Stats1.i6FilesToWriteSize));
         Byte[] buffer = new Byte[ReadChunkSize];
         int hr = 0;
         FSItem item;

@@ -421,7 +421,7 @@ namespace Telmetra.Backup
             m_Logger.LogDebug("RestoreEngine.cpp", 269, "Telmetra::Backup::RestoreEngine::SendListOfFiles", "{0} file requests submitted", objArray10);
             object[] objArray16 = new object[2];
             objArray16[0] = m_IpcChannel.Restore.FilesToDownload;
-            objArray16[1] = Formater.FormatSize(m_IpcChannel.Restore.SizeToDownload);
+            objArray16[1] = Formatter.FormatSize(m_IpcChannel.Restore.SizeToDownload);
             m_Logger.LogInfo("{0} files of [{1}] will be downloaded", objArray16);
             return 0;
         }
@@ -676,7 +676,7 @@ namespace Telmetra.Backup
                 {
                     file2tmp = file2Enum.Current;
                     objArray = new object[3];
-                    objArray[0] = Formater.FormatSize(file2tmp.Size);
+                    objArray[0] = Formatter.FormatSize(file2tmp.Size);
                     objArray[1] = file2tmp.FilePath;
                     objArray[2] = file2tmp.Name;
                     m_Logger.LogDebug("RestoreEngine.cpp", 410, "Telmetra::Backup::RestoreEngine::InspectAndAddPart", 

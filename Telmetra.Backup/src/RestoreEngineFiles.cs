@@ -88,7 +88,7 @@ namespace Telmetra.Backup
                 {
                     m_LastDownloadSize = stats.TotalReceived;
                     m_Logger.LogDebug("Downloading {0}\\{1} {2}/{3}", stats.FilePath, stats.Name,
-                        Formater.FormatSize(stats.TotalReceived), Formater.FormatSize(stats.TotalSize));
+                        Formatter.FormatSize(stats.TotalReceived), Formatter.FormatSize(stats.TotalSize));
                 }
             }
             m_IpcChannel.Restore.FaultyFiles = (int)m_RestoreDb.GetFaultyFileCount();
@@ -96,7 +96,7 @@ namespace Telmetra.Backup
             if (m_IpcChannel.Restore.SizeRestored != m_LastCopiedSize)
             {
                 m_LastCopiedSize = m_IpcChannel.Restore.SizeRestored;
-                m_Logger.LogInfo("{0} files [{1}] restored", m_IpcChannel.Restore.FilesRestored, Formater.FormatSize(m_LastCopiedSize));
+                m_Logger.LogInfo("{0} files [{1}] restored", m_IpcChannel.Restore.FilesRestored, Formatter.FormatSize(m_LastCopiedSize));
             }
         }
 

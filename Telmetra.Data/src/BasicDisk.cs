@@ -11,7 +11,7 @@ namespace Telmetra.Data
         {
             get
             {
-                return Formater.FormatSize(this.Size);
+                return Formatter.FormatSize(this.Size);
             }
         }
 

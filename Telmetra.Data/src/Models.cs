@@ -66,7 +66,7 @@ namespace Telmetra.Data
 
         public override string ToString()
         {
-            string s = string.Format("{0} {1}", Name, Formater.FormatSize(Size));
+            string s = string.Format("{0} {1}", Name, Formatter.FormatSize(Size));
             return s;
         }
 
@@ -75,13 +75,13 @@ namespace Telmetra.Data
             get
             {
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
-                sb.AppendFormat("{0}\n{1}\n", Name, Formater.FormatSize(Size));
+                sb.AppendFormat("{0}\n{1}\n", Name, Formatter.FormatSize(Size));
                 sb.AppendFormat("Partitions: {0}\n", Partitions.Count);
 
                 foreach (UsbPartition part in Partitions)
                 {
                     sb.AppendFormat("{0} ({1}) {2} {3}/{4} Free\n", part.VolumeName, part.MountPoint,
-                        part.FileSystem, Formater.FormatSize(part.FreeSpace), Formater.FormatSize(part.Size));
+                        part.FileSystem, Formatter.FormatSize(part.FreeSpace), Formatter.FormatSize(part.Size));
                 }
 
                 return sb.ToString();

@@ -144,8 +144,8 @@ namespace Telmetra.UI
 			DateTime dtAct = DateTime.Parse(licInfo.ActivationDate);
 			DateTime dtExp = DateTime.Parse(licInfo.ExpiryDate);
 			lbLicense.Text = string.Format("License State\nActivated on {0}\nExpiry {1}\nStorage {2}/{3}",
-					dtAct, dtExp, Formater.FormatSize(Settings.LastBackupSize),
-					Formater.FormatSize(licInfo.StorageLimitMB));
+					dtAct, dtExp, Formatter.FormatSize(Settings.LastBackupSize),
+					Formatter.FormatSize(licInfo.StorageLimitMB));
 
 			CheckOnlineVersion();
 		}
@@ -680,10 +680,10 @@ namespace Telmetra.UI
 			{
 				if (totalSize.HasValue)
 					lbRestCurrentFile.Text = string.Format("Downloaded {0}/{1}",
-						Formater.FormatSize(sizeDone), Formater.FormatSize(totalSize.Value));
+						Formatter.FormatSize(sizeDone), Formatter.FormatSize(totalSize.Value));
 				else
 					lbRestCurrentFile.Text = string.Format("Downloaded {0}",
-						Formater.FormatSize(sizeDone));
+						Formatter.FormatSize(sizeDone));
 
 				progOverAll.Visibility = System.Windows.Visibility.Collapsed;
 				progCurrFile.Visibility = System.Windows.Visibility.Visible;
@@ -1013,7 +1013,7 @@ namespace Telmetra.UI
 				else
 				{
 					lbRestCurrentFile.Text = string.Format("Completed {0} of {1}",
-						Formater.FormatSize(e.SizeDone), Formater.FormatSize(e.TotalSize));
+						Formatter.FormatSize(e.SizeDone), Formatter.FormatSize(e.TotalSize));
 					lbRestAllProg.Text = "";
 
 					progOverAll.Visibility = System.Windows.Visibility.Collapsed;
@@ -1027,8 +1027,8 @@ namespace Telmetra.UI
 		{
 			lbRestAllProg.Text = string.Format("Restored {0:N0}/{1:N0} files {2}/{3}",
 				shm.Restore.FilesRestored, shm.Restore.TotalFiles,
-				Formater.FormatSize(shm.Restore.SizeRestored),
-				Formater.FormatSize(shm.Restore.TotalSize));
+				Formatter.FormatSize(shm.Restore.SizeRestored),
+				Formatter.FormatSize(shm.Restore.TotalSize));
 
 			// This guard keeps both divisions below from dividing by zero before the service has
 			// reported its totals.
@@ -1058,7 +1058,7 @@ namespace Telmetra.UI
 				if (m_LastRestFileSize > 0)
 				{
 					lbRestCurrentFile.Text = string.Format("Downloading '{0}' {1}/{2}",
-						m_LastRestFileName, Formater.FormatSize(m_LastRestFileSize), Formater.FormatSize(m_LastRestFileSize));
+						m_LastRestFileName, Formatter.FormatSize(m_LastRestFileSize), Formatter.FormatSize(m_LastRestFileSize));
 					progCurrFile.Progress = 100;
 				}
 				else
@@ -1073,7 +1073,7 @@ namespace Telmetra.UI
 				m_LastRestFileName = shm.Restore.CurrFileName;
 
 				lbRestCurrentFile.Text = string.Format("Downloading '{0}' {1}/{2}",
-					m_LastRestFileName, Formater.FormatSize(shm.Restore.ActiveFileDone), Formater.FormatSize(m_LastRestFileSize));
+					m_LastRestFileName, Formatter.FormatSize(shm.Restore.ActiveFileDone), Formatter.FormatSize(m_LastRestFileSize));
 				// ActiveFileSize is nonzero in this branch, so the division is safe. For example,
 				// 3 MB done of 12 MB shows 25%.
 				double currProg = 100.0 * shm.Restore.ActiveFileDone / m_LastRestFileSize;
@@ -1112,14 +1112,14 @@ namespace Telmetra.UI
 					{
 						lbMessage2.Text = string.Format("Restore Completed - Restored {0:N0}/{1:N0} files {2}/{3}, Could not restore {4} ({5}) files",
 							shm.Restore.FilesRestored, shm.Restore.TotalFiles,
-							Formater.FormatSize(shm.Restore.SizeRestored),
-							Formater.FormatSize(shm.Restore.TotalSize),
-							shm.Restore.FaultyFiles, Formater.FormatSize(shm.Restore.FaultySize));
+							Formatter.FormatSize(shm.Restore.SizeRestored),
+							Formatter.FormatSize(shm.Restore.TotalSize),
+							shm.Restore.FaultyFiles, Formatter.FormatSize(shm.Restore.FaultySize));
 					}
 					else
 					{
 						lbMessage2.Text = string.Format("Restore Completed - Restored {0:N0} files ({1})",
-							shm.Restore.FilesRestored, Formater.FormatSize(shm.Restore.SizeRestored));
+							shm.Restore.FilesRestored, Formatter.FormatSize(shm.Restore.SizeRestored));
 					}
 					break;
 			}
@@ -1238,8 +1238,8 @@ namespace Telmetra.UI
 				DateTime dtAct = DateTime.Parse(licInfo.ActivationDate);
 				DateTime dtExp = DateTime.Parse(licInfo.ExpiryDate);
 				lbLicense.Text = string.Format("License State\nActivated on {0}\nExpiry {1}\nStorage {2}/{3}",
-						dtAct, dtExp, Formater.FormatSize(Settings.LastBackupSize),
-						Formater.FormatSize(licInfo.StorageLimitMB));
+						dtAct, dtExp, Formatter.FormatSize(Settings.LastBackupSize),
+						Formatter.FormatSize(licInfo.StorageLimitMB));
 
 				lastLicenseStateTime = DateTime.Now;
 			}

@@ -418,7 +418,7 @@ namespace Telmetra.UI
                                     // Format items {0} and {1} are each used twice so the line
                                     // reads as done equal to total, e.g. "120/120 [3 GB/3 GB]".
                                     lbFilesCompleted.Text = String.Format("Files Completed: {0:N0}/{0:N0} [{1}/{1}]",
-                                        shm.Backup.FilesToWrite, Data.Formater.FormatSize(shm.Backup.FilesToWriteSize));
+                                        shm.Backup.FilesToWrite, Data.Formatter.FormatSize(shm.Backup.FilesToWriteSize));
 
                                     HideBackupCtrls();
                                 }
@@ -527,19 +527,19 @@ namespace Telmetra.UI
             // updating stats
             lbTotalFiles.Text = String.Format("Total Files to Backup: {0:N0} [{1}]",
                             shm.Backup.TotalFiles,
-                            Data.Formater.FormatSize(shm.Backup.TotalSize));
+                            Data.Formatter.FormatSize(shm.Backup.TotalSize));
             lbNewFiles.Text = String.Format("New Files to backup: {0:N0} [{1}]",
                                     shm.Backup.NewFiles,
-                                    Data.Formater.FormatSize(shm.Backup.NewSize));
+                                    Data.Formatter.FormatSize(shm.Backup.NewSize));
             lbFilesToUpload.Text = String.Format("Files to Upload: {0:N0} [{1}]",
                                     shm.Backup.FilesToWrite,
-                                    Data.Formater.FormatSize(shm.Backup.FilesToWriteSize));
+                                    Data.Formatter.FormatSize(shm.Backup.FilesToWriteSize));
 
             lbFilesCompleted.Text = String.Format("Files Completed: {0:N0}/{1:N0} [{2}/{3}] @ {4}",
                 shm.Backup.FilesToWriteDone, shm.Backup.FilesToWrite,
-                Data.Formater.FormatSize(shm.Backup.FilesToWriteSizeDone),
-                Data.Formater.FormatSize(shm.Backup.FilesToWriteSize),
-                Data.Formater.FormatSpeed(speed));
+                Data.Formatter.FormatSize(shm.Backup.FilesToWriteSizeDone),
+                Data.Formatter.FormatSize(shm.Backup.FilesToWriteSize),
+                Data.Formatter.FormatSpeed(speed));
 
             #region abc
             // Current-file details are updated only while writing. In CHECK_FILES states, the
@@ -602,16 +602,16 @@ namespace Telmetra.UI
                 }
                 
                 lbCurrFileSize.Text = String.Format("Current File: {0}/{1} @ {2}",
-                                                        Data.Formater.FormatSize(shm.Backup.ActiveFileDone),
-                                                        Data.Formater.FormatSize(shm.Backup.ActiveFileSize),
-                                                        Data.Formater.FormatSpeed(speedfile));
+                                                        Data.Formatter.FormatSize(shm.Backup.ActiveFileDone),
+                                                        Data.Formatter.FormatSize(shm.Backup.ActiveFileSize),
+                                                        Data.Formatter.FormatSpeed(speedfile));
             }
             else
             {
                 lbCurrFileSize.Text = String.Format("Current File: {0}/{1} @ {2}",
-                        Data.Formater.FormatSize(shm.Backup.ActiveFileDone),
-                        Data.Formater.FormatSize(shm.Backup.ActiveFileSize),
-                        Data.Formater.FormatSpeed(shm.Backup.ActiveFileDone));
+                        Data.Formatter.FormatSize(shm.Backup.ActiveFileDone),
+                        Data.Formatter.FormatSize(shm.Backup.ActiveFileSize),
+                        Data.Formatter.FormatSpeed(shm.Backup.ActiveFileDone));
             }
 
 
@@ -756,18 +756,18 @@ namespace Telmetra.UI
 
                 lbUploadStatus.Text = String.Format(
                     "Total Uploaded: {0} @ {1}, Queue Size: {2} (Turbo: {3})",
-                    Data.Formater.FormatSize(shm.Upload.TotalBytesSent),
-                           Data.Formater.FormatSpeed(speed),
-                           Data.Formater.FormatSize(UploadQueueSize),
+                    Data.Formatter.FormatSize(shm.Upload.TotalBytesSent),
+                           Data.Formatter.FormatSpeed(speed),
+                           Data.Formatter.FormatSize(UploadQueueSize),
                            (shm.Upload.UdtEnabled) ? "ON" : "OFF");
             }
             else
             {
                 lbUploadStatus.Text = String.Format(
                         "Total Uploaded: {0} @ {1}, Queue Size: {2} (Turbo: {3})",
-                        Data.Formater.FormatSize(shm.Upload.TotalBytesSent),
-                        Data.Formater.FormatSpeed(shm.Upload.TotalBytesSent),
-                        Data.Formater.FormatSize(UploadQueueSize), 
+                        Data.Formatter.FormatSize(shm.Upload.TotalBytesSent),
+                        Data.Formatter.FormatSpeed(shm.Upload.TotalBytesSent),
+                        Data.Formatter.FormatSize(UploadQueueSize), 
                         (shm.Upload.UdtEnabled) ? "ON" : "OFF");
                 
             }
@@ -883,14 +883,14 @@ namespace Telmetra.UI
                                         double progress = 100 * app.IpcChannel.Upload.SnapshotSizeDone / app.IpcChannel.Upload.SnapshotSize;
                                         lbFilesCompleted.Text = String.Format("Sent: {0:N0}% {1}/{2}",
                                                     progress,
-                                                    Data.Formater.FormatSize((long)app.IpcChannel.Upload.SnapshotSizeDone),
-                                                    Data.Formater.FormatSize((long)app.IpcChannel.Upload.SnapshotSize));
+                                                    Data.Formatter.FormatSize((long)app.IpcChannel.Upload.SnapshotSizeDone),
+                                                    Data.Formatter.FormatSize((long)app.IpcChannel.Upload.SnapshotSize));
                                         prog_Overall.Progress = progress;
                                     }
                                     else
                                     {
                                         lbFilesCompleted.Text = String.Format("Sent: {0}", 
-                                            Data.Formater.FormatSize((long)app.IpcChannel.Upload.SnapshotSizeDone));
+                                            Data.Formatter.FormatSize((long)app.IpcChannel.Upload.SnapshotSizeDone));
 
                                         prog_Overall.Progress = 0;
                                     }

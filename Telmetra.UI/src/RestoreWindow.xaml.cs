@@ -15,7 +15,7 @@ namespace Telmetra.UI {
     public class FileVersion {
         public long Id { get; set; }
         public long Size { get; set; }
-        public string FileSize { get => Formater.FormatSize(Size); }
+        public string FileSize { get => Formatter.FormatSize(Size); }
         public long LastTime { get; set; }
         /// <summary>
         /// LastTime is a Windows file time, shown here as local time.

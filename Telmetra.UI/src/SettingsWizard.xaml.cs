@@ -247,7 +247,7 @@ namespace Telmetra.UI
                 Selection = Selection.Trim().TrimEnd(',');
                 lbSelectedSources.Text = Selection;
             }
-            lbBackupSize.Text = String.Format("{0} (estimated)", Formater.FormatSize(SizeToBackup));
+            lbBackupSize.Text = String.Format("{0} (estimated)", Formatter.FormatSize(SizeToBackup));
         }
 
         #endregion

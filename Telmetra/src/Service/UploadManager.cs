@@ -345,7 +345,7 @@ namespace Telmetra.Service
                                 // restarted.
                                 if (DownPercent < 0)
                                 {
-                                    m_AblLogger.LogDebug("No change, High RTT={0}/{1}, CurrSpeed={2}, ABL Speed={3}, Limit={4}, Fact={5}", e.Reply.RoundtripTime, m_MaxPingRTT, Formater.FormatSpeed(m_CurrentUploadSpeed), Formater.sliderSpeedStr((int)m_AblCurrentSpeed), Formater.sliderSpeedStr(speedLimit), RTTFactor);
+                                    m_AblLogger.LogDebug("No change, High RTT={0}/{1}, CurrSpeed={2}, ABL Speed={3}, Limit={4}, Fact={5}", e.Reply.RoundtripTime, m_MaxPingRTT, Formatter.FormatSpeed(m_CurrentUploadSpeed), Formatter.sliderSpeedStr((int)m_AblCurrentSpeed), Formatter.sliderSpeedStr(speedLimit), RTTFactor);
                                     m_LastRTTAdjustTime = now;
                                 }
                                 else
@@ -358,7 +358,7 @@ namespace Telmetra.Service
 
                                     if (newspeed < 2) m_AblCurrentSpeed = 2;
 
-                                    m_AblLogger.LogDebug("Ramp down speed by {0:0.0}%, RTT={1}/{2}, CurrSpeed={3}, ABL Speed={4}, Limit={5}, Fact={6}", (DownPercent * 100), e.Reply.RoundtripTime, m_MaxPingRTT, Formater.FormatSpeed(m_CurrentUploadSpeed), Formater.sliderSpeedStr((int)m_AblCurrentSpeed), Formater.sliderSpeedStr(speedLimit), RTTFactor);
+                                    m_AblLogger.LogDebug("Ramp down speed by {0:0.0}%, RTT={1}/{2}, CurrSpeed={3}, ABL Speed={4}, Limit={5}, Fact={6}", (DownPercent * 100), e.Reply.RoundtripTime, m_MaxPingRTT, Formatter.FormatSpeed(m_CurrentUploadSpeed), Formatter.sliderSpeedStr((int)m_AblCurrentSpeed), Formatter.sliderSpeedStr(speedLimit), RTTFactor);
 
                                     // Convert.ToInt32 rounds to the nearest integer rather than
                                     // truncating. The same value is passed for both speeds.
@@ -382,7 +382,7 @@ namespace Telmetra.Service
                                 if (RTTFactor > 0.88)
                                 {  // RTT above 88% of max - In acceptable range.
                                     m_LastRTTAdjustTime = now;
-                                    m_AblLogger.LogDebug("No change, Low RTT={0}/{1}, CurrSpeed={2}, ABL Speed={3}, Limit={4}, Fact={5}", e.Reply.RoundtripTime, m_MaxPingRTT, Formater.FormatSpeed(m_CurrentUploadSpeed), Formater.sliderSpeedStr((int)m_AblCurrentSpeed), Formater.sliderSpeedStr(speedLimit), RTTFactor);
+                                    m_AblLogger.LogDebug("No change, Low RTT={0}/{1}, CurrSpeed={2}, ABL Speed={3}, Limit={4}, Fact={5}", e.Reply.RoundtripTime, m_MaxPingRTT, Formatter.FormatSpeed(m_CurrentUploadSpeed), Formatter.sliderSpeedStr((int)m_AblCurrentSpeed), Formatter.sliderSpeedStr(speedLimit), RTTFactor);
                                 }
                                 else
                                 {
@@ -416,7 +416,7 @@ namespace Telmetra.Service
 
                                     if (newspeed > speedLimit) m_AblCurrentSpeed = speedLimit;
 
-                                    m_AblLogger.LogDebug("Ramp UP speed by {0:0.0}%, RTT={1}/{2}, CurrSpeed={3}, ABL Speed={4}, Limit={5}, Fact={6}", (UpPercent * 100), e.Reply.RoundtripTime, m_MaxPingRTT, Formater.FormatSpeed(m_CurrentUploadSpeed), Formater.sliderSpeedStr((int)m_AblCurrentSpeed), Formater.sliderSpeedStr(speedLimit), RTTFactor);
+                                    m_AblLogger.LogDebug("Ramp UP speed by {0:0.0}%, RTT={1}/{2}, CurrSpeed={3}, ABL Speed={4}, Limit={5}, Fact={6}", (UpPercent * 100), e.Reply.RoundtripTime, m_MaxPingRTT, Formatter.FormatSpeed(m_CurrentUploadSpeed), Formatter.sliderSpeedStr((int)m_AblCurrentSpeed), Formatter.sliderSpeedStr(speedLimit), RTTFactor);
 
                                     var abl_speed = Convert.ToInt32(m_AblCurrentSpeed);
                                     m_iAblCurrentSpeed = abl_speed;
