@@ -225,8 +225,7 @@ namespace Telmetra.Data.WebApi
             ctb.Append("Content-Type: application/octet-stream");
             ctb.Append("\r\n");
             ctb.Append("\r\n");
-            String strCtByte = ctb.ToString();
-            Byte[] byteCtByte = Encoding.UTF8.GetBytes(strCtByte);
+            Byte[] byteCtByte = Encoding.UTF8.GetBytes(ctb.ToString());
 
             Byte[] byteTrailer = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
 
@@ -234,7 +233,7 @@ namespace Telmetra.Data.WebApi
             Stream st = null;
 
             long totalLength;
-            int blockSize;
+            int speed;
 
             using (FileStream fs = new FileStream(m_UploadItem.ArchName, FileMode.Open, FileAccess.Read))
             {
@@ -272,18 +271,18 @@ namespace Telmetra.Data.WebApi
 
                     // The speed is read again after every block, so a change between day and
                     // night, or a change from UpdateSpeeds, applies in the middle of a file.
-                    blockSize = GetSpeedSett();
-                    if (blockSize != LastTppSpeed)
+                    speed = GetSpeedSett();
+                    if (speed != LastTppSpeed)
                     {
-                        m_Logger.LogDebug("Speed changed {0}->{1}", LastTppSpeed, blockSize);
-                        LastTppSpeed = blockSize;
+                        m_Logger.LogDebug("Speed changed {0}->{1}", LastTppSpeed, speed);
+                        LastTppSpeed = speed;
                         // The new buffer size is used from the next Read onward. Bytes already
                         // sent are not affected.
                         this.ResizeBuffer();
                     }
-                    if (blockSize < 100)
+                    if (speed < 100)
                     {
-                        this.CauseDelay(blockSize);
+                        this.CauseDelay(speed);
                     }
                 }
             }
@@ -293,23 +292,21 @@ namespace Telmetra.Data.WebApi
 
             // A non-2xx status normally makes GetResponse throw a WebException, so the OK check
             // below sees only other success codes.
-            HttpWebResponse evSynStatus = (HttpWebResponse)request.GetResponse();
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-            if (evSynStatus.StatusCode != HttpStatusCode.OK)
+            if (response.StatusCode != HttpStatusCode.OK)
             {
-                string description = evSynStatus.StatusDescription;
-                evSynStatus.Close();
+                string description = response.StatusDescription;
+                response.Close();
                 throw new Exception(description);
             }
-            Stream instream = evSynStatus.GetResponseStream();
-            StreamReader idr = new StreamReader(instream);
-            m_LastResp = idr.ReadToEnd();
-            idr.Close();
+            Stream instream = response.GetResponseStream();
+            StreamReader reader = new StreamReader(instream);
+            m_LastResp = reader.ReadToEnd();
+            reader.Close();
             instream.Close();
             m_Logger.LogDebug("Sent arch {0}", m_UploadItem.ArchName);
-            GenericResponse errorMsg = JsonConvert.DeserializeObject<GenericResponse>(m_LastResp);
-
-            return errorMsg;
+            return JsonConvert.DeserializeObject<GenericResponse>(m_LastResp);
         }
 
         int GetSpeedSett()
