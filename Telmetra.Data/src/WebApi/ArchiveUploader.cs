@@ -9,10 +9,10 @@ namespace Telmetra.Data.WebApi
     public class ArchiveUploader
     {
         /// <summary>
-        /// Daytime runs from 09:00 up to 19:00; the hex values are hours.
+        /// Daytime runs from 09:00 up to 19:00.
         /// </summary>
-        private static TimeSpan DayStartTime = new TimeSpan(0x9, 0x0, 0x0);
-        private static TimeSpan NightStartTime = new TimeSpan(0x13, 0x0, 0x0);
+        private static TimeSpan DayStartTime = new TimeSpan(9, 0, 0);
+        private static TimeSpan NightStartTime = new TimeSpan(19, 0, 0);
         private int m_MaxUploads;
         private string m_Address;
         private string m_AuthToken;
