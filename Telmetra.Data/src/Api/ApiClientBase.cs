@@ -22,9 +22,9 @@ namespace Telmetra.Data.Api
         internal string m_AuthToken;
         internal HttpClient m_HttpClient;
 
-        public ApiClientBase(string baseAddress, string token, bool useProgHanlder)
+        public ApiClientBase(string baseAddress, string token, bool useProgHandler)
         {
-            m_UseProgHandler = useProgHanlder;
+            m_UseProgHandler = useProgHandler;
             m_BaseAddress = baseAddress;
             m_AuthToken = token;
 

@@ -5,10 +5,10 @@ namespace Telmetra.Data.Api
     public class RecoveryClient : ApiClientBase
     {
         /// <summary>
-        /// Passing true for useProgHanlder has the base client install a progress handler.
+        /// Passing true for useProgHandler has the base client install a progress handler.
         /// </summary>
-        public RecoveryClient(string token, bool useProgHanlder)
-            : base(Addresses.Rw.Server, token, useProgHanlder)
+        public RecoveryClient(string token, bool useProgHandler)
+            : base(Addresses.Rw.Server, token, useProgHandler)
         {
         }
 

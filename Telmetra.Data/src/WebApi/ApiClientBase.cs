@@ -18,9 +18,9 @@ namespace Telmetra.Data.WebApi
         /// <summary>
         /// The token is applied at once, so the client is usable as soon as construction returns.
         /// </summary>
-        public ApiClientBase(string baseAddress, string token, bool useProgHanlder)
+        public ApiClientBase(string baseAddress, string token, bool useProgHandler)
         {
-            m_UseProgHandler = useProgHanlder;
+            m_UseProgHandler = useProgHandler;
             m_BaseAddress = baseAddress;
             SetToken(token);
         }
@@ -224,14 +224,14 @@ namespace Telmetra.Data.WebApi
         /// </summary>
         public static async Task<T> ExecuteRequest<T>(string server, string address, object data)
         {
-            using (var m_HttpClient = new HttpClient())
+            using (var client = new HttpClient())
             {
-                m_HttpClient.Timeout = TimeSpan.FromMinutes(10);
-                m_HttpClient.BaseAddress = new Uri(server);
-                m_HttpClient.DefaultRequestHeaders.Accept.Clear();
-                m_HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                client.Timeout = TimeSpan.FromMinutes(10);
+                client.BaseAddress = new Uri(server);
+                client.DefaultRequestHeaders.Accept.Clear();
+                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-                var response = await m_HttpClient.PostAsJsonAsync(address, data);
+                var response = await client.PostAsJsonAsync(address, data);
                 if (response.IsSuccessStatusCode)
                 {
                     var result = await response.Content.ReadAsAsync<T>();
@@ -247,15 +247,15 @@ namespace Telmetra.Data.WebApi
         /// </summary>
         public static async Task<T> ExecuteRequest<T>(string token, string server, string address, object data)
         {
-            using (var m_HttpClient = new HttpClient())
+            using (var client = new HttpClient())
             {
-                m_HttpClient.Timeout = TimeSpan.FromMinutes(10);
-                m_HttpClient.BaseAddress = new Uri(server);
-                m_HttpClient.DefaultRequestHeaders.Accept.Clear();
-                m_HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                m_HttpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
+                client.Timeout = TimeSpan.FromMinutes(10);
+                client.BaseAddress = new Uri(server);
+                client.DefaultRequestHeaders.Accept.Clear();
+                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
 
-                var response = await m_HttpClient.PostAsJsonAsync(address, data);
+                var response = await client.PostAsJsonAsync(address, data);
                 response.EnsureSuccessStatusCode();
                 var result = await response.Content.ReadAsAsync<T>();
                 return result;
