@@ -377,7 +377,7 @@ namespace Telmetra.Data
                             notif.Id = (Int64)(reader["Id"]);
                             notif.IsTray = Convert.ToBoolean(reader["IsTray"]);
                             notif.Message = (string)(reader["Message"]);
-                            notif.Time = (DateTime)(reader.GetDateTime(reader.GetOrdinal("Time")));
+                            notif.Time = reader.GetDateTime(reader.GetOrdinal("Time"));
                             notif.Title = (string)reader["Title"];
                             notif.Type = (NotificationType)Enum.Parse(typeof(NotificationType), reader["Type"].ToString());
 
@@ -1212,24 +1212,24 @@ namespace Telmetra.Data
                 if (accessControlList == null)
                     return false;
 
-                SecurityIdentifier accessRuleSid1 = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                SecurityIdentifier worldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
-                var accessRules = accessControlList.GetAccessRules(true, true, accessRuleSid1.GetType());
+                var accessRules = accessControlList.GetAccessRules(true, true, worldSid.GetType());
                 if (accessRules == null)
                     return false;
 
-                foreach (FileSystemAccessRule var in accessRules)
+                foreach (FileSystemAccessRule rule in accessRules)
                 {
                     // Check Write(278), directory specific(FullControl) rights
-                    if (accessRuleSid1.Value != var.IdentityReference.Value) continue;
-                    if ((0x116 & (int)var.FileSystemRights) == 0x116)
+                    if (worldSid.Value != rule.IdentityReference.Value) continue;
+                    if (((int)FileSystemRights.Write & (int)rule.FileSystemRights) == (int)FileSystemRights.Write)
                     {
-                        if (var.AccessControlType == AccessControlType.Allow)
+                        if (rule.AccessControlType == AccessControlType.Allow)
                         {
                             allowed = true;
                             break;
                         }
-                        else if (var.AccessControlType == AccessControlType.Deny)
+                        else if (rule.AccessControlType == AccessControlType.Deny)
                         {
                             denied = true;
                             break;
