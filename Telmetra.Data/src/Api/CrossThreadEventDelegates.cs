@@ -9,5 +9,5 @@ namespace Telmetra.Data.Api
     /// <summary>
     /// error is untyped.
     /// </summary>
-    public delegate void DownloadCompletedDelegate(FilePart dli, object error);
+    public delegate void DownloadCompletedDelegate(FilePart part, object error);
 }

@@ -149,9 +149,9 @@ namespace Telmetra.Data.Api
             {
                 // The shared database hands out the next part to fetch; this thread publishes it
                 // as CurrentPart so progress events can update its byte count.
-                var dli = RecoveryDb.SharedDb.NextPartToDownload;
-                CurrentPart = dli;
-                if (dli == null)
+                var part = RecoveryDb.SharedDb.NextPartToDownload;
+                CurrentPart = part;
+                if (part == null)
                 {
                     /// No file part to download, wait for a while
                     if (token.IsCancellationRequested)
@@ -162,28 +162,28 @@ namespace Telmetra.Data.Api
                     continue;
                 }
 
-                DownloadPart(dli);
+                DownloadPart(part);
                 CurrentPart = null;
 
                 /// Delete the file part from server
-                var deleteTask = this.DeleteFilePartAsync(dli.Id);
+                var deleteTask = this.DeleteFilePartAsync(part.Id);
 
-                if (dli.State == ItemState.Received)
+                if (part.State == ItemState.Received)
                 {
                     try
                     {
                         // Forces the progress count to the full part size, since progress events
                         // may not report the last bytes.
-                        dli.BytesReceived = dli.Size;
+                        part.BytesReceived = part.Size;
 
-                        var rfi = RecoveryDb.SharedDb.GetFileByHash(dli.FileHash);
+                        var rfi = RecoveryDb.SharedDb.GetFileByHash(part.FileHash);
                         if (rfi != null)
                         {
                             long total = rfi.ReceivedSize;
                             // A part as large as the whole file means a single-part file, so the
                             // file is done; otherwise the file is done once its received total
                             // equals its size.
-                            if (dli.Size == rfi.Size)
+                            if (part.Size == rfi.Size)
                                 rfi.State = ItemState.Received;
                             else if (rfi.Size == total)
                                 rfi.State = ItemState.Received;
@@ -191,7 +191,7 @@ namespace Telmetra.Data.Api
                         else
                         {
                             this.m_RestoreLog.Error("A file not found for part {0} with hash {1}",
-                                dli.Id, dli.FileHash);
+                                part.Id, part.FileHash);
                         }
                     }
                     catch (Exception)
@@ -205,12 +205,12 @@ namespace Telmetra.Data.Api
             }
         }
 
-        public void DownloadPart(Telmetra.Data.FilePart dli) 
+        public void DownloadPart(Telmetra.Data.FilePart part) 
         {
-            var rfi = RecoveryDb.SharedDb.GetFileByHash(dli.FileHash);
+            var rfi = RecoveryDb.SharedDb.GetFileByHash(part.FileHash);
             // Marks the part and its file as receiving before the first attempt so other readers
             // see work in progress.
-            dli.State = ItemState.Receiving;
+            part.State = ItemState.Receiving;
 
             if (rfi != null)
                 rfi.State = ItemState.Receiving;
@@ -220,25 +220,25 @@ namespace Telmetra.Data.Api
             {
                 try
                 {
-                    var downloadTask = DownloadPartAsync(dli);
+                    var downloadTask = DownloadPartAsync(part);
                     downloadTask.Wait();
 
-                    FileInfo fi = new FileInfo(dli.DownloadName);
+                    FileInfo fi = new FileInfo(part.DownloadName);
                     // On a size mismatch the partial file is removed, both states are reset to
                     // None, and the mismatch counts as a failed try.
-                    if (fi.Length != dli.Size)
+                    if (fi.Length != part.Size)
                     {
                         m_RestoreLog.Warn("file part expected size {0} and received size {1} mismatch",
-                            dli.Size, fi.Length);
+                            part.Size, fi.Length);
                         fi.Delete();
                         if (rfi != null)
                             rfi.State = ItemState.None;
-                        dli.State = ItemState.None;
+                        part.State = ItemState.None;
                         throw new InvalidDataException("file part size mismatch");
                     }
                     else
                     {
-                        dli.State = ItemState.Received;
+                        part.State = ItemState.Received;
                     }
                     break;
                 }
@@ -248,7 +248,7 @@ namespace Telmetra.Data.Api
                     // After the fifth failure the part and its whole file are marked faulty.
                     if (i == 4) // last try
                     {
-                        dli.State = ItemState.Faulty; // single file part was faulty! This file download must fail
+                        part.State = ItemState.Faulty; // single file part was faulty! This file download must fail
                         if (rfi != null)
                             rfi.State = ItemState.Faulty;
 
@@ -258,14 +258,14 @@ namespace Telmetra.Data.Api
             }
         }
 
-        public async Task DownloadPartAsync(Telmetra.Data.FilePart dli)
+        public async Task DownloadPartAsync(Telmetra.Data.FilePart part)
         {
             // The part is addressed by session id, file hash and part number, not by the part's
             // Id.
-            string remoteFile = string.Format("/asm/{0}/{1}_{2}.db", SessionId, dli.FileHash, dli.PartNumber);
+            string remoteFile = string.Format("/asm/{0}/{1}_{2}.db", SessionId, part.FileHash, part.PartNumber);
             // The output file is opened before the request, so a failed request still leaves an
             // empty file behind; FileMode.Create truncates any earlier attempt.
-            using (FileStream outFile = new FileStream(dli.DownloadName, FileMode.Create, FileAccess.Write, FileShare.None, 16384, true))
+            using (FileStream outFile = new FileStream(part.DownloadName, FileMode.Create, FileAccess.Write, FileShare.None, 16384, true))
             using (HttpResponseMessage resp = await m_HttpClient.GetAsync(remoteFile, HttpCompletionOption.ResponseHeadersRead))
             {
                 resp.EnsureSuccessStatusCode();

@@ -95,9 +95,9 @@ namespace Telmetra.Data.WebApi
             // abandons a part midway.
             while(true)
             {
-                var dli = m_RestoreDb.GetPartToDownload();
-                CurrentPart = dli;
-                if (dli == null)
+                var part = m_RestoreDb.GetPartToDownload();
+                CurrentPart = part;
+                if (part == null)
                 {
                     if (cancellationToken.IsCancellationRequested)
                     {
@@ -107,26 +107,26 @@ namespace Telmetra.Data.WebApi
                     continue;
                 }
 
-                DownloadPart(dli);
+                DownloadPart(part);
                 CurrentPart = null;
                 // The delete is sent for every fetched part, whether it was received or marked
                 // faulty, and runs alongside the file-state update below.
-                var deleteTask = DeleteFilePartAsync(dli.Id);
+                var deleteTask = DeleteFilePartAsync(part.Id);
 
-                if (dli.State == ItemState.Received)
+                if (part.State == ItemState.Received)
                 {
                     try
                     {
                         // Progress may stop short of Size, so the finished part is forced to its
                         // full size.
-                        dli.BytesReceived = dli.Size;
-                        var fileObj = m_RestoreDb.GetFileByHash(dli.Hash);
+                        part.BytesReceived = part.Size;
+                        var fileObj = m_RestoreDb.GetFileByHash(part.Hash);
                         if (fileObj != null)
                         {
                             // A file made of a single part is complete as soon as that part is;
                             // otherwise all its parts' received sizes must add up, e.g. parts of 4
                             // and 6 bytes complete a 10-byte file.
-                            if (dli.Size == fileObj.Size)
+                            if (part.Size == fileObj.Size)
                             {
                                 fileObj.State = ItemState.Received;
                             }
@@ -141,7 +141,7 @@ namespace Telmetra.Data.WebApi
                         }
                         else
                         {
-                            m_RestoreLog.LogError("A file not found for part {0} with hash {1}", dli.Id, dli.Hash);
+                            m_RestoreLog.LogError("A file not found for part {0} with hash {1}", part.Id, part.Hash);
                         }
                     }
                     catch (Exception)
@@ -159,28 +159,28 @@ namespace Telmetra.Data.WebApi
         /// Ends with State Received, or Faulty after five failures; a size mismatch counts as a
         /// failure and the next try runs.
         /// </summary>
-        public void DownloadPart(FilePart dli)
+        public void DownloadPart(FilePart part)
         {
-            dli.State = ItemState.Receiving;
+            part.State = ItemState.Receiving;
             for (int i=0; i<5; i++)
             {
                 try
                 {
-                    var task = DownloadPartAsync(dli);
+                    var task = DownloadPartAsync(part);
                     task.Wait();
-                    var fi = new FileInfo(dli.DownloadName);
+                    var fi = new FileInfo(part.DownloadName);
                     // A short or long file is deleted so a later try starts from an empty file;
                     // FileMode.Create would truncate it anyway.
-                    if (fi.Length != dli.Size)
+                    if (fi.Length != part.Size)
                     {
-                        m_RestoreLog.LogWarn("file part expected size {0} and received size {1} mismatch", dli.Size, fi.Length);
+                        m_RestoreLog.LogWarn("file part expected size {0} and received size {1} mismatch", part.Size, fi.Length);
                         fi.Delete();
-                        dli.State = ItemState.None;
+                        part.State = ItemState.None;
                         throw new InvalidDataException("file part size mismatch");
                     }
                     else
                     {
-                        dli.State = ItemState.Received;
+                        part.State = ItemState.Received;
                     }
                 }
                 catch(Exception ex)
@@ -190,9 +190,9 @@ namespace Telmetra.Data.WebApi
                     // file sharing the hash is marked faulty too.
                     if (i == 4)
                     {
-                        dli.State = ItemState.Faulty;
+                        part.State = ItemState.Faulty;
                         m_RestoreLog.LogWarn("File part marked faulty after {0} tries", i+1);
-                        var filesAffected = m_RestoreDb.GetFilesWithHash(dli.Hash);
+                        var filesAffected = m_RestoreDb.GetFilesWithHash(part.Hash);
                         foreach (var file in filesAffected)
                         {
                             file.State = ItemState.Faulty;
@@ -205,12 +205,12 @@ namespace Telmetra.Data.WebApi
             }
         }
 
-        public async Task DownloadPartAsync(FilePart dli)
+        public async Task DownloadPartAsync(FilePart part)
         {
             // Server path is the session id, then the part's hash and part number, e.g. hash abc,
             // part 2 gives /asm/{session}/abc_2.db.
-            var serverPath = string.Format("/asm/{0}/{1}_{2}.db", SessionId, dli.Hash, dli.Part);
-            using (var dstFileStream = new FileStream(dli.DownloadName, FileMode.Create, FileAccess.Write, FileShare.None, 16 * 1024, true))
+            var serverPath = string.Format("/asm/{0}/{1}_{2}.db", SessionId, part.Hash, part.Part);
+            using (var dstFileStream = new FileStream(part.DownloadName, FileMode.Create, FileAccess.Write, FileShare.None, 16 * 1024, true))
             {
                 // ResponseHeadersRead streams the body to disk instead of buffering the whole part
                 // in memory.

@@ -12,7 +12,7 @@ namespace Telmetra.Data.WebApi
     /// </summary>
     public delegate void DownloadProgressDelegate(long? totalSize, long sizeDone, int percentProg);
 
-    public delegate void DownloadCompletedDelegate(FilePart dli, object error);
+    public delegate void DownloadCompletedDelegate(FilePart part, object error);
 
     public delegate void MachineRegCompleted(MachineRegistrationResp resp);
 
