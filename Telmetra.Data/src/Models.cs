@@ -66,8 +66,7 @@ namespace Telmetra.Data
 
         public override string ToString()
         {
-            string s = string.Format("{0} {1}", Name, Formatter.FormatSize(Size));
-            return s;
+            return string.Format("{0} {1}", Name, Formatter.FormatSize(Size));
         }
 
         public string Details

@@ -27,8 +27,7 @@ namespace Telmetra.Data
         /// </summary>
         public static string SerializeJson(object obj)
         {
-            var SerializedDataArr = JsonConvert.SerializeObject(obj);
-            return SerializedDataArr;
+            return JsonConvert.SerializeObject(obj);
         }
         #endregion JSON Serializers
 

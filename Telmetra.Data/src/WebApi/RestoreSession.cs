@@ -43,7 +43,7 @@ namespace Telmetra.Data.WebApi
             reqobj.Error = ErrorCodes.SUCCESS;
             reqobj.Status = "Ok";
             // The ping response is not checked.
-            var respObj = base.ExecuteJsonRequest<GenericResponse>(BaseAddresses.Rw.Ping, reqobj);
+            base.ExecuteJsonRequest<GenericResponse>(BaseAddresses.Rw.Ping, reqobj);
         }
 
         public CommandResp SendCommand(string cmdName)

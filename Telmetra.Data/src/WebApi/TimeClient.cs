@@ -88,7 +88,7 @@ namespace Telmetra.Data.WebApi
                 if (serverResult.Status == "Ok")
                 {
                     // Calculate network speed and add it to final result.
-                    m_Diff += (clientRespRecTime - clientReqSendTime).TotalMilliseconds / 2; ;
+                    m_Diff += (clientRespRecTime - clientReqSendTime).TotalMilliseconds / 2;
                     return serverResult.ServerDateTime;
                 }
             }
