@@ -37,7 +37,7 @@ namespace Telmetra.Data
         /// Drops the shared instance, and the next SharedDb access starts a new, empty one. Callers
         /// still holding the old instance keep using it.
         /// </summary>
-        public static void DestoryDb()
+        public static void DestroyDb()
         {
             _sharedDb = null;
         }
@@ -107,9 +107,9 @@ namespace Telmetra.Data
             {
                 return RestoreFiles[sh];
             }
-            var files = new RestoreFile(sh, fileSize);
-            RestoreFiles[sh] = files;
-            return files;
+            var file = new RestoreFile(sh, fileSize);
+            RestoreFiles[sh] = file;
+            return file;
         }
 
         public RestoreFile GetFileByHash(string hash)
@@ -292,7 +292,7 @@ namespace Telmetra.Data
 
         /// <summary>
         /// Computed on every read by summing the parts in the shared instance, so it always
-        /// reflects that instance and not a copy. After DestoryDb it reads from a fresh, empty
+        /// reflects that instance and not a copy. After DestroyDb it reads from a fresh, empty
         /// instance and returns zero.
         /// </summary>
         public long ReceivedSize

@@ -124,7 +124,7 @@ namespace Telmetra.Data
             List<Volume> volumes = null;
             try
             {
-                volumes = Serializers.DeerializeJson<List<Volume>>(volsJson);
+                volumes = Serializers.DeserializeJson<List<Volume>>(volsJson);
                 if (volumes == null)
                 {
                     return null;

@@ -31,7 +31,7 @@ namespace Telmetra.Data
             }
         }
 
-        public static void ApiRespStringfyTest()
+        public static void ApiRespStringifyTest()
         {
             var r = new GenericResponse();
             r.Error = ErrorCode.ALREADY_HAVE_TRIAL;
