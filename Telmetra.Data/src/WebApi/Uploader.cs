@@ -56,16 +56,16 @@ namespace Telmetra.Data.WebApi
         int LastTppSpeed;
 
         /// <summary>
-        /// Writes its log to uploader-&lt;tid&gt;.log under the data path. Any failure to open the
+        /// Writes its log to uploader-&lt;id&gt;.log under the data path. Any failure to open the
         /// log is swallowed, so a bad log path does not stop the uploader from being built.
         /// </summary>
-        public Uploader(string authToken, int tid, CookieContainer cookieContainer, IArchProg progDelegate)
+        public Uploader(string authToken, int id, CookieContainer cookieContainer, IArchProg progDelegate)
         {
             m_AuthToken = authToken;
             State = UploaderState.None;
             m_Stop = false;
             m_SyncEvent = new AutoResetEvent(false);
-            m_Id = tid;
+            m_Id = id;
             m_CookieContainer = cookieContainer;
             // 0x20000 is 131072 bytes. This is the size ResizeBuffer gives for a speed of 100, so
             // an unthrottled upload starts without a resize.
@@ -78,9 +78,9 @@ namespace Telmetra.Data.WebApi
             m_Logger = new Logging();
             try
             {
-                String logFile = String.Format("{0}\\uploader-{1}.log", PathUtils.TelmetraDataPath, tid);
+                String logFile = String.Format("{0}\\uploader-{1}.log", PathUtils.TelmetraDataPath, id);
                 m_Logger.Open(logFile, LogLevel.Debug);
-                m_Logger.LogDebug("Uploader-{0} Created", tid);
+                m_Logger.LogDebug("Uploader-{0} Created", id);
             }
             catch (Exception)
             {
