@@ -429,9 +429,9 @@ namespace Telmetra.Backup
         // Looks for zero size files and creates them on disk without downloading
         int RestoreZeroSizedFiles()
         {
-            List<RestoreFile2> zeroSizeFiles;
-            List<RestoreFile2>.Enumerator zeroSizeFiles2;
-            RestoreFile2 file2;
+            List<RestoreFileEntry> zeroSizeFiles;
+            List<RestoreFileEntry>.Enumerator zeroSizeFiles2;
+            RestoreFileEntry file2;
 
             zeroSizeFiles = m_RestoreDb.GetZeroSizeFiles();
             zeroSizeFiles2 = zeroSizeFiles.GetEnumerator();
@@ -444,7 +444,7 @@ namespace Telmetra.Backup
         }
 
         // Gets file blocks from DB, creates file assembly on disk
-        int AssembleFile(RestoreFile2 fileEnt, string asmPath)
+        int AssembleFile(RestoreFileEntry fileEnt, string asmPath)
         {
             int result;
             List<FilePart> readyParts;
@@ -563,7 +563,7 @@ namespace Telmetra.Backup
         }
 
         // Copies a file from cache to destination
-        int RestoreFile(RestoreFile2 fileEnt, string asmPath)
+        int RestoreFile(RestoreFileEntry fileEnt, string asmPath)
         {
             int result;
             string dstFileName;
@@ -647,9 +647,9 @@ namespace Telmetra.Backup
 
         void InspectAndAddPart(FilePart p)
         {
-            RestoreFile2 file2;
-            RestoreFile2 file2tmp;
-            List<RestoreFile2>.Enumerator file2Enum;
+            RestoreFileEntry file2;
+            RestoreFileEntry file2tmp;
+            List<RestoreFileEntry>.Enumerator file2Enum;
             object[] objArray;
             // Each part is stored as "<hash>_<part>.db" in the downloads folder. The same
             // inside-folder check guards against a hash or part value that escapes it.
@@ -687,13 +687,13 @@ namespace Telmetra.Backup
 
         void CheckReadyFiles()
         {
-            RestoreFile2 file;
-            List<RestoreFile2> readyFileList;
-            List<RestoreFile2>.Enumerator readyFiles;
+            RestoreFileEntry file;
+            List<RestoreFileEntry> readyFileList;
+            List<RestoreFileEntry>.Enumerator readyFiles;
             string fmt = "{0}\\Restore\\{1}";
-            RestoreFile2 file2;
-            List<RestoreFile2> allrfs;
-            List<RestoreFile2>.Enumerator _allrfs;
+            RestoreFileEntry file2;
+            List<RestoreFileEntry> allrfs;
+            List<RestoreFileEntry>.Enumerator _allrfs;
 
             // Files sharing a hash are assembled once, under the first ready file's name. The
             // result is then copied to every file with that hash.

@@ -102,7 +102,7 @@ namespace Telmetra.Backup
 
         // Sets the attributes and times that Restore.dat carries (FILETIME, UTC); Mono sets no
         // creation time and of the attributes only ReadOnly
-        int RestoreFileMeta(RestoreFile2 fileEnt)
+        int RestoreFileMeta(RestoreFileEntry fileEnt)
         {
             int result;
             string dstFileName = string.Format("{0}\\{1}", fileEnt.FilePath, fileEnt.Name);

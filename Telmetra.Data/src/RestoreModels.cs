@@ -15,7 +15,7 @@ namespace Telmetra.Data
     /// One line of Restore.dat: the file to restore, where to put it and its state in this restore.
     /// Times are FILETIME values.
     /// </summary>
-    public class RestoreFile2 : RestoreFile
+    public class RestoreFileEntry : RestoreFile
     {
         public long CreateTime;
         public long LastTime;

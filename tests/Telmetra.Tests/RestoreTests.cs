@@ -200,9 +200,9 @@ namespace Telmetra.Tests
             return engine;
         }
 
-        RestoreFile2 AddFile(RestoreDb db, string hash, long size, string name, string folder = "out")
+        RestoreFileEntry AddFile(RestoreDb db, string hash, long size, string name, string folder = "out")
         {
-            var file = new RestoreFile2 { Hash = hash, Size = size, FilePath = Path.Combine(m_Folder.Path, folder), Name = name, LastTime = DateTime.UtcNow.ToFileTimeUtc(), Attributes = 128 };
+            var file = new RestoreFileEntry { Hash = hash, Size = size, FilePath = Path.Combine(m_Folder.Path, folder), Name = name, LastTime = DateTime.UtcNow.ToFileTimeUtc(), Attributes = 128 };
             db.m_FilesToRestore.Add(file);
             if (!db.m_FilesToDownload.ContainsKey(hash))
                 db.m_FilesToDownload[hash] = file;
@@ -222,11 +222,11 @@ namespace Telmetra.Tests
         public void PartsAreJoinedOnlyWhenTheirSizesAddUpToTheFile()
         {
             var db = new RestoreDb();
-            RestoreFile2 good = AddFile(db, "a", 10, "a.bin");
+            RestoreFileEntry good = AddFile(db, "a", 10, "a.bin");
             AddPart(db, "a", 1, new byte[] { 5, 6, 7, 8, 9, 10 }, 6);
             AddPart(db, "a", 0, new byte[] { 1, 2, 3, 4 }, 4);
             // The part on disk is one byte short of what was received.
-            RestoreFile2 bad = AddFile(db, "b", 10, "b.bin");
+            RestoreFileEntry bad = AddFile(db, "b", 10, "b.bin");
             AddPart(db, "b", 0, new byte[9], 10);
             string asm = Path.Combine(m_Folder.Path, "Restore", "asm");
 
@@ -246,7 +246,7 @@ namespace Telmetra.Tests
         {
             var db = new RestoreDb();
             string outside = Path.Combine("..", "..", "evil");
-            RestoreFile2 escaping = AddFile(db, outside, 5, "e.bin");
+            RestoreFileEntry escaping = AddFile(db, outside, 5, "e.bin");
             AddFile(db, "c", 5, "c.bin");
 
             using (RestoreEngine engine = Engine(db))
@@ -256,7 +256,7 @@ namespace Telmetra.Tests
                 Member.Call(engine, "InspectAndAddPart", new FilePart { Id = 2, Hash = outside, Part = 0, Size = 5, Status = "Ready" });
                 string asm = Path.Combine(m_Folder.Path, "asm");
                 File.WriteAllText(asm, "hello");
-                Assert.Equal(-1, Member.Call(engine, "RestoreFile", new RestoreFile2 { FilePath = Path.Combine(m_Folder.Path, "out"), Name = Path.Combine("..", "x.bin") }, asm));
+                Assert.Equal(-1, Member.Call(engine, "RestoreFile", new RestoreFileEntry { FilePath = Path.Combine(m_Folder.Path, "out"), Name = Path.Combine("..", "x.bin") }, asm));
             }
 
             Assert.Equal(Path.Combine(m_Downloads, "c_0.db"), Path.GetFullPath(db.m_FileParts.Single().DownloadName));
@@ -294,7 +294,7 @@ namespace Telmetra.Tests
             string hash;
             using (var sha = System.Security.Cryptography.SHA256.Create())
                 hash = BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.ASCII.GetBytes("hello"))).Replace("-", "").ToLower();
-            RestoreFile2 file = AddFile(db, hash, 5, "a.txt");
+            RestoreFileEntry file = AddFile(db, hash, 5, "a.txt");
             var session = new RestoreSession(m_Token);
             string restoreId = session.StartSession().RestoreId;
             session.SetRestoreId(restoreId);
@@ -317,7 +317,7 @@ namespace Telmetra.Tests
         public void TheAssemblyLoopEndsWhenNoFileWaitsOrTheServerStopsExecuting()
         {
             var db = new RestoreDb();
-            RestoreFile2 file = AddFile(db, "a", 3, "a.bin");
+            RestoreFileEntry file = AddFile(db, "a", 3, "a.bin");
             var session = new RestoreSession(m_Token);
             session.SetRestoreId(session.StartSession().RestoreId);
             int startFiles = session.SendCommand("StartFiles").CommandId;
