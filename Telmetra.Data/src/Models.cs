@@ -213,15 +213,13 @@ namespace Telmetra.Data
                             usbDrives.Add(usbDrive);
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var msg = ex.Message;
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var msg = ex.Message;
             }
 
             return usbDrives;
