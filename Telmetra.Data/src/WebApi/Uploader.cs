@@ -225,7 +225,7 @@ namespace Telmetra.Data.WebApi
             ctb.Append("Content-Type: application/octet-stream");
             ctb.Append("\r\n");
             ctb.Append("\r\n");
-            Byte[] byteCtByte = Encoding.UTF8.GetBytes(ctb.ToString());
+            Byte[] byteHeader = Encoding.UTF8.GetBytes(ctb.ToString());
 
             Byte[] byteTrailer = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
 
@@ -239,7 +239,7 @@ namespace Telmetra.Data.WebApi
             {
                 // Example: a 150 header, a 1,000,000 file and a 50 trailer give a ContentLength of
                 // 1,000,200.
-                totalLength = byteCtByte.Length + fs.Length + byteTrailer.Length;
+                totalLength = byteHeader.Length + fs.Length + byteTrailer.Length;
                 request.ContentLength = totalLength;
 
                 m_UploadItem.ArchSize = fs.Length;
@@ -248,7 +248,7 @@ namespace Telmetra.Data.WebApi
                 ProgDelegate.ArchProgUpdate(m_Id, (int)m_UploadItem.ArchSize, 0, 2);
 
                 st = request.GetRequestStream();
-                st.Write(byteCtByte, 0, byteCtByte.Length);
+                st.Write(byteHeader, 0, byteHeader.Length);
 
                 m_Logger.LogDebug("Will send arch {0}", m_UploadItem.ArchName);
 
@@ -271,7 +271,7 @@ namespace Telmetra.Data.WebApi
 
                     // The speed is read again after every block, so a change between day and
                     // night, or a change from UpdateSpeeds, applies in the middle of a file.
-                    speed = GetSpeedSett();
+                    speed = GetSpeedSetting();
                     if (speed != LastTppSpeed)
                     {
                         m_Logger.LogDebug("Speed changed {0}->{1}", LastTppSpeed, speed);
@@ -309,7 +309,7 @@ namespace Telmetra.Data.WebApi
             return JsonConvert.DeserializeObject<GenericResponse>(m_LastResp);
         }
 
-        int GetSpeedSett()
+        int GetSpeedSetting()
         {
             if (IsNightTime)
                 return NightTppSpeed;
@@ -338,7 +338,7 @@ namespace Telmetra.Data.WebApi
         /// </summary>
         void ResizeBuffer()
         {
-            int blockSize = GetSpeedSett();
+            int blockSize = GetSpeedSetting();
             int oldSize = m_Buffer.Length;
             int newSize = oldSize;
 
