@@ -421,7 +421,7 @@ namespace Telmetra.Backup
             m_Logger.LogDebug("RestoreEngine.cpp", 269, "Telmetra::Backup::RestoreEngine::SendListOfFiles", "{0} file requests submitted", objArray10);
             object[] objArray16 = new object[2];
             objArray16[0] = m_IpcChannel.Restore.FilesToDownload;
-            objArray16[1] = Formater.FormatSize(m_IpcChannel.Restore.SizeToDownload);
+            objArray16[1] = Formatter.FormatSize(m_IpcChannel.Restore.SizeToDownload);
             m_Logger.LogInfo("{0} files of [{1}] will be downloaded", objArray16);
             return 0;
         }
@@ -429,9 +429,9 @@ namespace Telmetra.Backup
         // Looks for zero size files and creates them on disk without downloading
         int RestoreZeroSizedFiles()
         {
-            List<RestoreFile2> zeroSizeFiles;
-            List<RestoreFile2>.Enumerator zeroSizeFiles2;
-            RestoreFile2 file2;
+            List<RestoreFileEntry> zeroSizeFiles;
+            List<RestoreFileEntry>.Enumerator zeroSizeFiles2;
+            RestoreFileEntry file2;
 
             zeroSizeFiles = m_RestoreDb.GetZeroSizeFiles();
             zeroSizeFiles2 = zeroSizeFiles.GetEnumerator();
@@ -444,7 +444,7 @@ namespace Telmetra.Backup
         }
 
         // Gets file blocks from DB, creates file assembly on disk
-        int AssembleFile(RestoreFile2 fileEnt, string asmPath)
+        int AssembleFile(RestoreFileEntry fileEnt, string asmPath)
         {
             int result;
             List<FilePart> readyParts;
@@ -563,7 +563,7 @@ namespace Telmetra.Backup
         }
 
         // Copies a file from cache to destination
-        int RestoreFile(RestoreFile2 fileEnt, string asmPath)
+        int RestoreFile(RestoreFileEntry fileEnt, string asmPath)
         {
             int result;
             string dstFileName;
@@ -647,9 +647,9 @@ namespace Telmetra.Backup
 
         void InspectAndAddPart(FilePart p)
         {
-            RestoreFile2 file2;
-            RestoreFile2 file2tmp;
-            List<RestoreFile2>.Enumerator file2Enum;
+            RestoreFileEntry file2;
+            RestoreFileEntry file2tmp;
+            List<RestoreFileEntry>.Enumerator file2Enum;
             object[] objArray;
             // Each part is stored as "<hash>_<part>.db" in the downloads folder. The same
             // inside-folder check guards against a hash or part value that escapes it.
@@ -676,7 +676,7 @@ namespace Telmetra.Backup
                 {
                     file2tmp = file2Enum.Current;
                     objArray = new object[3];
-                    objArray[0] = Formater.FormatSize(file2tmp.Size);
+                    objArray[0] = Formatter.FormatSize(file2tmp.Size);
                     objArray[1] = file2tmp.FilePath;
                     objArray[2] = file2tmp.Name;
                     m_Logger.LogDebug("RestoreEngine.cpp", 410, "Telmetra::Backup::RestoreEngine::InspectAndAddPart", 
@@ -687,13 +687,13 @@ namespace Telmetra.Backup
 
         void CheckReadyFiles()
         {
-            RestoreFile2 file;
-            List<RestoreFile2> readyFileList;
-            List<RestoreFile2>.Enumerator readyFiles;
+            RestoreFileEntry file;
+            List<RestoreFileEntry> readyFileList;
+            List<RestoreFileEntry>.Enumerator readyFiles;
             string fmt = "{0}\\Restore\\{1}";
-            RestoreFile2 file2;
-            List<RestoreFile2> allrfs;
-            List<RestoreFile2>.Enumerator _allrfs;
+            RestoreFileEntry file2;
+            List<RestoreFileEntry> allrfs;
+            List<RestoreFileEntry>.Enumerator _allrfs;
 
             // Files sharing a hash are assembled once, under the first ready file's name. The
             // result is then copied to every file with that hash.

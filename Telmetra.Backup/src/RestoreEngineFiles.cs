@@ -88,7 +88,7 @@ namespace Telmetra.Backup
                 {
                     m_LastDownloadSize = stats.TotalReceived;
                     m_Logger.LogDebug("Downloading {0}\\{1} {2}/{3}", stats.FilePath, stats.Name,
-                        Formater.FormatSize(stats.TotalReceived), Formater.FormatSize(stats.TotalSize));
+                        Formatter.FormatSize(stats.TotalReceived), Formatter.FormatSize(stats.TotalSize));
                 }
             }
             m_IpcChannel.Restore.FaultyFiles = (int)m_RestoreDb.GetFaultyFileCount();
@@ -96,13 +96,13 @@ namespace Telmetra.Backup
             if (m_IpcChannel.Restore.SizeRestored != m_LastCopiedSize)
             {
                 m_LastCopiedSize = m_IpcChannel.Restore.SizeRestored;
-                m_Logger.LogInfo("{0} files [{1}] restored", m_IpcChannel.Restore.FilesRestored, Formater.FormatSize(m_LastCopiedSize));
+                m_Logger.LogInfo("{0} files [{1}] restored", m_IpcChannel.Restore.FilesRestored, Formatter.FormatSize(m_LastCopiedSize));
             }
         }
 
         // Sets the attributes and times that Restore.dat carries (FILETIME, UTC); Mono sets no
         // creation time and of the attributes only ReadOnly
-        int RestoreFileMeta(RestoreFile2 fileEnt)
+        int RestoreFileMeta(RestoreFileEntry fileEnt)
         {
             int result;
             string dstFileName = string.Format("{0}\\{1}", fileEnt.FilePath, fileEnt.Name);

@@ -56,16 +56,16 @@ namespace Telmetra.Data.WebApi
         int LastTppSpeed;
 
         /// <summary>
-        /// Writes its log to uploader-&lt;tid&gt;.log under the data path. Any failure to open the
+        /// Writes its log to uploader-&lt;id&gt;.log under the data path. Any failure to open the
         /// log is swallowed, so a bad log path does not stop the uploader from being built.
         /// </summary>
-        public Uploader(string authToken, int tid, CookieContainer cookieContainer, IArchProg progDelegate)
+        public Uploader(string authToken, int id, CookieContainer cookieContainer, IArchProg progDelegate)
         {
             m_AuthToken = authToken;
             State = UploaderState.None;
             m_Stop = false;
             m_SyncEvent = new AutoResetEvent(false);
-            m_Id = tid;
+            m_Id = id;
             m_CookieContainer = cookieContainer;
             // 0x20000 is 131072 bytes. This is the size ResizeBuffer gives for a speed of 100, so
             // an unthrottled upload starts without a resize.
@@ -78,9 +78,9 @@ namespace Telmetra.Data.WebApi
             m_Logger = new Logging();
             try
             {
-                String logFile = String.Format("{0}\\uploader-{1}.log", PathUtils.TelmetraDataPath, tid);
+                String logFile = String.Format("{0}\\uploader-{1}.log", PathUtils.TelmetraDataPath, id);
                 m_Logger.Open(logFile, LogLevel.Debug);
-                m_Logger.LogDebug("Uploader-{0} Created", tid);
+                m_Logger.LogDebug("Uploader-{0} Created", id);
             }
             catch (Exception)
             {
@@ -225,8 +225,7 @@ namespace Telmetra.Data.WebApi
             ctb.Append("Content-Type: application/octet-stream");
             ctb.Append("\r\n");
             ctb.Append("\r\n");
-            String strCtByte = ctb.ToString();
-            Byte[] byteCtByte = Encoding.UTF8.GetBytes(strCtByte);
+            Byte[] byteHeader = Encoding.UTF8.GetBytes(ctb.ToString());
 
             Byte[] byteTrailer = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
 
@@ -234,13 +233,13 @@ namespace Telmetra.Data.WebApi
             Stream st = null;
 
             long totalLength;
-            int blockSize;
+            int speed;
 
             using (FileStream fs = new FileStream(m_UploadItem.ArchName, FileMode.Open, FileAccess.Read))
             {
                 // Example: a 150 header, a 1,000,000 file and a 50 trailer give a ContentLength of
                 // 1,000,200.
-                totalLength = byteCtByte.Length + fs.Length + byteTrailer.Length;
+                totalLength = byteHeader.Length + fs.Length + byteTrailer.Length;
                 request.ContentLength = totalLength;
 
                 m_UploadItem.ArchSize = fs.Length;
@@ -249,7 +248,7 @@ namespace Telmetra.Data.WebApi
                 ProgDelegate.ArchProgUpdate(m_Id, (int)m_UploadItem.ArchSize, 0, 2);
 
                 st = request.GetRequestStream();
-                st.Write(byteCtByte, 0, byteCtByte.Length);
+                st.Write(byteHeader, 0, byteHeader.Length);
 
                 m_Logger.LogDebug("Will send arch {0}", m_UploadItem.ArchName);
 
@@ -266,24 +265,24 @@ namespace Telmetra.Data.WebApi
                     st.Write(m_Buffer, 0, nBytes);
 
                     m_UploadItem.NewTransfer = nBytes;
-                    m_UploadItem.Transfered += nBytes;
-                    ProgDelegate.ArchProgUpdate(m_Id, (int)m_UploadItem.ArchSize, (int)m_UploadItem.Transfered, 2);
+                    m_UploadItem.Transferred += nBytes;
+                    ProgDelegate.ArchProgUpdate(m_Id, (int)m_UploadItem.ArchSize, (int)m_UploadItem.Transferred, 2);
                     this.OnSendProgress(m_UploadItem);
 
                     // The speed is read again after every block, so a change between day and
                     // night, or a change from UpdateSpeeds, applies in the middle of a file.
-                    blockSize = GetSpeedSett();
-                    if (blockSize != LastTppSpeed)
+                    speed = GetSpeedSetting();
+                    if (speed != LastTppSpeed)
                     {
-                        m_Logger.LogDebug("Speed changed {0}->{1}", LastTppSpeed, blockSize);
-                        LastTppSpeed = blockSize;
+                        m_Logger.LogDebug("Speed changed {0}->{1}", LastTppSpeed, speed);
+                        LastTppSpeed = speed;
                         // The new buffer size is used from the next Read onward. Bytes already
                         // sent are not affected.
                         this.ResizeBuffer();
                     }
-                    if (blockSize < 100)
+                    if (speed < 100)
                     {
-                        this.CauseDelay(blockSize);
+                        this.CauseDelay(speed);
                     }
                 }
             }
@@ -293,26 +292,24 @@ namespace Telmetra.Data.WebApi
 
             // A non-2xx status normally makes GetResponse throw a WebException, so the OK check
             // below sees only other success codes.
-            HttpWebResponse evSynStatus = (HttpWebResponse)request.GetResponse();
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-            if (evSynStatus.StatusCode != HttpStatusCode.OK)
+            if (response.StatusCode != HttpStatusCode.OK)
             {
-                string description = evSynStatus.StatusDescription;
-                evSynStatus.Close();
+                string description = response.StatusDescription;
+                response.Close();
                 throw new Exception(description);
             }
-            Stream instream = evSynStatus.GetResponseStream();
-            StreamReader idr = new StreamReader(instream);
-            m_LastResp = idr.ReadToEnd();
-            idr.Close();
+            Stream instream = response.GetResponseStream();
+            StreamReader reader = new StreamReader(instream);
+            m_LastResp = reader.ReadToEnd();
+            reader.Close();
             instream.Close();
             m_Logger.LogDebug("Sent arch {0}", m_UploadItem.ArchName);
-            GenericResponse errorMsg = JsonConvert.DeserializeObject<GenericResponse>(m_LastResp);
-
-            return errorMsg;
+            return JsonConvert.DeserializeObject<GenericResponse>(m_LastResp);
         }
 
-        int GetSpeedSett()
+        int GetSpeedSetting()
         {
             if (IsNightTime)
                 return NightTppSpeed;
@@ -341,7 +338,7 @@ namespace Telmetra.Data.WebApi
         /// </summary>
         void ResizeBuffer()
         {
-            int blockSize = GetSpeedSett();
+            int blockSize = GetSpeedSetting();
             int oldSize = m_Buffer.Length;
             int newSize = oldSize;
 
