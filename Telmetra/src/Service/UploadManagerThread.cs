@@ -228,7 +228,7 @@ namespace Telmetra.Service
         /// An uploader's progress by slot. The shared memory shows only the totals, which
         /// OnUploadProgress keeps.
         /// </summary>
-        public void ArchProgUpdate(int slot, int size, int transfered, int state)
+        public void ArchProgUpdate(int slot, int size, int transferred, int state)
         {
         }
     }
