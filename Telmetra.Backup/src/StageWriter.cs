@@ -90,13 +90,13 @@ namespace Telmetra.Backup
 
            if (m_WriteCache != null)
            {
-              Module1.delete(m_WriteCache);
+              NativeMethods.delete(m_WriteCache);
               m_WriteCache = null;
            }
 
            if (m_DataBuffer != null)
            {
-              Module1.delete(m_DataBuffer);
+              NativeMethods.delete(m_DataBuffer);
               m_DataBuffer = null;
            }
 
@@ -110,7 +110,7 @@ namespace Telmetra.Backup
 
            if (m_hArchiveSignal != null)
            {
-              Module1.CloseHandle(m_hArchiveSignal);
+              NativeMethods.CloseHandle(m_hArchiveSignal);
               m_hArchiveSignal = null;
            }
 

@@ -91,7 +91,7 @@ namespace Telmetra.Backup
 
            // Null while no service has created the event; the upload manager then finds the
            // archives on its own rounds.
-           m_hArchiveSignal = Module1.OpenEventW(Module1.EVENT_MODIFY_STATE, false, IpcChannel.ArchiveSignalName);
+           m_hArchiveSignal = NativeMethods.OpenEventW(NativeMethods.EVENT_MODIFY_STATE, false, IpcChannel.ArchiveSignalName);
 
            m_Logger.LogDebug("StageWriter.cpp", 120, "Telmetra::Backup::StageWriter::Initialize", "Stage {0}, last sequence {1}", m_StagePath, m_CurrSeqNum);
            return 0;
@@ -186,7 +186,7 @@ namespace Telmetra.Backup
               m_NumTbaRecords = 0;
 
               if (m_hArchiveSignal != null)
-                 Module1.SetEvent(m_hArchiveSignal);
+                 NativeMethods.SetEvent(m_hArchiveSignal);
 
               m_Logger.LogDebug("StageWriter.cpp", 270, "Telmetra::Backup::StageWriter::Close", "Archive {0} staged, {1} bytes", name, size);
            }

@@ -78,7 +78,7 @@ namespace Telmetra.Backup
 			bool wasClosed = false;
 
 			// Update the template check time
-			Int64 curTime = Module1._time64(0);
+			Int64 curTime = NativeMethods._time64(0);
 			// The check time is stored before any work, so it moves forward even when the sync
 			// fails. TemplSyncTime is set only on success.
 			Settings.TemplCheckTime = curTime;
@@ -144,7 +144,7 @@ namespace Telmetra.Backup
 			}
 
 			// Update the template sync time
-			curTime = Module1._time64(0);
+			curTime = NativeMethods._time64(0);
 			Settings.TemplSyncTime = curTime;
 
 			return 0;

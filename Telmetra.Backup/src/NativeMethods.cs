@@ -7,7 +7,7 @@ namespace Telmetra.Backup
     /// The C runtime and kernel32 helpers of the engine. Buffers given to delete come from
     /// Marshal.AllocHGlobal; under Mono imbackup.exe.config maps kernel32 to stubs/win32.
     /// </summary>
-    static unsafe class Module1
+    static unsafe class NativeMethods
     {
         public const UInt32 EVENT_MODIFY_STATE = 0x0002;
 
