@@ -101,7 +101,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
 
     public int RunTemplSync() {
         // The IPC channel must be up before the license is read, and failure returns -4.
-        if (InitialzeIpc() < 0) {
+        if (InitializeIpc() < 0) {
             return -4;
         }
         if (m_IpcChannel.License.Present && m_IpcChannel.License.Valid) {

@@ -27,7 +27,7 @@ abstract unsafe partial class BackupEngine {
     /// failed backup.
     /// </summary>
     public int RunBackup() {
-        if (InitialzeIpc() < 0) {
+        if (InitializeIpc() < 0) {
             return -4;
         }
         if (m_IpcChannel.License.Present && m_IpcChannel.License.Valid) {
@@ -169,7 +169,7 @@ abstract unsafe partial class BackupEngine {
     /// The shared memory block of the service and the auth token it holds. The channel is kept
     /// in m_IpcChannel before it opens, so _Destroy closes it either way.
     /// </summary>
-    private int InitialzeIpc() {
+    private int InitializeIpc() {
         IpcChannel channel = m_IpcChannel = new IpcChannel(false);
         if (channel.Initialize() != 0) {
             m_Logger.LogDebug("BackupEngine.cpp", 2240, "Telmetra::Backup::BackupEngine::InitialzeIpc", "Failed to open IPC channel");

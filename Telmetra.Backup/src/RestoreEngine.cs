@@ -83,7 +83,7 @@ namespace Telmetra.Backup
             int result;
 
             int initResult2;
-            initResult2 = InitialzeIpc();
+            initResult2 = InitializeIpc();
             if (initResult2 < 0)
             {
                 System.Console.WriteLine("Failed to init IPC");
@@ -202,7 +202,7 @@ namespace Telmetra.Backup
         }
 
         // IPC client, get base address etc
-        internal unsafe int InitialzeIpc()
+        internal unsafe int InitializeIpc()
         {
             int result;
             Client ipcClient = null;

@@ -117,7 +117,7 @@ namespace Telmetra.Tests
                 {
                     if (!behindTheGate)
                         return engine.RunRestore();
-                    Assert.Equal(0, engine.InitialzeIpc());
+                    Assert.Equal(0, engine.InitializeIpc());
                     return engine.RunRestoreSession();
                 }
             }
