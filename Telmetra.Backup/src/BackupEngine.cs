@@ -225,10 +225,10 @@ abstract unsafe partial class BackupEngine : IDisposable {
         }
         m_TemplateRoots = new List<String>();
         m_WindowsRoot = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        m_PrograFiles1 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        m_ProgramFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         // ProgramFilesX86 is read only in a 64-bit process. Otherwise it stays null, which
         // CanItBeTemplateFile checks.
-        m_PrograFiles2 = (IntPtr.Size == 8) ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) : null;
+        m_ProgramFilesX86 = (IntPtr.Size == 8) ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) : null;
         m_SoftwareDistribution = String.Format("{0}\\SoftwareDistribution\\DataStore", m_WindowsRoot);
         m_System32Root = String.Format("{0}\\System32", m_WindowsRoot).ToLower();
         m_SystemConfigRoot = String.Format("{0}\\System32\\config", m_WindowsRoot).ToLower();
@@ -559,10 +559,10 @@ abstract unsafe partial class BackupEngine : IDisposable {
             if (filePathName.StartsWith(m_WindowsRoot)) {
                 return true;
             }
-            if (filePathName.StartsWith(m_PrograFiles1)) {
+            if (filePathName.StartsWith(m_ProgramFiles)) {
                 return true;
             }
-            if (m_PrograFiles2 != null && filePathName.StartsWith(m_PrograFiles2)) {
+            if (m_ProgramFilesX86 != null && filePathName.StartsWith(m_ProgramFilesX86)) {
                 return true;
             }
         }
@@ -761,8 +761,8 @@ abstract unsafe partial class BackupEngine : IDisposable {
     public String m_SessionPrefix;
     public String m_BackupName;
     public String m_WindowsRoot;
-    public String m_PrograFiles1;
-    public String m_PrograFiles2;
+    public String m_ProgramFiles;
+    public String m_ProgramFilesX86;
     public String m_SoftwareDistribution;
     public String m_System32Root;
     public String m_SystemConfigRoot;
