@@ -137,7 +137,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         m_BackupLog.Close();
     }
     unsafe private int InitializeLevel0() {
-        m_Stats1 = new LocalStats();
+        m_Stats = new LocalStats();
         // Setting 0, 1 and 2 give waits of 5, 2 and 1. Any other value gives -1.
         switch (m_Settings.DriveReadSpeed) {
             case 0: {
@@ -783,7 +783,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
     public SortedList<String, Int32> m_ExcludeFileTypes;
     public SortedSet<String> m_SnapshotFileSet;
     public EngineType m_EngineType;
-    public LocalStats m_Stats1;
+    public LocalStats m_Stats;
     public BackupType m_BackupType;
     public ProcessLog m_BackupLog;
     public ProcessLog m_CallLog;

@@ -211,8 +211,8 @@ abstract unsafe partial class BackupEngine {
             return -1;
         }
         m_IpcChannel.Engine.BackupProcessState = Lib.BackupProcessStates.CHECK_FILES_DONE;
-        m_BackupLog.Log("{0} files [{1}], {2} to write [{3}], {4} new, {5} skipped", m_Stats1.i6TotalFiles, Formater.FormatSize(m_Stats1.i6TotalSize),
-            m_Stats1.i6FilesToWrite, Formater.FormatSize(m_Stats1.i6FilesToWriteSize), m_Stats1.i6NewFiles, m_Stats1.iNumFilesSkipped);
+        m_BackupLog.Log("{0} files [{1}], {2} to write [{3}], {4} new, {5} skipped", m_Stats.i6TotalFiles, Formater.FormatSize(m_Stats.i6TotalSize),
+            m_Stats.i6FilesToWrite, Formater.FormatSize(m_Stats.i6FilesToWriteSize), m_Stats.i6NewFiles, m_Stats.iNumFilesSkipped);
         return 0;
     }
 
@@ -254,8 +254,8 @@ abstract unsafe partial class BackupEngine {
             }
             FSItem file = MakeItem(entry, FSItemType.File, volIdx);
             if (ShouldSkipFile(file)) {
-                m_Stats1.iNumFilesSkipped++;
-                m_Stats1.i6SkippedSize += file.Size;
+                m_Stats.iNumFilesSkipped++;
+                m_Stats.i6SkippedSize += file.Size;
                 continue;
             }
             file.PathId = folder.PathId;
@@ -280,18 +280,18 @@ abstract unsafe partial class BackupEngine {
         }
 
         BackupInfo backup = m_IpcChannel.Backup;
-        backup.TotalFiles = ++m_Stats1.i6TotalFiles;
-        backup.TotalSize = (m_Stats1.i6TotalSize += file.Size);
+        backup.TotalFiles = ++m_Stats.i6TotalFiles;
+        backup.TotalSize = (m_Stats.i6TotalSize += file.Size);
         if (file.Status == FSItemStatus.New) {
-            backup.NewFiles = ++m_Stats1.i6NewFiles;
-            backup.NewSize = (m_Stats1.i6NewSize += file.Size);
+            backup.NewFiles = ++m_Stats.i6NewFiles;
+            backup.NewSize = (m_Stats.i6NewSize += file.Size);
         }
         if (file.Status != FSItemStatus.Unchanged) {
-            backup.FilesToWrite = ++m_Stats1.i6FilesToWrite;
-            backup.FilesToWriteSize = (m_Stats1.i6FilesToWriteSize += file.Size);
+            backup.FilesToWrite = ++m_Stats.i6FilesToWrite;
+            backup.FilesToWriteSize = (m_Stats.i6FilesToWriteSize += file.Size);
         }
-        if (file.Size > m_Stats1.i6MaxFileSize) {
-            m_Stats1.i6MaxFileSize = file.Size;
+        if (file.Size > m_Stats.i6MaxFileSize) {
+            m_Stats.i6MaxFileSize = file.Size;
         }
         if (file.IsCritical) {
             m_CriticalFiles++;
@@ -329,7 +329,7 @@ abstract unsafe partial class BackupEngine {
     /// </summary>
     private int DoBackup(bool bLogFiles) {
         m_IpcChannel.Engine.BackupProcessState = Lib.BackupProcessStates.WRITE_FP;
-        m_BackupLog.Log("Writing {0} files [{1}]", m_Stats1.i6FilesToWrite, Formater.FormatSize(m_Stats1.i6FilesToWriteSize));
+        m_BackupLog.Log("Writing {0} files [{1}]", m_Stats.i6FilesToWrite, Formater.FormatSize(m_Stats.i6FilesToWriteSize));
         Byte[] buffer = new Byte[ReadChunkSize];
         int hr = 0;
         FSItem item;
@@ -400,10 +400,10 @@ abstract unsafe partial class BackupEngine {
             }
         } else {
             m_SkippedFiles.Add(item);
-            m_Stats1.iNumFilesSkipped++;
+            m_Stats.iNumFilesSkipped++;
         }
-        backup.FilesToWriteDone = ++m_Stats1.i6FilesToWriteDone;
-        backup.FilesToWriteSizeDone = (m_Stats1.i6FilesToWriteSizeDone += scanSize);
+        backup.FilesToWriteDone = ++m_Stats.i6FilesToWriteDone;
+        backup.FilesToWriteSizeDone = (m_Stats.i6FilesToWriteSizeDone += scanSize);
         return 0;
     }
 
