@@ -75,7 +75,7 @@ namespace Telmetra.Backup
 
 		private int RunSync()
 		{
-			bool wasClosed = false;
+			bool openedHere = false;
 
 			// Update the template check time
 			Int64 curTime = NativeMethods._time64(0);
@@ -83,12 +83,12 @@ namespace Telmetra.Backup
 			// fails. TemplSyncTime is set only on success.
 			Settings.TemplCheckTime = curTime;
 
-			// wasClosed marks a database opened here. Only that one is closed, disposed and let go
+			// openedHere marks a database opened here. Only that one is closed, disposed and let go
 			// here, so the next run opens its own again; a database assigned to m_ClientDb by the
 			// caller stays open.
 			if (m_ClientDb == null)
 			{
-				wasClosed = true;
+				openedHere = true;
 				m_ClientDb = new ClientDbV7();
 
 				if (m_ClientDb.OpenDatabase(true) < 0)
@@ -113,7 +113,7 @@ namespace Telmetra.Backup
 			{
 				WriteToLog("Failed to updated OS template");
 
-				if (wasClosed)
+				if (openedHere)
 				{
 					m_ClientDb.CloseDatabase();
 					if (m_ClientDb != null)
@@ -133,7 +133,7 @@ namespace Telmetra.Backup
 				UpdateTemplate(sys);
 			}
 
-			if (wasClosed)
+			if (openedHere)
 			{
 				m_ClientDb.CloseDatabase();
 				if (m_ClientDb != null)
