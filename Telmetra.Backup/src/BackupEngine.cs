@@ -161,7 +161,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         if (m_bEnableBackupTimeout) {
             // Hours to seconds, with the setting counted from zero: value 0 gives 3600 s and value
             // 2 gives 10800 s.
-            m_tBackupTimeout = (m_Settings.BackupTimeoutValue + 1) * 0xE10;
+            m_tBackupTimeout = (m_Settings.BackupTimeoutValue + 1) * 3600;
         } else {
             m_tBackupTimeout = -1;
         }

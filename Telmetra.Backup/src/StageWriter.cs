@@ -159,7 +159,7 @@ namespace Telmetra.Backup
         {
            // The result goes negative once m_WriteCacheUsed passes the constant. For example, with
            // 4096 bytes used it returns 10483712.
-           return 10487808 - (int)m_WriteCacheUsed;
+           return WriteCacheSize - (int)m_WriteCacheUsed;
         }
 
         /// <summary>
