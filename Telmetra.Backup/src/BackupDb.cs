@@ -357,7 +357,7 @@ namespace Telmetra.Backup
         {
           entFile.FileHash = new byte[32];
         }
-        Marshal.Copy((System.IntPtr)((void*)fileHash), entFile.FileHash, 0, 32);
+        Marshal.Copy((System.IntPtr)fileHash, entFile.FileHash, 0, 32);
         entFile.Size = fileSize;
         entFile.LastTime = fileTime;
         UpdateFile(entFile);
@@ -403,7 +403,7 @@ namespace Telmetra.Backup
     unsafe public bool DoesBlockExist(byte* blockHash)
     {
       byte[] blockId = new byte[32];
-      Marshal.Copy((System.IntPtr)((void*)blockHash), blockId, 0, 32);
+      Marshal.Copy((System.IntPtr)blockHash, blockId, 0, 32);
       // A table name cannot be a parameter, so the index is formatted into the SQL text.
       SQLiteCommand cmd = new SQLiteCommand(string.Format("SELECT Size FROM BL{0:D3} WHERE Hash=@hash",
                                             iBlockTableIndex), m_Connection);
@@ -439,7 +439,7 @@ namespace Telmetra.Backup
     unsafe public void AddBlock(byte* blockHash, int size)
     {
       byte[] blockId = new byte[32];
-      Marshal.Copy((System.IntPtr)((void*)blockHash), blockId, 0, 32);
+      Marshal.Copy((System.IntPtr)blockHash, blockId, 0, 32);
       SQLiteCommand cmd = new SQLiteCommand(string.Format("INSERT INTO BL{0:D3} (Hash, Size) VALUES(@hash, @size)", 
                                             iBlockTableIndex), m_Connection);
       cmd.Parameters.AddWithValue("@hash", blockId);
@@ -471,7 +471,7 @@ namespace Telmetra.Backup
     unsafe public void AddFileWithHash(byte* fileHash, long fileSize)
     {
       byte[] fHash = new byte[32];
-      Marshal.Copy((System.IntPtr)((void*)fileHash), fHash, 0, 32);
+      Marshal.Copy((System.IntPtr)fileHash, fHash, 0, 32);
       SQLiteCommand cmd = new SQLiteCommand("INSERT INTO FileStore (Hash, Size) VALUES(@hash, @size)", m_Connection);
       cmd.Parameters.AddWithValue("@hash", fHash);
       cmd.Parameters.AddWithValue("@size", fileSize);
@@ -500,7 +500,7 @@ namespace Telmetra.Backup
     unsafe public bool DoesFileExistWithHash(byte* fileHash, long fileSize)
     {
       byte[] fHash = new byte[32];
-      Marshal.Copy((System.IntPtr)((void*)fileHash), fHash, 0, 32);
+      Marshal.Copy((System.IntPtr)fileHash, fHash, 0, 32);
       SQLiteCommand cmd = new SQLiteCommand("SELECT Size FROM FileStore WHERE Hash=@hash", m_Connection);
       cmd.Parameters.AddWithValue("@hash", fHash);
 
@@ -534,7 +534,7 @@ namespace Telmetra.Backup
     unsafe public long GetFileSize(byte* fileHash, bool* found)
     {
       byte[] fHash = new byte[32];
-      Marshal.Copy((System.IntPtr)((void*)fileHash), fHash, 0, 32);
+      Marshal.Copy((System.IntPtr)fileHash, fHash, 0, 32);
       SQLiteCommand cmd = new SQLiteCommand("SELECT Size FROM FileStore WHERE Hash=@hash", m_Connection);
       cmd.Parameters.AddWithValue("@hash", fHash);
 
@@ -575,7 +575,7 @@ namespace Telmetra.Backup
     unsafe public bool DoesSecBlockExist(byte* blockHash)
     {
       byte[] blockId = new byte[20];
-      Marshal.Copy((System.IntPtr)((void*)blockHash), blockId, 0, 20);
+      Marshal.Copy((System.IntPtr)blockHash, blockId, 0, 20);
       SQLiteCommand cmd = new SQLiteCommand("SELECT Size FROM Security WHERE Hash=@hash", m_Connection);
       cmd.Parameters.AddWithValue("@hash", blockId);
 
@@ -605,7 +605,7 @@ namespace Telmetra.Backup
     unsafe public void AddSecBlock(byte* blockHash, int size)
     {
       byte[] blockId = new byte[20];
-      Marshal.Copy((System.IntPtr)((void*)blockHash), blockId, 0, 20);
+      Marshal.Copy((System.IntPtr)blockHash, blockId, 0, 20);
       SQLiteCommand cmd = new SQLiteCommand("INSERT INTO Security (Hash, Size) VALUES(@hash, @size)", m_Connection);
       cmd.Parameters.AddWithValue("@hash", blockId);
       cmd.Parameters.AddWithValue("@size", size);

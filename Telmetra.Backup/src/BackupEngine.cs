@@ -54,12 +54,12 @@ abstract unsafe partial class BackupEngine : IDisposable {
         // them. The logger is closed on every call.
         if (m_IpcChannel != null) {
             m_IpcChannel.Close();
-            (m_IpcChannel as IDisposable)?.Dispose();
+            m_IpcChannel.Dispose();
             m_IpcChannel = null;
         }
         if (m_BackupLog != null) {
             m_BackupLog.Close();
-            (m_BackupLog as IDisposable)?.Dispose();
+            m_BackupLog.Dispose();
             m_BackupLog = null;
         }
         m_Logger.Close();
@@ -119,14 +119,12 @@ abstract unsafe partial class BackupEngine : IDisposable {
         if (m_VssHelper != null) {
             m_BackupLog.Log("Removing volume shadow copies");
             m_VssHelper.DeleteShadowCopies();
-            (m_VssHelper as IDisposable)?.Dispose();
             m_VssHelper = null;
         }
         // Shadow copies go first. The session database is closed before it is deleted, and the log
         // is closed last so the earlier steps can still write to it.
         m_ClientDb.CloseDatabase();
         m_SessionDb.Close();
-        (m_SessionDb as IDisposable)?.Dispose();
         m_SessionDb = null;
         try {
             File.Delete(m_SessionDbFileName);
@@ -245,7 +243,6 @@ abstract unsafe partial class BackupEngine : IDisposable {
         // is three capital letters.
         m_SessionPrefix = String.Format("{0}{1}{2}",
             (char)random.Next(65, 0x5B), (char)random.Next(65, 0x5B), (char)random.Next(65, 0x5B));
-        (random as IDisposable)?.Dispose();
         DateTime now = DateTime.Now;
         String type = (m_EngineType == EngineType.ONLINE) ? "Online Backup" : ((m_EngineType == EngineType.USBSTICK) ? "USB Backup" : "DVD Backup");
         String startType = (m_BackupType == BackupType.Automatic) ? "Automatic" : "Manual";
@@ -471,7 +468,6 @@ abstract unsafe partial class BackupEngine : IDisposable {
         if (!vssHelper.CreateShadowCopies(list)) {
             m_BackupLog.Log("Failed creating volume shadow copies");
             m_VssHelper.DeleteShadowCopies();
-            (m_VssHelper as IDisposable)?.Dispose();
             m_VssHelper = null;
             m_bVssEnabled = false;
             return -1;
@@ -639,9 +635,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         m_IpcChannel.Engine.EngineState = Lib.EngineStates.ES_STATE_SCANNING;
         TemplateSyncer ts = new TemplateSyncer(m_AuthToken);
         ts.m_ClientDb = m_ClientDb;
-        int result = ts.DoSync();
-        (ts as IDisposable)?.Dispose();
-        return result;
+        return ts.DoSync();
     }
 
     void RescheduleBackup() {

@@ -123,7 +123,6 @@ namespace Telmetra.Backup
       // Now remove deleted copies
       foreach (var one in done)
       {
-        ShadowCopy c = m_ShadowCopies[one];
         m_ShadowCopies.Remove(one);
       }
 

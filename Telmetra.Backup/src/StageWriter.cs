@@ -102,9 +102,6 @@ namespace Telmetra.Backup
 
            if (m_BwApiClient != null)
            {
-              if (m_BwApiClient is IDisposable)
-                 (m_BwApiClient as IDisposable).Dispose();
-
               m_BwApiClient = null;
            }
 
@@ -127,10 +124,6 @@ namespace Telmetra.Backup
            Random rnd = new Random((int)dt.Ticks);
 
            m_SessionPrefix = String.Format("{0}{1}{2}", (char)rnd.Next('A', 'Z' + 1), (char)rnd.Next('A', 'Z' + 1), (char)rnd.Next('A', 'Z' + 1));
-
-           IDisposable disposable = rnd as IDisposable;
-           if (disposable != null)
-              disposable.Dispose();
 
            return 0;
         }
@@ -318,7 +311,7 @@ namespace Telmetra.Backup
            endReq.EndSeq = m_CurrSeqNum;
            endReq.NumTBAs = m_SubSessionArchives;
            endReq.SubTicket = m_SubTicket;
-           endReq.UploadSize = (Int64)m_SubSessionUploadSize;
+           endReq.UploadSize = m_SubSessionUploadSize;
 
            m_Logger.LogDebug("StageWriter.cpp", 593,
               "Telmetra::Backup::StageWriter::CheckEndSubSession", "Requesting sub-session close");
