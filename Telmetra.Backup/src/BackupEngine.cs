@@ -164,17 +164,15 @@ abstract unsafe partial class BackupEngine : IDisposable {
             m_tBackupTimeout = -1;
         }
         // Seconds since the Unix epoch, in UTC.
-        Int64 n = (Int64)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-        m_tBackupStartTime = n;
+        m_tBackupStartTime = (Int64)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
         m_bFirstBackupDone = m_SyncDb.FirstBackupCompleted;
         String logsFolder = String.Concat(PathUtils.TelmetraDataPath, "\\Logs");
         if (!Directory.Exists(logsFolder)) {
             Directory.CreateDirectory(logsFolder);
         } 
         String sLogFileName = String.Format("{0}\\Logs\\Telmetra.log", PathUtils.TelmetraDataPath);
-        ProcessLog tempBackupLog = new ProcessLog(m_EngineType, sLogFileName);
-        m_BackupLog = tempBackupLog;
-        tempBackupLog.LogEx("Telmetra Version: ");
+        m_BackupLog = new ProcessLog(m_EngineType, sLogFileName);
+        m_BackupLog.LogEx("Telmetra Version: ");
         m_BackupLog.LogEx(typeof(BackupEngine).Assembly.GetName().Version.ToString());
         m_BackupLog.LogEx("\nBackup Type: ");
         m_BackupLog.LogEx((m_BackupType == BackupType.Automatic) ? "Automatic" : "Manual");
@@ -185,9 +183,8 @@ abstract unsafe partial class BackupEngine : IDisposable {
         m_CompletePath = (Char*)Marshal.AllocHGlobal(0x10000);
         m_CompletePath2 = (Char*)Marshal.AllocHGlobal(0x10000);
         m_ReadBuffer = (Byte*)Marshal.AllocHGlobal(0x1000000);
-        ClientDbV7 clientDb = new ClientDbV7();
-        m_ClientDb = clientDb;
-        if (clientDb.OpenDatabase(false) < 0) {
+        m_ClientDb = new ClientDbV7();
+        if (m_ClientDb.OpenDatabase(false) < 0) {
             m_BackupLog.Log("Error opening dedupe database");
             m_IpcChannel.Backup.ErrorCode = ErrorCodes.BACKUP_FAILED; //-2996;
             return -1;
@@ -459,13 +456,12 @@ abstract unsafe partial class BackupEngine : IDisposable {
             }
         }
         m_Logger.LogDebug("BackupEngine.cpp", 1057, "Telmetra::Backup::BackupEngine::DoBackupWithVss", "Creating volume shadow copies of {0} volume(s)", list.Count);
-        VssHelper vssHelper = new VssHelper();
-        m_VssHelper = vssHelper;
+        m_VssHelper = new VssHelper();
         // The flag is set before the copies exist and is cleared again on failure.
         m_bVssEnabled = true;
         // On failure any copies already made are deleted and m_bVssEnabled is cleared, so
         // TranslatePath falls back to live paths.
-        if (!vssHelper.CreateShadowCopies(list)) {
+        if (!m_VssHelper.CreateShadowCopies(list)) {
             m_BackupLog.Log("Failed creating volume shadow copies");
             m_VssHelper.DeleteShadowCopies();
             m_VssHelper = null;
@@ -619,13 +615,10 @@ abstract unsafe partial class BackupEngine : IDisposable {
         m_Snapshot.AddInfo("BackupDate", DateTime.Now.ToString());
         m_Snapshot.AddInfo("BackupName", this.m_BackupName);
         m_Snapshot.AddInfo("WindowsRoot", this.m_WindowsRoot);
-        String arch = (IntPtr.Size == 8) ? "x64" : "x86";
-        m_Snapshot.AddInfo("Arch", arch);
+        m_Snapshot.AddInfo("Arch", (IntPtr.Size == 8) ? "x64" : "x86");
         m_Snapshot.AddInfo("SystemVolume", this.m_SystemVolume);
-        long num = this.m_IpcChannel.Backup.TotalSize;
-        m_Snapshot.AddInfo("TotalSize", num.ToString());
-        num = this.m_IpcChannel.Backup.TotalFiles;
-        m_Snapshot.AddInfo("NumFiles", num.ToString());
+        m_Snapshot.AddInfo("TotalSize", this.m_IpcChannel.Backup.TotalSize.ToString());
+        m_Snapshot.AddInfo("NumFiles", this.m_IpcChannel.Backup.TotalFiles.ToString());
         m_Snapshot.AddInfo("Volumes", json);
         m_Snapshot.AddInfo("BackupVolumes", json2);
         return 0;

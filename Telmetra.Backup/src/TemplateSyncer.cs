@@ -78,10 +78,9 @@ namespace Telmetra.Backup
 			bool openedHere = false;
 
 			// Update the template check time
-			Int64 curTime = NativeMethods._time64(0);
 			// The check time is stored before any work, so it moves forward even when the sync
 			// fails. TemplSyncTime is set only on success.
-			Settings.TemplCheckTime = curTime;
+			Settings.TemplCheckTime = NativeMethods._time64(0);
 
 			// openedHere marks a database opened here. Only that one is closed, disposed and let go
 			// here, so the next run opens its own again; a database assigned to m_ClientDb by the
@@ -144,8 +143,7 @@ namespace Telmetra.Backup
 			}
 
 			// Update the template sync time
-			curTime = NativeMethods._time64(0);
-			Settings.TemplSyncTime = curTime;
+			Settings.TemplSyncTime = NativeMethods._time64(0);
 
 			return 0;
 		}
@@ -257,16 +255,14 @@ namespace Telmetra.Backup
 				dbTemplate.Id = resp.Template.Id;
 				dbTemplate.Files = resp.Template.Files;
 				dbTemplate.Size = resp.Template.Size;
-				DateTime now = DateTime.UtcNow;
-				dbTemplate._DateUpdated = now;
+				dbTemplate._DateUpdated = DateTime.UtcNow;
 				m_ClientDb.AddTemplate(dbTemplate);
 			}
 			else
 			{
 				dbTemplate.Files = resp.Template.Files;
 				dbTemplate.Size = resp.Template.Size;
-				DateTime now = DateTime.UtcNow;
-				dbTemplate._DateUpdated = now;
+				dbTemplate._DateUpdated = DateTime.UtcNow;
 				m_ClientDb.UpdateTemplate(dbTemplate);
 			}
 
