@@ -42,8 +42,7 @@ namespace Telmetra.Backup
             m_Logger.Open(logFileName, LogLevel.Debug);
             // Rotation runs right after opening, so each engine starts a fresh log file.
             m_Logger.Rotate();
-            object[] args = new object[0];
-            m_Logger.LogDebug("RestoreEngine.cpp", 22, "Telmetra::Backup::RestoreEngine::RestoreEngine", "RestoreEngine object created", args);
+            m_Logger.LogDebug("RestoreEngine.cpp", 22, "Telmetra::Backup::RestoreEngine::RestoreEngine", "RestoreEngine object created");
         }
 
         // Destructor
@@ -196,8 +195,7 @@ namespace Telmetra.Backup
 
         void DoCleanUp()
         {
-            object[] LAlocal1 = new object[0];
-            m_Logger.LogDebug("RestoreEngine.cpp", 121, "Telmetra::Backup::RestoreEngine::DoCleanUp", "Cleaning up session", LAlocal1);
+            m_Logger.LogDebug("RestoreEngine.cpp", 121, "Telmetra::Backup::RestoreEngine::DoCleanUp", "Cleaning up session");
             m_Logger.Close();
         }
 
@@ -296,19 +294,14 @@ namespace Telmetra.Backup
             int result;
             CommandResp resp;
 
-            object[] objArray = new object[1];
-            objArray[0] = command;
             m_Logger.LogDebug("RestoreEngine.cpp", 195, "Telmetra::Backup::RestoreEngine::SendCommand", 
-                "Sending command {0}", objArray);
+                "Sending command {0}", command);
             resp = m_RestoreSession.SendCommand(command);
             // Callers treat any negative result as failure, so a server command id is expected to
             // be zero or greater.
             if ((String.Compare(resp.Status, "Ok") != 0))
             {
-                object[] objArray2 = new object[2];
-                objArray2[0] = resp.Error;
-                objArray2[1] = resp.ErrorMessage;
-                m_Logger.LogWarn("Response status not good, Error={0}, Message={1}", objArray2);
+                m_Logger.LogWarn("Response status not good, Error={0}, Message={1}", resp.Error, resp.ErrorMessage);
                 result = -1;
             }
             else
@@ -320,14 +313,10 @@ namespace Telmetra.Backup
 
         int WaitForCommandStatus(int cmdId, string waitStatus)
         {
-            object[] objArray;
             CommandStatusResp resp;
             int failedTries = 0;
 
-            object[] objArray3 = new object[2];
-            objArray3[0] = cmdId;
-            objArray3[1] = waitStatus;
-            m_Logger.LogInfo("WaitForCommandStatus {0} - ForStatus: {1}", objArray3);
+            m_Logger.LogInfo("WaitForCommandStatus {0} - ForStatus: {1}", cmdId, waitStatus);
             // This polls every two seconds and returns 0 when the request succeeds and the status
             // matches. A failed request, or a status that is neither the one waited for nor
             // "Executing", is a failed try; the fifth one returns -1.
@@ -340,8 +329,7 @@ namespace Telmetra.Backup
                 if ((String.Compare(resp.Status, "Ok") != 0 || String.Compare(resp.CommandStatus, "Executing") != 0) && ++failedTries >= 5)
                     return -1;
             }
-            objArray = new object[0];
-            m_Logger.LogInfo("Command status matched", objArray);
+            m_Logger.LogInfo("Command status matched");
             return 0;
         }
 
@@ -364,10 +352,7 @@ namespace Telmetra.Backup
                 result = resp.CommandStatus;
             else
             {
-                object[] objArray2 = new object[2];
-                objArray2[0] = resp.Error;
-                objArray2[1] = resp.ErrorMessage;
-                m_Logger.LogWarn("GetCommandStatus not good, Error={0}, Message={1}", objArray2);
+                m_Logger.LogWarn("GetCommandStatus not good, Error={0}, Message={1}", resp.Error, resp.ErrorMessage);
                 // An empty string signals a failed request and never matches a real status name.
                 result = "";
             }
@@ -404,11 +389,7 @@ namespace Telmetra.Backup
                         break;
                     }
                     
-                    object[] objArray3 = new object[3];
-                    objArray3[0] = resp.Status;
-                    objArray3[1] = resp.Error;
-                    objArray3[2] = resp.ErrorMessage;
-                    m_Logger.LogWarn("File add response, Status={0}, Error={1}, Message={2}", objArray3);
+                    m_Logger.LogWarn("File add response, Status={0}, Error={1}, Message={2}", resp.Status, resp.Error, resp.ErrorMessage);
                     // Each chunk gets at most five attempts. A chunk that still fails is skipped,
                     // its files are not counted, and the method still returns 0.
                     trys++;
@@ -416,13 +397,8 @@ namespace Telmetra.Backup
                         break;
                 }
             }
-            object[] objArray10 = new object[1];
-            objArray10[0] = fileCount;
-            m_Logger.LogDebug("RestoreEngine.cpp", 269, "Telmetra::Backup::RestoreEngine::SendListOfFiles", "{0} file requests submitted", objArray10);
-            object[] objArray16 = new object[2];
-            objArray16[0] = m_IpcChannel.Restore.FilesToDownload;
-            objArray16[1] = Formater.FormatSize(m_IpcChannel.Restore.SizeToDownload);
-            m_Logger.LogInfo("{0} files of [{1}] will be downloaded", objArray16);
+            m_Logger.LogDebug("RestoreEngine.cpp", 269, "Telmetra::Backup::RestoreEngine::SendListOfFiles", "{0} file requests submitted", fileCount);
+            m_Logger.LogInfo("{0} files of [{1}] will be downloaded", m_IpcChannel.Restore.FilesToDownload, Formater.FormatSize(m_IpcChannel.Restore.SizeToDownload));
             return 0;
         }
 
@@ -481,7 +457,6 @@ namespace Telmetra.Backup
                 if (fileEnt.Size == packsTotal)
                 {
                     FileStream asmStream = null;
-                    object[] objArray3;
                     try
                     {
                         // CreateNew throws if the file exists, so a leftover assembly from an
@@ -492,10 +467,7 @@ namespace Telmetra.Backup
                     }
                     catch (Exception ex)
                     {
-                        objArray3 = new object[2];
-                        objArray3[0] = asmPath;
-                        objArray3[1] = ex;
-                        m_Logger.LogError("Creating first file {0}, Error: {1}", objArray3);
+                        m_Logger.LogError("Creating first file {0}, Error: {1}", asmPath, ex);
                         result = -1;
                         return result;
                     }
@@ -511,10 +483,7 @@ namespace Telmetra.Backup
                         }
                         catch (Exception ex)
                         {
-                            object[] objArray5 = new object[2];
-                            objArray5[0] = part2.DownloadName;
-                            objArray5[1] = ex;
-                            m_Logger.LogError("opening part file {0}, Error: {1}", objArray5);
+                            m_Logger.LogError("opening part file {0}, Error: {1}", part2.DownloadName, ex);
                             asmStream.Close();
                             File.Delete(part2.DownloadName);
                             result = -1;
@@ -545,10 +514,7 @@ namespace Telmetra.Backup
                         }
                         catch (Exception ex)
                         {
-                            object[] objArray4 = new object[2];
-                            objArray4[0] = part2.DownloadName;
-                            objArray4[1] = ex;
-                            m_Logger.LogWarn("deleting part file {0}, Error: {1}", objArray4);
+                            m_Logger.LogWarn("deleting part file {0}, Error: {1}", part2.DownloadName, ex);
                         }
                     }
                     asmStream.Close();
@@ -574,10 +540,7 @@ namespace Telmetra.Backup
             // refused before anything is written.
             if (!IsPathInside(fileEnt.FilePath, dstFileName))
             {
-                object[] objArrayName = new object[2];
-                objArrayName[0] = fileEnt.FilePath;
-                objArrayName[1] = fileEnt.Name;
-                m_Logger.LogDebug("RestoreEngine.cpp", 570, "Telmetra::Backup::RestoreEngine::RestoreFile", "Invalid dst file name, folder={0}, name={1}", objArrayName);
+                m_Logger.LogDebug("RestoreEngine.cpp", 570, "Telmetra::Backup::RestoreEngine::RestoreFile", "Invalid dst file name, folder={0}, name={1}", fileEnt.FilePath, fileEnt.Name);
                 result = -1;
                 return result;
             }
@@ -589,9 +552,7 @@ namespace Telmetra.Backup
                 }
                 catch (Exception ex)
                 {
-                    object[] objArray = new object[1];
-                    objArray[0] = ex;
-                    m_Logger.LogDebug("RestoreEngine.cpp", 575, "Telmetra::Backup::RestoreEngine::RestoreFile", "Error creating dst folder, {0}", objArray);
+                    m_Logger.LogDebug("RestoreEngine.cpp", 575, "Telmetra::Backup::RestoreEngine::RestoreFile", "Error creating dst folder, {0}", ex);
                     result = -1;
                     return result;
                 }
@@ -608,10 +569,8 @@ namespace Telmetra.Backup
                 }
                 catch (Exception ex)
                 {
-                    object[] objArray5 = new object[1];
-                    objArray5[0] = ex;
                     m_Logger.LogDebug("RestoreEngine.cpp", 593, "Telmetra::Backup::RestoreEngine::RestoreFile", 
-                        "Error creating dst file, {0}", objArray5);
+                        "Error creating dst file, {0}", ex);
                     result = -1;
                     return result;
                 }
@@ -630,12 +589,8 @@ namespace Telmetra.Backup
                 }
                 catch (Exception ex)
                 {
-                    object[] objArray3 = new object[3];
-                    objArray3[0] = ex;
-                    objArray3[1] = asmPath;
-                    objArray3[2] = dstFileName;
                     m_Logger.LogDebug("RestoreEngine.cpp", 609, "Telmetra::Backup::RestoreEngine::RestoreFile", 
-                        "Target copy error {0}\nsrc={1}, dst={2}", objArray3);
+                        "Target copy error {0}\nsrc={1}, dst={2}", ex, asmPath, dstFileName);
                     result = -1;
                     return result;
                 }
@@ -650,7 +605,6 @@ namespace Telmetra.Backup
             RestoreFile2 file2;
             RestoreFile2 file2tmp;
             List<RestoreFile2>.Enumerator file2Enum;
-            object[] objArray;
             // Each part is stored as "<hash>_<part>.db" in the downloads folder. The same
             // inside-folder check guards against a hash or part value that escapes it.
             string downloadName = string.Format("{0}\\{1}_{2}.db", m_DownloadsFolder, p.Hash, p.Part);
@@ -666,21 +620,14 @@ namespace Telmetra.Backup
                 if (file2 != null)
                     file2.State = ItemState.Failed;
                 m_RestoreSession.DeleteFilePart(p.Id);
-                object[] objArray4 = new object[2];
-                objArray4[0] = p.Status;
-                objArray4[1] = p.Size;
                 m_Logger.LogDebug("RestoreEngine.cpp", 406, "Telmetra::Backup::RestoreEngine::InspectAndAddPart", 
-                    "part Status={0}, Size={1}, will not download it, affected files list below", objArray4);
+                    "part Status={0}, Size={1}, will not download it, affected files list below", p.Status, p.Size);
                 file2Enum = m_RestoreDb.GetFilesWithHash(p.Hash).GetEnumerator();
                 while (file2Enum.MoveNext())
                 {
                     file2tmp = file2Enum.Current;
-                    objArray = new object[3];
-                    objArray[0] = Formater.FormatSize(file2tmp.Size);
-                    objArray[1] = file2tmp.FilePath;
-                    objArray[2] = file2tmp.Name;
                     m_Logger.LogDebug("RestoreEngine.cpp", 410, "Telmetra::Backup::RestoreEngine::InspectAndAddPart", 
-                        "{1}\\{2} [{0}]", objArray);
+                        "{1}\\{2} [{0}]", Formater.FormatSize(file2tmp.Size), file2tmp.FilePath, file2tmp.Name);
                 }
             }
         }
@@ -736,9 +683,6 @@ namespace Telmetra.Backup
         {
             bool result;
             CommandStatusResp resp;
-            object[] objArray3;
-            object[] objArray10;
-            object[] objArray11;
 
             // Stopping because no files remain takes priority over any server status.
             if (m_RestoreDb.GetFilesRemaining() == 0)
@@ -757,18 +701,12 @@ namespace Telmetra.Backup
                         *iFailedTries = *iFailedTries + 1;
                         if (*iFailedTries > 10)
                         {
-                            objArray3 = new object[1];
-                            objArray3[0] = *iFailedTries;
-                            m_Logger.LogWarn("Stopping restore process after {0} failed tries to server", objArray3);
+                            m_Logger.LogWarn("Stopping restore process after {0} failed tries to server", *iFailedTries);
                             result = true;
                             return result;
                         }
-                        object[] objArray8 = new object[2];
-                        objArray8[0] = resp.CommandStatus;
-                        objArray8[1] = "Executing";
-                        m_Logger.LogWarn("Server command status '{0} is not as expected '{1}'", objArray8);
-                        objArray10 = new object[0];
-                        m_Logger.LogInfo("sending command 'StartFiles' again", objArray10);
+                        m_Logger.LogWarn("Server command status '{0} is not as expected '{1}'", resp.CommandStatus, "Executing");
+                        m_Logger.LogInfo("sending command 'StartFiles' again");
                         // The new command id goes back to the caller. A failed send keeps the old
                         // one, whose next check counts another try.
                         int newCommandId = SendCommand("StartFiles");
@@ -777,18 +715,14 @@ namespace Telmetra.Backup
                             commandId = newCommandId;
                             if (WaitForCommandStatus(commandId, "Executing") >= 0)
                             {
-                                objArray11 = new object[0];
-                                m_Logger.LogInfo("command 'StartFiles' worked", objArray11);
+                                m_Logger.LogInfo("command 'StartFiles' worked");
                             }
                         }
                     }
                 }
                 else
                 {
-                    objArray3 = new object[2];
-                    objArray3[0] = resp.Error;
-                    objArray3[1] = resp.ErrorMessage;
-                    m_Logger.LogWarn("while checking command status 'StartFiles', Error={0}, Message={1}", objArray3);
+                    m_Logger.LogWarn("while checking command status 'StartFiles', Error={0}, Message={1}", resp.Error, resp.ErrorMessage);
                 }
                 result = false;
             }
