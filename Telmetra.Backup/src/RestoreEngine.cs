@@ -182,9 +182,8 @@ namespace Telmetra.Backup
                 return result;
             }
             fmt = "{0}\\Restore\\Downloads";
-            string dL = string.Format(fmt, PathUtils.TelmetraDataPath);
-            m_DownloadsFolder = dL;
-            if (!Directory.Exists(dL))
+            m_DownloadsFolder = string.Format(fmt, PathUtils.TelmetraDataPath);
+            if (!Directory.Exists(m_DownloadsFolder))
             {
                 Directory.CreateDirectory(m_DownloadsFolder);
             }
@@ -253,16 +252,16 @@ namespace Telmetra.Backup
             int commandId;
             int result;
 
-            SessionStartResp respA;
-            respA = m_RestoreSession.StartSession();
-            if ((String.Compare(respA.Status, "Ok") != 0))
+            SessionStartResp resp;
+            resp = m_RestoreSession.StartSession();
+            if ((String.Compare(resp.Status, "Ok") != 0))
             {
                 result = -1;
             }
             else
             {
-                m_StoreId = respA.Store;
-                m_RestoreSessionId = respA.RestoreId;
+                m_StoreId = resp.Store;
+                m_RestoreSessionId = resp.RestoreId;
                 m_RestoreSession.SetRestoreId(m_RestoreSessionId);
                 Thread.Sleep(500);
                 commandId = SendCommand("StartSession");
@@ -366,7 +365,7 @@ namespace Telmetra.Backup
             List<List<RestoreFile>> splitList;
             int fileCount;
             GenericResponse resp;
-            int trys;
+            int tries;
 
             files = m_RestoreDb.GetListOfDownloadFiles();
             // An empty download list (only zero-size files) has nothing to submit, and the
@@ -379,7 +378,7 @@ namespace Telmetra.Backup
             while (chunks.MoveNext())
             {
                 var current = chunks.Current;
-                trys = 0;
+                tries = 0;
                 while (true)
                 {
                     resp = m_RestoreSession.AddFileList(current);
@@ -392,8 +391,8 @@ namespace Telmetra.Backup
                     m_Logger.LogWarn("File add response, Status={0}, Error={1}, Message={2}", resp.Status, resp.Error, resp.ErrorMessage);
                     // Each chunk gets at most five attempts. A chunk that still fails is skipped,
                     // its files are not counted, and the method still returns 0.
-                    trys++;
-                    if (trys >= 5)
+                    tries++;
+                    if (tries >= 5)
                         break;
                 }
             }
@@ -406,14 +405,14 @@ namespace Telmetra.Backup
         int RestoreZeroSizedFiles()
         {
             List<RestoreFile2> zeroSizeFiles;
-            List<RestoreFile2>.Enumerator zeroSizeFiles2;
+            List<RestoreFile2>.Enumerator zeroSizeFilesEnum;
             RestoreFile2 file2;
 
             zeroSizeFiles = m_RestoreDb.GetZeroSizeFiles();
-            zeroSizeFiles2 = zeroSizeFiles.GetEnumerator();
-            while (zeroSizeFiles2.MoveNext())
+            zeroSizeFilesEnum = zeroSizeFiles.GetEnumerator();
+            while (zeroSizeFilesEnum.MoveNext())
             {
-                file2 = zeroSizeFiles2.Current;
+                file2 = zeroSizeFilesEnum.Current;
                 RestoreFile(file2, null);
             }
             return 0;
@@ -639,8 +638,8 @@ namespace Telmetra.Backup
             List<RestoreFile2>.Enumerator readyFiles;
             string fmt = "{0}\\Restore\\{1}";
             RestoreFile2 file2;
-            List<RestoreFile2> allrfs;
-            List<RestoreFile2>.Enumerator _allrfs;
+            List<RestoreFile2> sameHashFiles;
+            List<RestoreFile2>.Enumerator sameHashFilesEnum;
 
             // Files sharing a hash are assembled once, under the first ready file's name. The
             // result is then copied to every file with that hash.
@@ -660,19 +659,19 @@ namespace Telmetra.Backup
                     // nothing outside the Restore folder is deleted.
                     if (inRestoreFolder && File.Exists(text))
                         File.Delete(text);
-                    allrfs = m_RestoreDb.GetFilesWithHash(file.Hash);
-                    _allrfs = allrfs.GetEnumerator();
-                    while (_allrfs.MoveNext())
+                    sameHashFiles = m_RestoreDb.GetFilesWithHash(file.Hash);
+                    sameHashFilesEnum = sameHashFiles.GetEnumerator();
+                    while (sameHashFilesEnum.MoveNext())
                     {
-                        _allrfs.Current.State = ItemState.Failed;
+                        sameHashFilesEnum.Current.State = ItemState.Failed;
                     }
                     continue;
                 }
-                allrfs = m_RestoreDb.GetFilesWithHash(file.Hash);
-                _allrfs = allrfs.GetEnumerator();
-                while (_allrfs.MoveNext())
+                sameHashFiles = m_RestoreDb.GetFilesWithHash(file.Hash);
+                sameHashFilesEnum = sameHashFiles.GetEnumerator();
+                while (sameHashFilesEnum.MoveNext())
                 {
-                    file2 = _allrfs.Current;
+                    file2 = sameHashFilesEnum.Current;
                     RestoreFile(file2, text);
                 }
             }
