@@ -305,9 +305,9 @@ namespace Telmetra.Backup
     {
       string path = new String(filePathName);
       int pathId;
-      string TempStr = PathUtils.GetDirectoryName(path);
+      string folder = PathUtils.GetDirectoryName(path);
       string filename = PathUtils.GetFileName(path);
-      pathId = GetPathID(TempStr);
+      pathId = GetPathID(folder);
       return DoesFileExist(pathId, filename);
     }
 

@@ -395,12 +395,12 @@ abstract unsafe partial class BackupEngine : IDisposable {
             m_ExcludeFileTypes.Add(type.Substring(idx), id++);
         }
         foreach (String folder in m_Settings.ExcludeFolders) {
-            String dd = folder;
+            String folderPath = folder;
             // Folder entries end in a backslash, like every built-in path entry added below.
-            if (!dd.EndsWith("\\")) {
-                dd += "\\";
+            if (!folderPath.EndsWith("\\")) {
+                folderPath += "\\";
             }
-            m_ExcludePaths.Add(dd, id++);
+            m_ExcludePaths.Add(folderPath, id++);
         }
         foreach (String file in m_Settings.ExcludeFiles) {
             m_ExcludeIndividualFiles.Add(file, id++);

@@ -287,35 +287,35 @@ namespace Telmetra.Backup
         /// <summary>
         /// Update a path item. 
         /// </summary>
-        /// <param name="pathtem"></param>
-        public void UpdatePath(FSItem pathtem)
+        /// <param name="pathItem"></param>
+        public void UpdatePath(FSItem pathItem)
         {
             FSItem item = null;
 
             // The id is looked up first. A match by name only is also indexed under the incoming
             // id, so both ids reach the same object.
-            if (m_PathIds.ContainsKey(pathtem.PathId))
+            if (m_PathIds.ContainsKey(pathItem.PathId))
             {
-                item = m_PathIds[pathtem.PathId];
+                item = m_PathIds[pathItem.PathId];
             }
-            else if (m_PathNames.ContainsKey(pathtem.Name))
+            else if (m_PathNames.ContainsKey(pathItem.Name))
             {
-                item = m_PathNames[pathtem.Name];
-                m_PathIds[pathtem.PathId] = item;
+                item = m_PathNames[pathItem.Name];
+                m_PathIds[pathItem.PathId] = item;
             }
             else
             {
                 // The incoming item may not exist in the database. So just
                 // add it to the lists...
-                if (pathtem.PathId > 0)
+                if (pathItem.PathId > 0)
                 {
-                    pathtem.Status = FSItemStatus.New;
-                    m_PathIds[pathtem.PathId] = pathtem;
-                    m_PathNames[pathtem.Name] = pathtem;
+                    pathItem.Status = FSItemStatus.New;
+                    m_PathIds[pathItem.PathId] = pathItem;
+                    m_PathNames[pathItem.Name] = pathItem;
                     
                     if (!m_NewPaths.Contains(item))
                     {
-                        m_NewPaths.Add(pathtem);
+                        m_NewPaths.Add(pathItem);
                     }
                 }
                 
@@ -324,9 +324,9 @@ namespace Telmetra.Backup
             
             // Only attributes, time and sec hash are copied; the cached object keeps its name and
             // id.
-            item.Attribs = pathtem.Attribs;
-            item.LastTime = pathtem.LastTime;
-            item.SecHash = pathtem.SecHash;
+            item.Attribs = pathItem.Attribs;
+            item.LastTime = pathItem.LastTime;
+            item.SecHash = pathItem.SecHash;
 
             // A path still marked New keeps that status so it is inserted rather than updated, and
             // it is not queued twice.

@@ -77,12 +77,12 @@ namespace Telmetra.Backup
       {
         String id = shadow["ID"].ToString();
         
-        foreach (var onem in m_ShadowCopies)
+        foreach (var entry in m_ShadowCopies)
         {
-          if (onem.Value.Id == id)
+          if (entry.Value.Id == id)
           {
-            onem.Value.DeviceName = shadow["DeviceObject"].ToString();
-            onem.Value.SetId = shadow["SetID"].ToString();
+            entry.Value.DeviceName = shadow["DeviceObject"].ToString();
+            entry.Value.SetId = shadow["SetID"].ToString();
             break;
           }
         }
@@ -99,20 +99,20 @@ namespace Telmetra.Backup
     public bool DeleteShadowCopies()
     {
       List<String> done = new List<string>();
-      foreach (var onem in m_ShadowCopies)
+      foreach (var entry in m_ShadowCopies)
       {
         // Delete this copy
         try
         {
           ProcessStartInfo info = new ProcessStartInfo("vssadmin.exe");
-          info.Arguments = String.Format("delete shadows /shadow={0} /quiet", onem.Value.Id);
+          info.Arguments = String.Format("delete shadows /shadow={0} /quiet", entry.Value.Id);
           info.CreateNoWindow = true;
           using (Process p = Process.Start(info))
           {
             p.WaitForExit();
           }
-          done.Add(onem.Key);
-          onem.Value.Deleted = true;
+          done.Add(entry.Key);
+          entry.Value.Deleted = true;
         }
         catch (Exception)
         {
