@@ -1,5 +1,5 @@
 // Stand-in for WMI (System.Management) where Windows is not: only what the engine's VssHelper
-// (002 ShadowCopy.cs) calls, the Create method of Win32_ShadowCopy and the query of the copies.
+// (Telmetra.Backup/src/ShadowCopy.cs) calls, the Create method of Win32_ShadowCopy and the query of the copies.
 // It makes no snapshot. Create records a copy of the volume in this process, and the query
 // lists the recorded copies with DeviceObject naming the volume itself, so the engine reads the
 // live files. Any other class, method or query throws a ManagementException.
