@@ -54,12 +54,12 @@ abstract unsafe partial class BackupEngine : IDisposable {
         // them. The logger is closed on every call.
         if (m_IpcChannel != null) {
             m_IpcChannel.Close();
-            (m_IpcChannel as IDisposable)?.Dispose();
+            m_IpcChannel.Dispose();
             m_IpcChannel = null;
         }
         if (m_BackupLog != null) {
             m_BackupLog.Close();
-            (m_BackupLog as IDisposable)?.Dispose();
+            m_BackupLog.Dispose();
             m_BackupLog = null;
         }
         m_Logger.Close();
@@ -101,7 +101,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
 
     public int RunTemplSync() {
         // The IPC channel must be up before the license is read, and failure returns -4.
-        if (InitialzeIpc() < 0) {
+        if (InitializeIpc() < 0) {
             return -4;
         }
         if (m_IpcChannel.License.Present && m_IpcChannel.License.Valid) {
@@ -119,14 +119,12 @@ abstract unsafe partial class BackupEngine : IDisposable {
         if (m_VssHelper != null) {
             m_BackupLog.Log("Removing volume shadow copies");
             m_VssHelper.DeleteShadowCopies();
-            (m_VssHelper as IDisposable)?.Dispose();
             m_VssHelper = null;
         }
         // Shadow copies go first. The session database is closed before it is deleted, and the log
         // is closed last so the earlier steps can still write to it.
         m_ClientDb.CloseDatabase();
         m_SessionDb.Close();
-        (m_SessionDb as IDisposable)?.Dispose();
         m_SessionDb = null;
         try {
             File.Delete(m_SessionDbFileName);
@@ -137,7 +135,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         m_BackupLog.Close();
     }
     unsafe private int InitializeLevel0() {
-        m_Stats1 = new LocalStats();
+        m_Stats = new LocalStats();
         // Setting 0, 1 and 2 give waits of 5, 2 and 1. Any other value gives -1.
         switch (m_Settings.DriveReadSpeed) {
             case 0: {
@@ -161,22 +159,20 @@ abstract unsafe partial class BackupEngine : IDisposable {
         if (m_bEnableBackupTimeout) {
             // Hours to seconds, with the setting counted from zero: value 0 gives 3600 s and value
             // 2 gives 10800 s.
-            m_tBackupTimeout = (m_Settings.BackupTimeoutValue + 1) * 0xE10;
+            m_tBackupTimeout = (m_Settings.BackupTimeoutValue + 1) * 3600;
         } else {
             m_tBackupTimeout = -1;
         }
         // Seconds since the Unix epoch, in UTC.
-        Int64 n = (Int64)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-        m_tBackupStartTime = n;
+        m_tBackupStartTime = (Int64)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
         m_bFirstBackupDone = m_SyncDb.FirstBackupCompleted;
         String logsFolder = String.Concat(PathUtils.TelmetraDataPath, "\\Logs");
         if (!Directory.Exists(logsFolder)) {
             Directory.CreateDirectory(logsFolder);
         } 
         String sLogFileName = String.Format("{0}\\Logs\\Telmetra.log", PathUtils.TelmetraDataPath);
-        ProcessLog tempBackupLog = new ProcessLog(m_EngineType, sLogFileName);
-        m_BackupLog = tempBackupLog;
-        tempBackupLog.LogEx("Telmetra Version: ");
+        m_BackupLog = new ProcessLog(m_EngineType, sLogFileName);
+        m_BackupLog.LogEx("Telmetra Version: ");
         m_BackupLog.LogEx(typeof(BackupEngine).Assembly.GetName().Version.ToString());
         m_BackupLog.LogEx("\nBackup Type: ");
         m_BackupLog.LogEx((m_BackupType == BackupType.Automatic) ? "Automatic" : "Manual");
@@ -187,9 +183,8 @@ abstract unsafe partial class BackupEngine : IDisposable {
         m_CompletePath = (Char*)Marshal.AllocHGlobal(0x10000);
         m_CompletePath2 = (Char*)Marshal.AllocHGlobal(0x10000);
         m_ReadBuffer = (Byte*)Marshal.AllocHGlobal(0x1000000);
-        ClientDbV7 clientDb = new ClientDbV7();
-        m_ClientDb = clientDb;
-        if (clientDb.OpenDatabase(false) < 0) {
+        m_ClientDb = new ClientDbV7();
+        if (m_ClientDb.OpenDatabase(false) < 0) {
             m_BackupLog.Log("Error opening dedupe database");
             m_IpcChannel.Backup.ErrorCode = ErrorCodes.BACKUP_FAILED; //-2996;
             return -1;
@@ -225,10 +220,10 @@ abstract unsafe partial class BackupEngine : IDisposable {
         }
         m_TemplateRoots = new List<String>();
         m_WindowsRoot = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        m_PrograFiles1 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        m_ProgramFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         // ProgramFilesX86 is read only in a 64-bit process. Otherwise it stays null, which
         // CanItBeTemplateFile checks.
-        m_PrograFiles2 = (IntPtr.Size == 8) ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) : null;
+        m_ProgramFilesX86 = (IntPtr.Size == 8) ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) : null;
         m_SoftwareDistribution = String.Format("{0}\\SoftwareDistribution\\DataStore", m_WindowsRoot);
         m_System32Root = String.Format("{0}\\System32", m_WindowsRoot).ToLower();
         m_SystemConfigRoot = String.Format("{0}\\System32\\config", m_WindowsRoot).ToLower();
@@ -245,7 +240,6 @@ abstract unsafe partial class BackupEngine : IDisposable {
         // is three capital letters.
         m_SessionPrefix = String.Format("{0}{1}{2}",
             (char)random.Next(65, 0x5B), (char)random.Next(65, 0x5B), (char)random.Next(65, 0x5B));
-        (random as IDisposable)?.Dispose();
         DateTime now = DateTime.Now;
         String type = (m_EngineType == EngineType.ONLINE) ? "Online Backup" : ((m_EngineType == EngineType.USBSTICK) ? "USB Backup" : "DVD Backup");
         String startType = (m_BackupType == BackupType.Automatic) ? "Automatic" : "Manual";
@@ -401,12 +395,12 @@ abstract unsafe partial class BackupEngine : IDisposable {
             m_ExcludeFileTypes.Add(type.Substring(idx), id++);
         }
         foreach (String folder in m_Settings.ExcludeFolders) {
-            String dd = folder;
+            String folderPath = folder;
             // Folder entries end in a backslash, like every built-in path entry added below.
-            if (!dd.EndsWith("\\")) {
-                dd += "\\";
+            if (!folderPath.EndsWith("\\")) {
+                folderPath += "\\";
             }
-            m_ExcludePaths.Add(dd, id++);
+            m_ExcludePaths.Add(folderPath, id++);
         }
         foreach (String file in m_Settings.ExcludeFiles) {
             m_ExcludeIndividualFiles.Add(file, id++);
@@ -462,16 +456,14 @@ abstract unsafe partial class BackupEngine : IDisposable {
             }
         }
         m_Logger.LogDebug("BackupEngine.cpp", 1057, "Telmetra::Backup::BackupEngine::DoBackupWithVss", "Creating volume shadow copies of {0} volume(s)", list.Count);
-        VssHelper vssHelper = new VssHelper();
-        m_VssHelper = vssHelper;
+        m_VssHelper = new VssHelper();
         // The flag is set before the copies exist and is cleared again on failure.
         m_bVssEnabled = true;
         // On failure any copies already made are deleted and m_bVssEnabled is cleared, so
         // TranslatePath falls back to live paths.
-        if (!vssHelper.CreateShadowCopies(list)) {
+        if (!m_VssHelper.CreateShadowCopies(list)) {
             m_BackupLog.Log("Failed creating volume shadow copies");
             m_VssHelper.DeleteShadowCopies();
-            (m_VssHelper as IDisposable)?.Dispose();
             m_VssHelper = null;
             m_bVssEnabled = false;
             return -1;
@@ -559,10 +551,10 @@ abstract unsafe partial class BackupEngine : IDisposable {
             if (filePathName.StartsWith(m_WindowsRoot)) {
                 return true;
             }
-            if (filePathName.StartsWith(m_PrograFiles1)) {
+            if (filePathName.StartsWith(m_ProgramFiles)) {
                 return true;
             }
-            if (m_PrograFiles2 != null && filePathName.StartsWith(m_PrograFiles2)) {
+            if (m_ProgramFilesX86 != null && filePathName.StartsWith(m_ProgramFilesX86)) {
                 return true;
             }
         }
@@ -623,13 +615,10 @@ abstract unsafe partial class BackupEngine : IDisposable {
         m_Snapshot.AddInfo("BackupDate", DateTime.Now.ToString());
         m_Snapshot.AddInfo("BackupName", this.m_BackupName);
         m_Snapshot.AddInfo("WindowsRoot", this.m_WindowsRoot);
-        String arch = (IntPtr.Size == 8) ? "x64" : "x86";
-        m_Snapshot.AddInfo("Arch", arch);
+        m_Snapshot.AddInfo("Arch", (IntPtr.Size == 8) ? "x64" : "x86");
         m_Snapshot.AddInfo("SystemVolume", this.m_SystemVolume);
-        long num = this.m_IpcChannel.Backup.TotalSize;
-        m_Snapshot.AddInfo("TotalSize", num.ToString());
-        num = this.m_IpcChannel.Backup.TotalFiles;
-        m_Snapshot.AddInfo("NumFiles", num.ToString());
+        m_Snapshot.AddInfo("TotalSize", this.m_IpcChannel.Backup.TotalSize.ToString());
+        m_Snapshot.AddInfo("NumFiles", this.m_IpcChannel.Backup.TotalFiles.ToString());
         m_Snapshot.AddInfo("Volumes", json);
         m_Snapshot.AddInfo("BackupVolumes", json2);
         return 0;
@@ -639,9 +628,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         m_IpcChannel.Engine.EngineState = Lib.EngineStates.ES_STATE_SCANNING;
         TemplateSyncer ts = new TemplateSyncer(m_AuthToken);
         ts.m_ClientDb = m_ClientDb;
-        int result = ts.DoSync();
-        (ts as IDisposable)?.Dispose();
-        return result;
+        return ts.DoSync();
     }
 
     void RescheduleBackup() {
@@ -761,8 +748,8 @@ abstract unsafe partial class BackupEngine : IDisposable {
     public String m_SessionPrefix;
     public String m_BackupName;
     public String m_WindowsRoot;
-    public String m_PrograFiles1;
-    public String m_PrograFiles2;
+    public String m_ProgramFiles;
+    public String m_ProgramFilesX86;
     public String m_SoftwareDistribution;
     public String m_System32Root;
     public String m_SystemConfigRoot;
@@ -783,7 +770,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
     public SortedList<String, Int32> m_ExcludeFileTypes;
     public SortedSet<String> m_SnapshotFileSet;
     public EngineType m_EngineType;
-    public LocalStats m_Stats1;
+    public LocalStats m_Stats;
     public BackupType m_BackupType;
     public ProcessLog m_BackupLog;
     public ProcessLog m_CallLog;

@@ -90,27 +90,24 @@ namespace Telmetra.Backup
 
            if (m_WriteCache != null)
            {
-              Module1.delete(m_WriteCache);
+              NativeMethods.delete(m_WriteCache);
               m_WriteCache = null;
            }
 
            if (m_DataBuffer != null)
            {
-              Module1.delete(m_DataBuffer);
+              NativeMethods.delete(m_DataBuffer);
               m_DataBuffer = null;
            }
 
            if (m_BwApiClient != null)
            {
-              if (m_BwApiClient is IDisposable)
-                 (m_BwApiClient as IDisposable).Dispose();
-
               m_BwApiClient = null;
            }
 
            if (m_hArchiveSignal != null)
            {
-              Module1.CloseHandle(m_hArchiveSignal);
+              NativeMethods.CloseHandle(m_hArchiveSignal);
               m_hArchiveSignal = null;
            }
 
@@ -127,10 +124,6 @@ namespace Telmetra.Backup
            Random rnd = new Random((int)dt.Ticks);
 
            m_SessionPrefix = String.Format("{0}{1}{2}", (char)rnd.Next('A', 'Z' + 1), (char)rnd.Next('A', 'Z' + 1), (char)rnd.Next('A', 'Z' + 1));
-
-           IDisposable disposable = rnd as IDisposable;
-           if (disposable != null)
-              disposable.Dispose();
 
            return 0;
         }
@@ -159,7 +152,7 @@ namespace Telmetra.Backup
         {
            // The result goes negative once m_WriteCacheUsed passes the constant. For example, with
            // 4096 bytes used it returns 10483712.
-           return 10487808 - (int)m_WriteCacheUsed;
+           return WriteCacheSize - (int)m_WriteCacheUsed;
         }
 
         /// <summary>
@@ -318,7 +311,7 @@ namespace Telmetra.Backup
            endReq.EndSeq = m_CurrSeqNum;
            endReq.NumTBAs = m_SubSessionArchives;
            endReq.SubTicket = m_SubTicket;
-           endReq.UploadSize = (Int64)m_SubSessionUploadSize;
+           endReq.UploadSize = m_SubSessionUploadSize;
 
            m_Logger.LogDebug("StageWriter.cpp", 593,
               "Telmetra::Backup::StageWriter::CheckEndSubSession", "Requesting sub-session close");

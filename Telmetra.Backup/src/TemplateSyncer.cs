@@ -75,20 +75,19 @@ namespace Telmetra.Backup
 
 		private int RunSync()
 		{
-			bool wasClosed = false;
+			bool openedHere = false;
 
 			// Update the template check time
-			Int64 curTime = Module1._time64(0);
 			// The check time is stored before any work, so it moves forward even when the sync
 			// fails. TemplSyncTime is set only on success.
-			Settings.TemplCheckTime = curTime;
+			Settings.TemplCheckTime = NativeMethods._time64(0);
 
-			// wasClosed marks a database opened here. Only that one is closed, disposed and let go
+			// openedHere marks a database opened here. Only that one is closed, disposed and let go
 			// here, so the next run opens its own again; a database assigned to m_ClientDb by the
 			// caller stays open.
 			if (m_ClientDb == null)
 			{
-				wasClosed = true;
+				openedHere = true;
 				m_ClientDb = new ClientDbV7();
 
 				if (m_ClientDb.OpenDatabase(true) < 0)
@@ -113,7 +112,7 @@ namespace Telmetra.Backup
 			{
 				WriteToLog("Failed to updated OS template");
 
-				if (wasClosed)
+				if (openedHere)
 				{
 					m_ClientDb.CloseDatabase();
 					if (m_ClientDb != null)
@@ -133,7 +132,7 @@ namespace Telmetra.Backup
 				UpdateTemplate(sys);
 			}
 
-			if (wasClosed)
+			if (openedHere)
 			{
 				m_ClientDb.CloseDatabase();
 				if (m_ClientDb != null)
@@ -144,8 +143,7 @@ namespace Telmetra.Backup
 			}
 
 			// Update the template sync time
-			curTime = Module1._time64(0);
-			Settings.TemplSyncTime = curTime;
+			Settings.TemplSyncTime = NativeMethods._time64(0);
 
 			return 0;
 		}
@@ -257,16 +255,14 @@ namespace Telmetra.Backup
 				dbTemplate.Id = resp.Template.Id;
 				dbTemplate.Files = resp.Template.Files;
 				dbTemplate.Size = resp.Template.Size;
-				DateTime now = DateTime.UtcNow;
-				dbTemplate._DateUpdated = now;
+				dbTemplate._DateUpdated = DateTime.UtcNow;
 				m_ClientDb.AddTemplate(dbTemplate);
 			}
 			else
 			{
 				dbTemplate.Files = resp.Template.Files;
 				dbTemplate.Size = resp.Template.Size;
-				DateTime now = DateTime.UtcNow;
-				dbTemplate._DateUpdated = now;
+				dbTemplate._DateUpdated = DateTime.UtcNow;
 				m_ClientDb.UpdateTemplate(dbTemplate);
 			}
 
