@@ -140,7 +140,7 @@ namespace Telmetra.Lib
             if (m_ShMem != null)
             {
                 m_ShMem.Close();
-                ((IDisposable)m_ShMem)?.Dispose();
+                m_ShMem.Dispose();
                 m_ShMem = null;
             }
         }

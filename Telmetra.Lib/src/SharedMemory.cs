@@ -60,7 +60,7 @@ namespace Telmetra.Lib
         {
             if (m_BaseAddress != (Byte*)0)
             {
-                NativeMethods.UnmapViewOfFile((void*)m_BaseAddress);
+                NativeMethods.UnmapViewOfFile(m_BaseAddress);
                 m_BaseAddress = (Byte*)0;
             }
             
