@@ -74,7 +74,7 @@ namespace Telmetra.Lib
                 result = shareMem.InitializeClient();
             }
 
-            if (result != 0)
+            if (result != Errors.NoError)
                 return result;
             
             // Every view gets the same base address, read as the status layout starting at offset
