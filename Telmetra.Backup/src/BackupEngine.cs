@@ -426,7 +426,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         // no such folder, no user folders are excluded.
         String Users = String.Format("{0}Users\\", Path.GetPathRoot(m_WindowsRoot + Path.DirectorySeparatorChar));
         m_UsersRoot = Users;
-        m_UsersRoot2 = Users.ToLower();
+        m_UsersRootLower = Users.ToLower();
         string[] folders = Directory.Exists(m_UsersRoot) ? Directory.GetDirectories(m_UsersRoot) : new string[0];
         for (int userFolder = 0; userFolder < folders.Length; userFolder++) {
             String userPath = folders[userFolder];
@@ -561,7 +561,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
         return false;
     }
     private bool IsCriticalFile(String filePathName) {
-        // Both sides are lower-cased, which is why m_SystemConfigRoot and m_UsersRoot2 are stored
+        // Both sides are lower-cased, which is why m_SystemConfigRoot and m_UsersRootLower are stored
         // in lower case. Hive files under config count as critical, but their .log files do not.
         filePathName = filePathName.ToLower();
         if (filePathName.Contains(m_SystemConfigRoot)) {
@@ -571,7 +571,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
             return true;
         }
         // Per-user registry hive files count as critical only under the Users root.
-        if (filePathName.StartsWith(m_UsersRoot2)) {
+        if (filePathName.StartsWith(m_UsersRootLower)) {
             if (filePathName.EndsWith("ntuser.dat")) {
                 return true;
             }
@@ -754,7 +754,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
     public String m_System32Root;
     public String m_SystemConfigRoot;
     public String m_UsersRoot;
-    public String m_UsersRoot2;
+    public String m_UsersRootLower;
     public String m_SessionDbFileName;
     public int m_TemplateFiles;
     public int m_CriticalFiles;
