@@ -172,7 +172,7 @@ abstract unsafe partial class BackupEngine {
     private int InitializeIpc() {
         IpcChannel channel = m_IpcChannel = new IpcChannel(false);
         if (channel.Initialize() != 0) {
-            m_Logger.LogDebug("BackupEngine.cpp", 2240, "Telmetra::Backup::BackupEngine::InitialzeIpc", "Failed to open IPC channel");
+            m_Logger.LogDebug("BackupEngine.cpp", 2240, "Telmetra::Backup::BackupEngine::InitializeIpc", "Failed to open IPC channel");
             return -1;
         }
         m_pStatus = (_IM_IPC_PERF*)m_IpcChannel.GetBaseAddress();
@@ -182,11 +182,11 @@ abstract unsafe partial class BackupEngine {
                 m_AuthToken = client.Control.GetAuthToken();
             }
         } catch (Exception ex) {
-            m_Logger.LogDebug("BackupEngine.cpp", 2256, "Telmetra::Backup::BackupEngine::InitialzeIpc", "Error in IPC auth, {0}", ex);
+            m_Logger.LogDebug("BackupEngine.cpp", 2256, "Telmetra::Backup::BackupEngine::InitializeIpc", "Error in IPC auth, {0}", ex);
             return -1;
         }
         if (m_AuthToken == null) {
-            m_Logger.LogDebug("BackupEngine.cpp", 2261, "Telmetra::Backup::BackupEngine::InitialzeIpc", "Failed to get auth token");
+            m_Logger.LogDebug("BackupEngine.cpp", 2261, "Telmetra::Backup::BackupEngine::InitializeIpc", "Failed to get auth token");
             return -1;
         }
         return 0;

@@ -209,7 +209,7 @@ namespace Telmetra.Backup
             if (channel.Initialize() != 0)
             {
                 object[] objArray = new object[0];
-                m_Logger.LogDebug("RestoreEngine.cpp", 132, "Telmetra::Backup::RestoreEngine::InitialzeIpc", "Failed to open IPC channel", objArray);
+                m_Logger.LogDebug("RestoreEngine.cpp", 132, "Telmetra::Backup::RestoreEngine::InitializeIpc", "Failed to open IPC channel", objArray);
                 result = -1;
             }
             else
@@ -227,7 +227,7 @@ namespace Telmetra.Backup
                     if (m_AuthToken == null)
                     {
                         object[] objArray2 = new object[0];
-                        m_Logger.LogDebug("RestoreEngine.cpp", 149, "Telmetra::Backup::RestoreEngine::InitialzeIpc", "Failed to get auth token", objArray2);
+                        m_Logger.LogDebug("RestoreEngine.cpp", 149, "Telmetra::Backup::RestoreEngine::InitializeIpc", "Failed to get auth token", objArray2);
                         result = -1;
                         return result;
                     }
@@ -237,7 +237,7 @@ namespace Telmetra.Backup
                     (ipcClient as IDisposable)?.Dispose();
                     object[] objArray6 = new object[1];
                     objArray6[0] = exception;
-                    m_Logger.LogDebug("RestoreEngine.cpp", 155, "Telmetra::Backup::RestoreEngine::InitialzeIpc", "Error in IPC auth, {0}", objArray6);
+                    m_Logger.LogDebug("RestoreEngine.cpp", 155, "Telmetra::Backup::RestoreEngine::InitializeIpc", "Error in IPC auth, {0}", objArray6);
                     result = -1;
                     return result;
                 }
