@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Telmetra.Data;
 using Telmetra.Data.WebApi;
@@ -124,7 +125,7 @@ namespace Telmetra.Service
             }
             if (m_FileBuffer != IntPtr.Zero)
             {
-                Win32.delete(m_FileBuffer);
+                Marshal.FreeHGlobal(m_FileBuffer);
                 m_FileBuffer = IntPtr.Zero;
             }
         }

@@ -29,13 +29,5 @@ namespace Telmetra.Service.Interop
 
 		[DllImport("kernel32.dll")]
 		public static extern bool CloseHandle(IntPtr hObject);
-
-		/// <summary>
-		/// Frees a buffer taken with Marshal.AllocHGlobal.
-		/// </summary>
-		public static void delete(IntPtr p)
-		{
-			Marshal.FreeHGlobal(p);
-		}
 	}
 }
