@@ -90,13 +90,13 @@ namespace Telmetra.Backup
 
            if (m_WriteCache != null)
            {
-              NativeMethods.delete(m_WriteCache);
+              Marshal.FreeHGlobal((IntPtr)m_WriteCache);
               m_WriteCache = null;
            }
 
            if (m_DataBuffer != null)
            {
-              NativeMethods.delete(m_DataBuffer);
+              Marshal.FreeHGlobal((IntPtr)m_DataBuffer);
               m_DataBuffer = null;
            }
 

@@ -80,7 +80,7 @@ namespace Telmetra.Backup
 			// Update the template check time
 			// The check time is stored before any work, so it moves forward even when the sync
 			// fails. TemplSyncTime is set only on success.
-			Settings.TemplCheckTime = NativeMethods._time64(0);
+			Settings.TemplCheckTime = Lib.Utilities.CurrentTime();
 
 			// openedHere marks a database opened here. Only that one is closed, disposed and let go
 			// here, so the next run opens its own again; a database assigned to m_ClientDb by the
@@ -143,7 +143,7 @@ namespace Telmetra.Backup
 			}
 
 			// Update the template sync time
-			Settings.TemplSyncTime = NativeMethods._time64(0);
+			Settings.TemplSyncTime = Lib.Utilities.CurrentTime();
 
 			return 0;
 		}
