@@ -164,7 +164,7 @@ abstract unsafe partial class BackupEngine : IDisposable {
             m_tBackupTimeout = -1;
         }
         // Seconds since the Unix epoch, in UTC.
-        m_tBackupStartTime = (Int64)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+        m_tBackupStartTime = Lib.Utilities.CurrentTime();
         m_bFirstBackupDone = m_SyncDb.FirstBackupCompleted;
         String logsFolder = String.Concat(PathUtils.TelmetraDataPath, "\\Logs");
         if (!Directory.Exists(logsFolder)) {
